@@ -1,0 +1,7 @@
+using Avalonia.Media;
+
+namespace DorvoNex.Vpos.App.Views;
+
+public partial class LoginView
+{
+}

@@ -1,0 +1,121 @@
+namespace DorvoNex.Vpos.App.Views {
+    using Avalonia;
+    using Avalonia.Controls;
+    using Avalonia.Controls.Shapes;
+    using Avalonia.Data;
+    using Avalonia.Layout;
+    using Avalonia.Media;
+    using Avalonia.Media.Immutable;
+    
+    
+    public partial class SettingsView : global::Avalonia.Controls.UserControl {
+        
+        private partial class XamlClosure_4 {
+            
+            /// <summary>
+            /// Builds one settings row: a status dot, the user, station and summary in the middle
+            /// column, and a logout button in the last.
+            /// </summary>
+            public static object Build_8(global::System.IServiceProvider param) {
+                var card = new Border {
+                    Padding = new Thickness(14, SettingsView.ScrollPad, 14, SettingsView.ScrollPad)
+                };
+                card.Classes.Add("card");
+
+                // "Auto,*,Auto" lets the middle text column take all the width left over by the
+                // dot and the button.
+                var grid = new Grid {
+                    ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+                    ColumnSpacing = SettingsView.ScrollPad
+                };
+                card.Child = grid;
+
+                var statusDot = new Panel {
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                grid.Children.Add(statusDot);
+
+                var idleDot = new Ellipse {
+                    Width = 10,
+                    Height = 10,
+                    Fill = new ImmutableSolidColorBrush(Color.FromArgb(255, 34, 197, 94))
+                };
+                statusDot.Children.Add(idleDot);
+                // The two dots share one Panel cell and bind to opposite values of IsIdle, so
+                // exactly one is visible at a time.
+                idleDot.Bind(Visual.IsVisibleProperty, new Binding("IsIdle"));
+
+                var busyDot = new Ellipse {
+                    Width = 10,
+                    Height = 10
+                };
+                statusDot.Children.Add(busyDot);
+                // The busy colour comes from a resource lookup rather than a fixed colour, so it
+                // follows theme changes; the idle green is fixed.
+                busyDot.Bind(Shape.FillProperty, busyDot.GetResourceObservable("Ink4Brush"));
+                busyDot.Bind(Visual.IsVisibleProperty, new Binding("!IsIdle"));
+
+                var info = new StackPanel {
+                    Spacing = 2,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                Grid.SetColumn(info, 1);
+                grid.Children.Add(info);
+
+                var header = new StackPanel {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 8
+                };
+                info.Children.Add(header);
+
+                var userName = new TextBlock {
+                    FontWeight = FontWeight.SemiBold
+                };
+                header.Children.Add(userName);
+                userName.Bind(TextBlock.TextProperty, new Binding("UserName"));
+
+                var badge = new Border {
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                badge.Classes.Add("badge");
+                header.Children.Add(badge);
+                badge.Bind(Border.BackgroundProperty, badge.GetResourceObservable("Paper2Brush"));
+
+                var station = new TextBlock();
+                badge.Child = station;
+                station.Bind(TextBlock.TextProperty, new Binding("StationDisplay"));
+                station.Bind(TextBlock.ForegroundProperty, station.GetResourceObservable("Ink3Brush"));
+
+                var summary = new TextBlock {
+                    FontSize = SettingsView.ScrollPad
+                };
+                summary.Classes.Add("note");
+                info.Children.Add(summary);
+                summary.Bind(TextBlock.TextProperty, new Binding("StatusSummary"));
+
+                var logoutButton = new Button {
+                    Content = "원격 로그아웃",
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                Grid.SetColumn(logoutButton, 2);
+                logoutButton.Classes.Add("danger");
+                grid.Children.Add(logoutButton);
+                // The button is hidden, and so cannot be clicked, unless the row reports a remote
+                // session.
+                logoutButton.Bind(Visual.IsVisibleProperty, new Binding("HasRemoteSession"));
+                // The command lives on the view model of the enclosing UserControl, not on this
+                // row's item, so the binding walks up to that ancestor and reads its DataContext.
+                logoutButton.Bind(Button.CommandProperty, new Binding("DataContext.LogoutCommand") {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) {
+                        AncestorType = typeof(UserControl)
+                    }
+                });
+                // An empty binding passes the row's own DataContext, so the shared command knows
+                // which session to log out.
+                logoutButton.Bind(Button.CommandParameterProperty, new Binding());
+
+                return card;
+            }
+        }
+    }
+}
