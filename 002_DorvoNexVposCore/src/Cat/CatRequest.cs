@@ -91,9 +91,9 @@ public static class CatRequest
     {
         var cat = MultiBizRules.CatIdField(multiBizCatId);
         var o = tax ?? TaxSplit.Terminal; // 미지정이면 TaxSplit.Terminal
-        // The cancel reason goes out as the enum's integer value in decimal; None sends an empty
-        // field instead of "0".
-        var reasonText = reason == CashCancelReason.None ? "" : ((int)reason).ToString();
+        // The cancel reason goes out as the enum's integer value in decimal; AskOnTerminal sends an
+        // empty field instead of "0".
+        var reasonText = reason == CashCancelReason.AskOnTerminal ? "" : ((int)reason).ToString();
         var w = new FieldWriter(CatService.CashCancel)
             .Add(TaxpointCode(type))
             .Add("@")
@@ -101,7 +101,7 @@ public static class CatRequest
             .Add(o.TaxFree)
             .Add(o.Taxable)
             .Add(amount)
-            .Add(reasonText) // 취소사유 번호(None이면 빈값)
+            .Add(reasonText) // 취소사유 번호(AskOnTerminal이면 빈값)
             .Add(approvalDate) // 원거래 승인일자
             .Add(approvalNo) // 원거래 승인번호
             .Add(cat);

@@ -2,12 +2,6 @@ using DorvoNex.Vpos.Core.Cat;
 
 namespace DorvoNex.Vpos.Core.Serial;
 
-/// <summary>Sweep 진행 진단 — 포트×보드레이트 셀 1개의 상태.</summary>
-public enum CatProbeState { Pending, Probing, Responded, NoResponse, PortOpenError, Skipped }
-
-/// <summary>Sweep 1셀 — progress 이벤트 단위. <c>Detail</c> = 응답/오류 문구.</summary>
-public sealed record CatSweepCell(string PortName, int BaudRate, CatProbeState State, string? Detail, bool IsFirstResponse);
-
 /// <summary>Sweep 총괄. <c>Found</c> = 유효 응답 포트 전부(포트당 1건). <c>First</c> = 처음 확정된 응답(없으면 null).</summary>
 public sealed record CatSweepResult(CatDetectionAttempt? First, IReadOnlyList<CatDetectionAttempt> Found, IReadOnlyList<CatSweepCell> Cells, bool TimedOut);
 
