@@ -39,7 +39,7 @@ public class SerialTests : IClassFixture<CatTerminalStandIn>
     [Fact]
     public async Task A_caller_cancel_sends_eot_and_ends_pos_aborted()
     {
-        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(150));
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
         var r = await Terminal(_cat.PortName).SendAsync(CatRequest.CashApproval("7000"), TimeSpan.FromSeconds(5), cts.Token);
         Assert.Equal(CatStatus.PosAborted, r.Status);
     }

@@ -21,7 +21,7 @@ public sealed class CatTerminalStandIn : IDisposable
         WaitFor(() => File.Exists(PortName) && File.Exists(catEnd));
         if (!withTerminal) return;
         var dll = Path.Combine(AppContext.BaseDirectory, "CatTerminal.dll");
-        var terminal = Start("dotnet", $"\"{dll}\" \"{catEnd}\" \"{PrintFile}\" 300", redirect: true);
+        var terminal = Start("dotnet", $"\"{dll}\" \"{catEnd}\" \"{PrintFile}\" 800", redirect: true);
         WaitFor(() => terminal.StandardOutput.ReadLine()?.StartsWith("CAT stand-in") == true);
         _ = terminal.StandardOutput.ReadToEndAsync();
     }

@@ -1,0 +1,68 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace DorvoNex.Vpos.App.Services;
+
+/// <summary>학원 서버 API — 뷰모델이 부르는 호출 하나에 메서드 하나.</summary>
+public sealed class VposApiClient
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly HttpClient _http;
+
+    public VposApiClient(AppSettings settings)
+    {
+        Settings = settings;
+        _http = new HttpClient { BaseAddress = new Uri(settings.ServerUrl), Timeout = TimeSpan.FromSeconds(15) };
+    }
+
+    public AppSettings Settings { get; }
+
+    /// <summary>로그인 — 성공하면 토큰을 설정에 남긴다.</summary>
+    public async Task<LoginResult> LoginAsync(string loginId, string password)
+    {
+        using var res = await _http.PostAsJsonAsync("api/auth/login", new
+        {
+            loginId, password, vposId = Settings.DeviceId, label = Settings.TerminalLabel, appVersion = AppVersion,
+        }, Json).ConfigureAwait(false);
+        var r = await res.Content.ReadFromJsonAsync<LoginResult>(Json).ConfigureAwait(false)
+            ?? new LoginResult(false, $"서버 응답이 없습니다({(int)res.StatusCode}).");
+        if (r.Ok) Settings.SignIn(r);
+        return r;
+    }
+
+    /// <summary>로그아웃 — 서버에 알리지 못해도 이 PC 의 토큰은 지운다.</summary>
+    public async Task LogoutAsync()
+    {
+        try
+        {
+            using var res = await SendAsync(HttpMethod.Post, "api/auth/logout").ConfigureAwait(false);
+        }
+        catch (HttpRequestException) { }
+        finally { Settings.SignOut(); }
+    }
+
+    /// <summary>학원·사업자·로그인 사용자. 로그인이 끝났으면(401) null.</summary>
+    public async Task<AcademyInfo?> GetAcademyAsync() => await GetAsync<AcademyInfo>("api/academy").ConfigureAwait(false);
+
+    public static string AppVersion => typeof(VposApiClient).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
+
+    private async Task<T?> GetAsync<T>(string path) where T : class
+    {
+        using var res = await SendAsync(HttpMethod.Get, path).ConfigureAwait(false);
+        if (res.StatusCode == HttpStatusCode.Unauthorized) return null;
+        res.EnsureSuccessStatusCode();
+        return await res.Content.ReadFromJsonAsync<T>(Json).ConfigureAwait(false);
+    }
+
+    private Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null)
+    {
+        var req = new HttpRequestMessage(method, path);
+        if (Settings.AccessToken is { } token) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (body is not null) req.Content = JsonContent.Create(body, options: Json);
+        return _http.SendAsync(req);
+    }
+}
+
+public sealed record AcademyInfo(string AaCode, string AaName, string EeName, string Role, List<BusinessEntry> Businesses);

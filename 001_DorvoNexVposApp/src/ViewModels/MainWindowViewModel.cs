@@ -1,0 +1,62 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using DorvoNex.Vpos.App.Services;
+
+namespace DorvoNex.Vpos.App.ViewModels;
+
+/// <summary>메인 창: 로그인 전에는 로그인 화면, 로그인 뒤에는 머리글과 탭.</summary>
+public partial class MainWindowViewModel : ViewModelBase
+{
+    private readonly VposApiClient _api;
+
+    public MainWindowViewModel(VposApiClient api)
+    {
+        _api = api;
+        Login = new LoginViewModel(api, OnSignedIn);
+        var s = api.Settings;
+        if (s.IsSignedIn) OnSignedIn(new LoginResult(true, "", s.AccessToken, s.RefreshToken, s.AaCode, s.AaName, s.EeName, s.Role));
+    }
+
+    public LoginViewModel Login { get; }
+
+    [ObservableProperty] private bool isSignedIn;
+    [ObservableProperty] private string academyName = "";
+    [ObservableProperty] private string userName = "";
+
+    private void OnSignedIn(LoginResult r)
+    {
+        AcademyName = r.AaName ?? "";
+        UserName = r.EeName ?? "";
+        IsSignedIn = true;
+    }
+
+    /// <summary>저장된 로그인을 서버에 확인한다 — 서버가 로그인을 끝냈으면 로그인 화면으로.</summary>
+    public async Task RefreshSessionAsync()
+    {
+        if (!IsSignedIn) return;
+        try
+        {
+            var a = await _api.GetAcademyAsync().ConfigureAwait(true);
+            if (a is null)
+            {
+                _api.Settings.SignOut();
+                IsSignedIn = false;
+                Login.Message = "로그인이 끝났습니다. 다시 로그인해 주세요.";
+                return;
+            }
+            AcademyName = a.AaName;
+            UserName = a.EeName;
+        }
+        catch (HttpRequestException)
+        {
+            // 서버에 닿지 않아도 저장된 로그인으로 계속한다.
+        }
+    }
+
+    [RelayCommand]
+    private async Task LogoutAsync()
+    {
+        await _api.LogoutAsync().ConfigureAwait(true);
+        IsSignedIn = false;
+    }
+}

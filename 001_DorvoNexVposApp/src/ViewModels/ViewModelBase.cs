@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace DorvoNex.Vpos.App.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject
+{
+}

@@ -1,0 +1,98 @@
+// Stand-in for the academy's web server: the academy's data in memory, seeded from one JSON file.
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace VposServer;
+
+public sealed record User(string LoginId, string Password, string Name, string Role);
+
+public sealed record Session(string Token, User User, string VposId);
+
+public sealed class Device
+{
+    public required string VposId { get; init; }
+    public string Label { get; set; } = "";
+    public string? AppVersion { get; set; }
+    public string? PortName { get; set; }
+    public DateTime? LastSeen { get; set; }
+    public DateTime? LoggedOutAt { get; set; }
+}
+
+public sealed class State
+{
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    private readonly Lock _lock = new();
+    private readonly Dictionary<string, Session> _sessions = new();
+    private readonly List<User> _users;
+
+    public State(JsonElement seed)
+    {
+        var academy = seed.GetProperty("academy");
+        AcademyCode = academy.GetProperty("code").GetString()!;
+        AcademyName = academy.GetProperty("name").GetString()!;
+        Businesses = academy.GetProperty("businesses").Deserialize<List<JsonElement>>(Web)!;
+        _users = seed.GetProperty("users").Deserialize<List<User>>(Web)!;
+    }
+
+    public string AcademyCode { get; }
+    public string AcademyName { get; }
+    public List<JsonElement> Businesses { get; }
+    public Dictionary<string, Device> Devices { get; } = new();
+
+    public Session? Login(LoginRequest r)
+    {
+        var user = _users.FirstOrDefault(u => u.LoginId == (r.LoginId ?? "").Trim() && u.Password == r.Password);
+        if (user is null || string.IsNullOrWhiteSpace(r.VposId)) return null;
+        lock (_lock)
+        {
+            var token = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user.LoginId}|{r.VposId}|{Convert.ToHexString(RandomNumberGenerator.GetBytes(16))}"));
+            var s = new Session(token, user, r.VposId);
+            _sessions[s.Token] = s;
+            var d = Device(r.VposId);
+            d.Label = r.Label ?? d.Label;
+            d.AppVersion = r.AppVersion;
+            d.LoggedOutAt = null;
+            return s;
+        }
+    }
+
+    /// <summary>The signed-in session of the request's bearer token, or null.</summary>
+    public Session? Session(HttpRequest req)
+    {
+        var auth = req.Headers.Authorization.ToString();
+        lock (_lock)
+        {
+            if (!auth.StartsWith("Bearer ") || (!_sessions.TryGetValue(auth[7..], out var s) && (s = Restore(auth[7..])) is null)) return null;
+            Device(s.VposId).LastSeen = DateTime.Now;
+            return s;
+        }
+    }
+
+    // 이 stand-in 을 다시 띄워도 로그인은 남는다: 토큰에 적힌 사용자·기기로 세션을 되살린다.
+    private Session? Restore(string token)
+    {
+        string[] parts;
+        try { parts = Encoding.UTF8.GetString(Convert.FromBase64String(token)).Split('|'); }
+        catch (FormatException) { return null; }
+        var user = _users.FirstOrDefault(u => parts.Length == 3 && u.LoginId == parts[0]);
+        if (user is null || Devices.GetValueOrDefault(parts[1])?.LoggedOutAt is not null) return null;
+        return _sessions[token] = new Session(token, user, parts[1]);
+    }
+
+    public void Logout(HttpRequest req)
+    {
+        if (Session(req) is not { } s) return;
+        lock (_lock)
+        {
+            _sessions.Remove(s.Token);
+            Device(s.VposId).LoggedOutAt = DateTime.Now;
+        }
+    }
+
+    private Device Device(string vposId)
+    {
+        if (!Devices.TryGetValue(vposId, out var d)) Devices[vposId] = d = new Device { VposId = vposId };
+        return d;
+    }
+}
