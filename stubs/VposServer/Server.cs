@@ -27,11 +27,26 @@ public static class Server
             ? Results.Ok(new { ok = true, message = "", aaCode = state.AcademyCode, aaName = state.AcademyName, eeName = s.User.Name,
                 role = s.User.Role, businesses = state.Businesses })
             : Unauthorized());
+        app.MapGet("/api/devices", (HttpRequest req) => state.Session(req) is not { } s ? Unauthorized()
+            : s.User.Role != "admin" ? Results.Json(new { resultCode = "9003", message = "관리자만 볼 수 있어요." }, statusCode: 403)
+            : Results.Ok(state.DeviceList(s)));
+        app.MapPost("/api/devices/{vposId}/logout", (HttpRequest req, string vposId) => state.Session(req) is not { } s ? Unauthorized()
+            : s.User.Role != "admin" ? Results.Json(new { resultCode = "9003", message = "관리자만 할 수 있어요." }, statusCode: 403)
+            : state.LogoutDevice(vposId) ? Results.Ok(new { resultCode = "0000", message = "" })
+            : Results.NotFound(new { resultCode = "9004", message = "없는 기기예요." }));
+        app.MapPut("/api/devices/me", (HttpRequest req, DeviceUpdate u) =>
+        {
+            if (state.Session(req) is not { } s) return Unauthorized();
+            state.UpdateDevice(s.VposId, u);
+            return Results.Ok(new { resultCode = "0000", message = "" });
+        });
         return app;
     }
 
     public static IResult Unauthorized() =>
         Results.Json(new { ok = false, resultCode = "9001", message = "로그인이 끝났습니다. 다시 로그인해 주세요." }, statusCode: 401);
 }
+
+public sealed record DeviceUpdate(string? Label, string? PortName, string? AppVersion);
 
 public sealed record LoginRequest(string LoginId, string Password, string VposId, string? Label, string? AppVersion);

@@ -90,6 +90,43 @@ public sealed class State
         }
     }
 
+    public HashSet<string> Online { get; } = new();
+
+    public List<object> DeviceList(Session me)
+    {
+        lock (_lock)
+            return Devices.Values.OrderBy(d => d.VposId == me.VposId ? 0 : 1).ThenBy(d => d.Label)
+                .Select(d => (object)new
+                {
+                    d.VposId, d.Label, d.AppVersion, d.PortName, d.LastSeen, d.LoggedOutAt,
+                    IsOnline = Online.Contains(d.VposId), IsThisDevice = d.VposId == me.VposId,
+                }).ToList();
+    }
+
+    /// <summary>그 기기의 로그인을 모두 끝낸다 — 그 기기는 다음 요청에서 401 을 받는다.</summary>
+    public bool LogoutDevice(string vposId)
+    {
+        lock (_lock)
+        {
+            if (!Devices.TryGetValue(vposId, out var d)) return false;
+            foreach (var token in _sessions.Where(p => p.Value.VposId == vposId).Select(p => p.Key).ToList())
+                _sessions.Remove(token);
+            d.LoggedOutAt = DateTime.Now;
+            return true;
+        }
+    }
+
+    public void UpdateDevice(string vposId, DeviceUpdate u)
+    {
+        lock (_lock)
+        {
+            var d = Device(vposId);
+            d.Label = u.Label ?? d.Label;
+            d.PortName = u.PortName ?? d.PortName;
+            d.AppVersion = u.AppVersion ?? d.AppVersion;
+        }
+    }
+
     private Device Device(string vposId)
     {
         if (!Devices.TryGetValue(vposId, out var d)) Devices[vposId] = d = new Device { VposId = vposId };

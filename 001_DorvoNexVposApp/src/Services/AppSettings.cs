@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using DorvoNex.Vpos.Core.Cat;
 
 namespace DorvoNex.Vpos.App.Services;
 
@@ -22,8 +23,22 @@ public sealed class AppSettings
     public string? Role { get; set; }
     public string DeviceId { get; set; } = Guid.NewGuid().ToString("N");
     public string TerminalLabel { get; set; } = "";
+    public string PortName { get; set; } = "";
+    public int BaudRate { get; set; } = 115200;
+    public bool AppendLrc { get; set; } = true;
+    public int CardAutoPrintCopies { get; set; } = 1;
+    public int CashAutoPrintCopies { get; set; } = 1;
+    public bool AutoStart { get; set; }
+    public int UiScalePercent { get; set; } = 100;
+    /// <summary>탭(청구서·터미널·결제내역·설정)마다 묶음: 0 = 묶지 않음, 1 = A, 2 = B.</summary>
+    public int[] TabGroups { get; set; } = [0, 0, 0, 0];
+    public bool QuadSplit { get; set; }
+    public string UpdateFeedUrl { get; set; } = "";
 
     [JsonIgnore] public bool IsSignedIn => !string.IsNullOrEmpty(AccessToken);
+
+    /// <summary>설정의 포트·속도로 단말기를 연다(요청마다 포트를 열고 닫는다).</summary>
+    public SerialCatTerminal Terminal() => new(new SerialCatOptions { PortName = PortName, BaudRate = BaudRate });
 
     public static AppSettings Load(string? path = null)
     {

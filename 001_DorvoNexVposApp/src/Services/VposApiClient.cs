@@ -46,13 +46,45 @@ public sealed class VposApiClient
     /// <summary>학원·사업자·로그인 사용자. 로그인이 끝났으면(401) null.</summary>
     public async Task<AcademyInfo?> GetAcademyAsync() => await GetAsync<AcademyInfo>("api/academy").ConfigureAwait(false);
 
+    /// <summary>이 학원의 기기 목록(관리자만).</summary>
+    public async Task<List<DeviceInfo>> GetDevicesAsync() =>
+        await GetAsync<List<DeviceInfo>>("api/devices").ConfigureAwait(false) ?? [];
+
+    /// <summary>다른 기기를 원격 로그아웃한다.</summary>
+    public async Task LogoutDeviceAsync(string vposId)
+    {
+        using var res = await SendAsync(HttpMethod.Post, $"api/devices/{Uri.EscapeDataString(vposId)}/logout").ConfigureAwait(false);
+        Check(res);
+    }
+
+    /// <summary>이 기기의 이름과 포트를 서버에 알린다.</summary>
+    public async Task UpdateThisDeviceAsync()
+    {
+        using var res = await SendAsync(HttpMethod.Put, "api/devices/me",
+            new { label = Settings.TerminalLabel, portName = Settings.PortName, appVersion = AppVersion }).ConfigureAwait(false);
+        Check(res);
+    }
+
+    /// <summary>서버가 이 기기의 로그인을 끝냈을 때(401).</summary>
+    public event Action? SignedOut;
+
+    private void Check(HttpResponseMessage res)
+    {
+        if (res.StatusCode == HttpStatusCode.Unauthorized)
+        {
+            Settings.SignOut();
+            SignedOut?.Invoke();
+        }
+        res.EnsureSuccessStatusCode();
+    }
+
     public static string AppVersion => typeof(VposApiClient).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
     private async Task<T?> GetAsync<T>(string path) where T : class
     {
         using var res = await SendAsync(HttpMethod.Get, path).ConfigureAwait(false);
-        if (res.StatusCode == HttpStatusCode.Unauthorized) return null;
-        res.EnsureSuccessStatusCode();
+        if (res.StatusCode == HttpStatusCode.Unauthorized && typeof(T) == typeof(AcademyInfo)) return null;
+        Check(res);
         return await res.Content.ReadFromJsonAsync<T>(Json).ConfigureAwait(false);
     }
 

@@ -13,6 +13,11 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         _api = api;
         Login = new LoginViewModel(api, OnSignedIn);
+        var ui = SynchronizationContext.Current;
+        api.SignedOut += () =>
+        {
+            if (ui is null) SignOut(); else ui.Post(_ => SignOut(), null);
+        };
         var s = api.Settings;
         if (s.IsSignedIn) OnSignedIn(new LoginResult(true, "", s.AccessToken, s.RefreshToken, s.AaCode, s.AaName, s.EeName, s.Role));
     }
@@ -22,12 +27,21 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private bool isSignedIn;
     [ObservableProperty] private string academyName = "";
     [ObservableProperty] private string userName = "";
+    [ObservableProperty] private SettingsViewModel? settings;
 
     private void OnSignedIn(LoginResult r)
     {
         AcademyName = r.AaName ?? "";
         UserName = r.EeName ?? "";
+        Settings = new SettingsViewModel(_api);
         IsSignedIn = true;
+    }
+
+    private void SignOut(string message = "로그인이 끝났습니다. 다시 로그인해 주세요.")
+    {
+        IsSignedIn = false;
+        Settings = null;
+        Login.Message = message;
     }
 
     /// <summary>저장된 로그인을 서버에 확인한다 — 서버가 로그인을 끝냈으면 로그인 화면으로.</summary>
@@ -40,8 +54,7 @@ public partial class MainWindowViewModel : ViewModelBase
             if (a is null)
             {
                 _api.Settings.SignOut();
-                IsSignedIn = false;
-                Login.Message = "로그인이 끝났습니다. 다시 로그인해 주세요.";
+                SignOut();
                 return;
             }
             AcademyName = a.AaName;
@@ -57,6 +70,6 @@ public partial class MainWindowViewModel : ViewModelBase
     private async Task LogoutAsync()
     {
         await _api.LogoutAsync().ConfigureAwait(true);
-        IsSignedIn = false;
+        SignOut("");
     }
 }

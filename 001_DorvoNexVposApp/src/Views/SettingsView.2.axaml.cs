@@ -11,6 +11,42 @@ namespace DorvoNex.Vpos.App.Views {
     public partial class SettingsView : global::Avalonia.Controls.UserControl {
         
         private partial class XamlClosure_4 {
+
+            /// <summary>Panel of the running speed row: the speeds side by side.</summary>
+            public static object Build_1(global::System.IServiceProvider param) =>
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+
+            /// <summary>One speed of the running row; it is marked while the sweep probes at that speed.</summary>
+            public static object Build_2(global::System.IServiceProvider param) {
+                var chip = new Border { Padding = new Thickness(8, 2), CornerRadius = new CornerRadius(6) };
+                chip.Classes.Add("badge");
+                var running = new MultiBinding {
+                    Converter = new global::Avalonia.Data.Converters.FuncMultiValueConverter<object?, bool>(v => v.Distinct().Count() == 1),
+                    Bindings = {
+                        new Binding(),
+                        new Binding("DataContext.RunningBaud") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } },
+                    },
+                };
+                chip.BindClass("running", running, null!);
+                var text = new TextBlock();
+                text.Bind(TextBlock.TextProperty, new Binding() { StringFormat = "{0:#,0}" });
+                chip.Child = text;
+                return chip;
+            }
+
+            /// <summary>Panel of the detection rows: one under another.</summary>
+            public static object Build_3(global::System.IServiceProvider param) => new StackPanel { Spacing = 2 };
+
+            /// <summary>One port × speed cell of the sweep, with its state.</summary>
+            public static object Build_4(global::System.IServiceProvider param) {
+                var text = new TextBlock { FontSize = SettingsView.ScrollPad };
+                text.Classes.Add("desc");
+                text.Bind(TextBlock.TextProperty, new Binding("Display"));
+                return text;
+            }
+
+            /// <summary>Panel of the device list: one card under another.</summary>
+            public static object Build_7(global::System.IServiceProvider param) => new StackPanel { Spacing = 8 };
             
             /// <summary>
             /// Builds one settings row: a status dot, the user, station and summary in the middle

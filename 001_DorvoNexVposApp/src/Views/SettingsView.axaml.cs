@@ -15,6 +15,60 @@ namespace DorvoNex.Vpos.App.Views;
 
 public partial class SettingsView : UserControl
 {
+    /// <summary>The inner padding and small spacing of the page, and the size of its small text.</summary>
+    public const double ScrollPad = 12;
+
+    private static readonly string[] Sections = ["SecThis", "SecTerminal", "SecAdvanced", "SecDisplay", "SecDevices", "SecAbout"];
+
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        PopulateLayout(null, this);
+        string[] navs = ["NavThis", "NavTerminal", "NavAdvanced", "NavDisplay", "NavDevices", "NavAbout"];
+        for (var i = 0; i < navs.Length; i++)
+        {
+            var section = Sections[i];
+            this.FindControl<Button>(navs[i])!.Click += (_, _) => ShowSection(section);
+        }
+        var scroller = this.FindControl<ScrollViewer>("Scroller")!;
+        // The spacer lets the last sections scroll up to the top too.
+        scroller.SizeChanged += (_, e) => this.FindControl<Border>("BottomSpacer")!.Height = e.NewSize.Height / 2;
+        KeyDown += OnKeyDown;
+        DataContextChanged += (_, _) => (DataContext as SettingsViewModel)?.RefreshDevicesCommand.Execute(null);
+    }
+
+    private void ShowSection(string name)
+    {
+        var scroller = this.FindControl<ScrollViewer>("Scroller")!;
+        var section = this.FindControl<Control>(name)!;
+        if (section.TranslatePoint(default, (Visual)scroller.Content!) is { } top)
+            scroller.Offset = new Vector(0, Math.Max(0, top.Y - ScrollPad));
+    }
+
+    // Ctrl+S 저장, Ctrl+↑/↓ 섹션 이동, Esc 이전 탭.
+    private void OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
+        if (ctrl && e.Key == Key.S && DataContext is SettingsViewModel vm)
+            vm.SaveCommand.Execute(null);
+        else if (ctrl && e.Key is Key.Up or Key.Down)
+        {
+            var scroller = this.FindControl<ScrollViewer>("Scroller")!;
+            var visible = Sections.Where(n => this.FindControl<Control>(n)!.IsVisible).ToList();
+            var current = visible.FindLastIndex(n =>
+                this.FindControl<Control>(n)!.TranslatePoint(default, (Visual)scroller.Content!)?.Y <= scroller.Offset.Y + ScrollPad * 2);
+            ShowSection(visible[Math.Clamp(current + (e.Key == Key.Up ? -1 : 1), 0, visible.Count - 1)]);
+        }
+        else if (e.Key == Key.Escape && TopLevel.GetTopLevel(this) is MainWindow main)
+            main.GoBackTab();
+        else
+            return;
+        e.Handled = true;
+    }
     private static void PopulateLayout(IServiceProvider? serviceProvider, SettingsView view)
     {
         var names = new NameScope();
