@@ -28,7 +28,7 @@ public partial class App : Application
         var load = Task.Run(() => AppSettings.Load());
         await Task.WhenAll(load, Task.Delay(800));
         var api = new VposApiClient(load.Result);
-        var vm = new MainWindowViewModel(api);
+        var vm = new MainWindowViewModel(api, new Outbox(api));
         var main = new MainWindow { DataContext = vm };
         desktop.MainWindow = main;
         main.Show();

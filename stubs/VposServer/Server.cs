@@ -5,12 +5,13 @@ namespace VposServer;
 
 public static class Server
 {
-    public static WebApplication Build(string[] args)
+    /// <param name="state">the state to serve, or null for a new one from the seed file</param>
+    public static WebApplication Build(string[] args, State? state = null)
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var seed = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
-        var state = new State(JsonDocument.Parse(File.ReadAllText(seed)).RootElement);
+        state ??= new State(JsonDocument.Parse(File.ReadAllText(seed)).RootElement);
         builder.Services.AddSingleton(state);
         var app = builder.Build();
 
@@ -40,6 +41,8 @@ public static class Server
             state.UpdateDevice(s.VposId, u);
             return Results.Ok(new { resultCode = "0000", message = "" });
         });
+        app.MapPost("/api/direct-payments", (HttpRequest req, DirectPay p) => state.Session(req) is not { } s ? Unauthorized()
+            : Results.Ok(state.RecordDirectPay(s, p)));
         return app;
     }
 

@@ -9,6 +9,11 @@ public sealed record User(string LoginId, string Password, string Name, string R
 
 public sealed record Session(string Token, User User, string VposId);
 
+public sealed record DirectPay(long VDPCode, string? VposId, string Kind, string ServiceCode, decimal Amount, string ApprovalNo,
+    string ApprovedAt, string? IssuerName, string? MaskedCardNo, string? Installment, string? EasyPayName, DateTime CrtDT,
+    DateTime? CancelledAt, string? CancelApprovalNo, string? CodePayCode = null, string? StudentName = null,
+    string? PhoneNumber = null, string? PayComment = null, string? ApprovalCatId = null);
+
 public sealed class Device
 {
     public required string VposId { get; init; }
@@ -91,6 +96,20 @@ public sealed class State
     }
 
     public HashSet<string> Online { get; } = new();
+    public List<DirectPay> DirectPays { get; } = new();
+
+    /// <summary>키패드(직접) 결제를 장부에 남긴다. 같은 승인을 다시 보내면 9000(이미 있음).</summary>
+    public object RecordDirectPay(Session s, DirectPay p)
+    {
+        lock (_lock)
+        {
+            if (DirectPays.FirstOrDefault(d => d.ApprovalNo == p.ApprovalNo && d.ApprovedAt == p.ApprovedAt && d.Kind == p.Kind) is { } old)
+                return new { resultCode = "9000", message = "이미 기록된 결제예요.", vdpCode = old.VDPCode };
+            var saved = p with { VDPCode = DirectPays.Count + 1, VposId = s.VposId, CrtDT = DateTime.Now, CancelledAt = null, CancelApprovalNo = null };
+            DirectPays.Add(saved);
+            return new { resultCode = "0000", message = "", vdpCode = saved.VDPCode };
+        }
+    }
 
     public List<object> DeviceList(Session me)
     {

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace DorvoNex.Vpos.App.Services;
 
@@ -63,6 +64,26 @@ public sealed class VposApiClient
         using var res = await SendAsync(HttpMethod.Put, "api/devices/me",
             new { label = Settings.TerminalLabel, portName = Settings.PortName, appVersion = AppVersion }).ConfigureAwait(false);
         Check(res);
+    }
+
+    /// <summary>
+    /// 기록 하나를 보낸다(아웃박스가 부른다): JSON 응답인지, HTTP 상태(닿지 않으면 0), 결과 코드.
+    /// </summary>
+    public async Task<(bool JsonOk, int Status, string? ResultCode)> PostRecordAsync(string path, JsonNode body)
+    {
+        try
+        {
+            using var res = await SendAsync(HttpMethod.Post, path, body).ConfigureAwait(false);
+            if (res.StatusCode == HttpStatusCode.Unauthorized) Check(res);
+            try
+            {
+                var json = await res.Content.ReadFromJsonAsync<JsonElement>(Json).ConfigureAwait(false);
+                return (true, (int)res.StatusCode, json.TryGetProperty("resultCode", out var c) ? c.GetString() : null);
+            }
+            catch (JsonException) { return (false, (int)res.StatusCode, null); }
+        }
+        catch (HttpRequestException) { return (false, 0, null); }
+        catch (TaskCanceledException) { return (false, 0, null); }
     }
 
     /// <summary>서버가 이 기기의 로그인을 끝냈을 때(401).</summary>

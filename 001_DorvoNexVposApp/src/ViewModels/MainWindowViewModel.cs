@@ -8,10 +8,12 @@ namespace DorvoNex.Vpos.App.ViewModels;
 public partial class MainWindowViewModel : ViewModelBase
 {
     private readonly VposApiClient _api;
+    private readonly Outbox _outbox;
 
-    public MainWindowViewModel(VposApiClient api)
+    public MainWindowViewModel(VposApiClient api, Outbox outbox)
     {
         _api = api;
+        _outbox = outbox;
         Login = new LoginViewModel(api, OnSignedIn);
         var ui = SynchronizationContext.Current;
         api.SignedOut += () =>
@@ -28,18 +30,22 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private string academyName = "";
     [ObservableProperty] private string userName = "";
     [ObservableProperty] private SettingsViewModel? settings;
+    [ObservableProperty] private TerminalViewModel? terminal;
 
     private void OnSignedIn(LoginResult r)
     {
         AcademyName = r.AaName ?? "";
         UserName = r.EeName ?? "";
+        Terminal = new TerminalViewModel(_api, _outbox);
         Settings = new SettingsViewModel(_api);
         IsSignedIn = true;
+        _ = _outbox.FlushAsync();
     }
 
     private void SignOut(string message = "로그인이 끝났습니다. 다시 로그인해 주세요.")
     {
         IsSignedIn = false;
+        Terminal = null;
         Settings = null;
         Login.Message = message;
     }

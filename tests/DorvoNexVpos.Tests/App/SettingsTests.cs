@@ -77,7 +77,7 @@ public class SettingsTests : IClassFixture<CatTerminalStandIn>, IAsyncLifetime
     [Fact]
     public async Task A_manager_logs_another_device_out_after_confirming_and_that_device_is_signed_out()
     {
-        var other = new MainWindowViewModel(await _server.SignedInAsync("pc2", "desk", "desk1234"));
+        var other = VposServerStandIn.Main(await _server.SignedInAsync("pc2", "desk", "desk1234"));
         Assert.False(other.Settings!.CanManageDevices);
         var vm = await SettingsAsync();
         await vm.RefreshDevicesCommand.ExecuteAsync(null);

@@ -14,7 +14,7 @@ public class SignInTests : IAsyncLifetime
     [Fact]
     public async Task A_first_start_asks_to_sign_in_and_the_seeded_user_gets_the_academy()
     {
-        var main = new MainWindowViewModel(new VposApiClient(_server.Settings()));
+        var main = _server.Main();
         Assert.False(main.IsSignedIn);
         main.Login.LoginId = " admin ";
         main.Login.Password = "vpos1234";
@@ -27,7 +27,7 @@ public class SignInTests : IAsyncLifetime
     [Fact]
     public async Task A_wrong_password_or_an_empty_id_shows_the_servers_refusal_and_keeps_the_password()
     {
-        var main = new MainWindowViewModel(new VposApiClient(_server.Settings()));
+        var main = _server.Main();
         main.Login.LoginId = "admin";
         main.Login.Password = "nope";
         await main.Login.SignInCommand.ExecuteAsync(null);
@@ -45,7 +45,7 @@ public class SignInTests : IAsyncLifetime
     public async Task A_sign_in_lasts_across_starts_until_logout()
     {
         await _server.SignedInAsync();
-        var again = new MainWindowViewModel(new VposApiClient(_server.Settings()));
+        var again = _server.Main();
         Assert.True(again.IsSignedIn);
         await again.RefreshSessionAsync();
         Assert.True(again.IsSignedIn);
@@ -53,7 +53,7 @@ public class SignInTests : IAsyncLifetime
 
         await again.LogoutCommand.ExecuteAsync(null);
         Assert.False(again.IsSignedIn);
-        Assert.False(new MainWindowViewModel(new VposApiClient(_server.Settings())).IsSignedIn);
+        Assert.False(_server.Main().IsSignedIn);
     }
 
     [Fact]
@@ -61,7 +61,7 @@ public class SignInTests : IAsyncLifetime
     {
         var settings = _server.Settings();
         settings.AccessToken = "bogus";
-        var main = new MainWindowViewModel(new VposApiClient(settings));
+        var main = VposServerStandIn.Main(new VposApiClient(settings));
         Assert.True(main.IsSignedIn);
         await main.RefreshSessionAsync();
         Assert.False(main.IsSignedIn);

@@ -1,5 +1,7 @@
 using DorvoNex.Vpos.App.Services;
+using DorvoNex.Vpos.App.ViewModels;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DorvoNexVpos.Tests.Support;
 
@@ -18,9 +20,11 @@ public sealed class VposServerStandIn : IAsyncDisposable
     public string Url { get; }
     public string Dir { get; }
 
-    private static WebApplication Start(string url)
+    public VposServer.State State => _app.Services.GetRequiredService<VposServer.State>();
+
+    private static WebApplication Start(string url, VposServer.State? state = null)
     {
-        var app = VposServer.Server.Build(["--urls", url]);
+        var app = VposServer.Server.Build(["--urls", url], state);
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }
@@ -40,10 +44,15 @@ public sealed class VposServerStandIn : IAsyncDisposable
         return api;
     }
 
+    /// <summary>The main window's view model over these settings, as the app makes it.</summary>
+    public static MainWindowViewModel Main(VposApiClient api) => new(api, new Outbox(api));
+
+    public MainWindowViewModel Main(string device = "pc1") => Main(new VposApiClient(Settings(device)));
+
     public async Task StopAsync() => await _app.StopAsync();
 
     /// <summary>Starts the server again on the same address, with its state as it was.</summary>
-    public void Restart() => _app = Start(Url);
+    public void Restart() => _app = Start(Url, State);
 
     public async ValueTask DisposeAsync()
     {
