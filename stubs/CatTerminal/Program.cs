@@ -108,7 +108,8 @@ string[] Answer(string[] f)
         approvals[approvalNo] = (code, amount, now, false);
     }
     var ok = refusal == "";
-    var vat = F(7) is { Length: > 0 } v && !cash ? v : (amount / 11).ToString(CultureInfo.InvariantCulture);
+    // 세액: 요청에 있으면 그 값, 비과세 금액만 있으면 0, 아니면 단말기가 10% 로 나눈다.
+    var vat = F(7) is { Length: > 0 } v && !cash ? v : F(4).Length > 0 ? "0" : (amount / 11).ToString(CultureInfo.InvariantCulture);
     if (cash)
         return [code, ok ? "A" : "X", ok ? "정상승인" : refusal, "", now, F(6), vat, approvalNo,
             "국세청", F(1) is { Length: > 0 } t ? t : "01", Mask(F(3)), "STANDIN01", cat, ok ? "현금영수증 승인" : "", ""];
