@@ -13,6 +13,7 @@ public static class Server
         var seed = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
         state ??= new State(JsonDocument.Parse(File.ReadAllText(seed)).RootElement);
         builder.Services.AddSingleton(state);
+        var book = state.Book;
         var app = builder.Build();
 
         app.MapPost("/api/auth/login", (LoginRequest r) => state.Login(r) is { } s
@@ -43,12 +44,36 @@ public static class Server
         });
         app.MapPost("/api/direct-payments", (HttpRequest req, DirectPay p) => state.Session(req) is not { } s ? Unauthorized()
             : Results.Ok(state.RecordDirectPay(s, p)));
+        app.MapGet("/api/students", (HttpRequest req, string? q) => state.Session(req) is null ? Unauthorized()
+            : Results.Ok(book.Search(q ?? "")));
+        app.MapGet("/api/students/{id}/bills", (HttpRequest req, string id) => state.Session(req) is null ? Unauthorized()
+            : book.Students.FirstOrDefault(s => s.Id == id) is { } st ? Results.Ok(book.Months(st)) : Results.NotFound());
+        app.MapPost("/api/students/{id}/bills", (HttpRequest req, string id, CreateBill c) => state.Session(req) is null ? Unauthorized()
+            : book.Students.FirstOrDefault(s => s.Id == id) is { } st ? Answer(book.Create(st, c.Month)) : Results.NotFound());
+        app.MapPut("/api/bills/{id}/items", (HttpRequest req, string id, List<ItemEdit> items) => state.Session(req) is null ? Unauthorized()
+            : BillOf(id) is { } b ? Answer(book.SaveItems(b, items)) : Results.NotFound());
+        app.MapDelete("/api/bills/{id}", (HttpRequest req, string id) => state.Session(req) is null ? Unauthorized()
+            : BillOf(id) is { } b ? Answer(book.Delete(b)) : Results.NotFound());
+        app.MapPost("/api/bills/{id}/payments", (HttpRequest req, string id, PayRequest p) => state.Session(req) is null ? Unauthorized()
+            : BillOf(id) is { } b ? Answer(book.Pay(b, p)) : Results.NotFound());
+        app.MapPost("/api/bills/{id}/payments/{pid}/cancel", (HttpRequest req, string id, string pid, CancelRequest c) =>
+            state.Session(req) is null ? Unauthorized() : BillOf(id) is { } b ? Answer(book.Cancel(b, pid, c.CancelApprovalNo)) : Results.NotFound());
         return app;
+
+        Bill? BillOf(string id) => book.Bills.FirstOrDefault(b => b.Id == id);
     }
+
+    private static IResult Answer((bool Ok, string Message) r) => r.Ok
+        ? Results.Ok(new { resultCode = "0000", message = "" })
+        : Results.Json(new { resultCode = "9100", message = r.Message }, statusCode: 409);
 
     public static IResult Unauthorized() =>
         Results.Json(new { ok = false, resultCode = "9001", message = "로그인이 끝났습니다. 다시 로그인해 주세요." }, statusCode: 401);
 }
+
+public sealed record CreateBill(string Month);
+
+public sealed record CancelRequest(string? CancelApprovalNo);
 
 public sealed record DeviceUpdate(string? Label, string? PortName, string? AppVersion);
 

@@ -38,8 +38,10 @@ public sealed class State
         AcademyName = academy.GetProperty("name").GetString()!;
         Businesses = academy.GetProperty("businesses").Deserialize<List<JsonElement>>(Web)!;
         _users = seed.GetProperty("users").Deserialize<List<User>>(Web)!;
+        Book = new BillBook(seed);
     }
 
+    public BillBook Book { get; }
     public string AcademyCode { get; }
     public string AcademyName { get; }
     public List<JsonElement> Businesses { get; }

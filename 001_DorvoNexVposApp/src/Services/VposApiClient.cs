@@ -86,6 +86,35 @@ public sealed class VposApiClient
         catch (TaskCanceledException) { return (false, 0, null); }
     }
 
+    public async Task<List<StudentInfo>> SearchStudentsAsync(string keyword) =>
+        await GetAsync<List<StudentInfo>>($"api/students?q={Uri.EscapeDataString(keyword.Trim())}").ConfigureAwait(false) ?? [];
+
+    public async Task<StudentBills> GetBillsAsync(string studentId) =>
+        (await GetAsync<StudentBills>($"api/students/{studentId}/bills").ConfigureAwait(false))!;
+
+    public Task<ApiResult> CreateBillAsync(string studentId, string month) =>
+        CallAsync(HttpMethod.Post, $"api/students/{studentId}/bills", new { month });
+
+    public Task<ApiResult> SaveBillItemsAsync(string billId, IEnumerable<object> items) =>
+        CallAsync(HttpMethod.Put, $"api/bills/{billId}/items", items);
+
+    public Task<ApiResult> DeleteBillAsync(string billId) => CallAsync(HttpMethod.Delete, $"api/bills/{billId}");
+
+    public Task<ApiResult> PayBillAsync(string billId, object payment) => CallAsync(HttpMethod.Post, $"api/bills/{billId}/payments", payment);
+
+    public Task<ApiResult> CancelBillPaymentAsync(string billId, string paymentId, string cancelApprovalNo) =>
+        CallAsync(HttpMethod.Post, $"api/bills/{billId}/payments/{paymentId}/cancel", new { cancelApprovalNo });
+
+    // 처리 요청: 2xx 면 성공, 아니면 서버의 문구.
+    private async Task<ApiResult> CallAsync(HttpMethod method, string path, object? body = null)
+    {
+        using var res = await SendAsync(method, path, body).ConfigureAwait(false);
+        if (res.IsSuccessStatusCode) return new ApiResult(true, "");
+        if (res.StatusCode == HttpStatusCode.Unauthorized) Check(res);
+        var json = await res.Content.ReadFromJsonAsync<JsonElement>(Json).ConfigureAwait(false);
+        return new ApiResult(false, json.TryGetProperty("message", out var m) ? m.GetString() ?? "" : $"서버 오류({(int)res.StatusCode})");
+    }
+
     /// <summary>서버가 이 기기의 로그인을 끝냈을 때(401).</summary>
     public event Action? SignedOut;
 

@@ -31,11 +31,13 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private string userName = "";
     [ObservableProperty] private SettingsViewModel? settings;
     [ObservableProperty] private TerminalViewModel? terminal;
+    [ObservableProperty] private BillingViewModel? billing;
 
     private void OnSignedIn(LoginResult r)
     {
         AcademyName = r.AaName ?? "";
         UserName = r.EeName ?? "";
+        Billing = new BillingViewModel(_api);
         Terminal = new TerminalViewModel(_api, _outbox);
         Settings = new SettingsViewModel(_api);
         IsSignedIn = true;
@@ -45,6 +47,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private void SignOut(string message = "로그인이 끝났습니다. 다시 로그인해 주세요.")
     {
         IsSignedIn = false;
+        Billing = null;
         Terminal = null;
         Settings = null;
         Login.Message = message;

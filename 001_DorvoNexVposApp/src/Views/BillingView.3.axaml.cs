@@ -8,21 +8,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using DorvoNex.Vpos.App.Services;
 using DorvoNex.Vpos.App.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace DorvoNex.Vpos.App.Views;
 
 public partial class BillingView : UserControl
 {
-    public BillingView()
-    {
-        InitializeComponent();
-    }
-
-    private static Control BuildItemsPanel()
-    {
-        return new StackPanel { Spacing = 8 };
-    }
-
     /// <summary>
     /// Builds one card per charge item. All of its bindings resolve against the item set as the
     /// row's DataContext.
@@ -125,7 +116,7 @@ public partial class BillingView : UserControl
         // The row's DataContext is the item, so the command is taken from the enclosing
         // UserControl's DataContext. The parameter bound below is the item itself, so the command
         // knows which row to remove.
-        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveItemCommand")
+        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveEditItemCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });

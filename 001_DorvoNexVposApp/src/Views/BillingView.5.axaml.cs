@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using DorvoNex.Vpos.App.Services;
+using DorvoNex.Vpos.App.ViewModels;
 
 namespace DorvoNex.Vpos.App.Views;
 
@@ -21,14 +22,16 @@ public partial class BillingView : UserControl
         // focus.
         if (!KeyboardNavigation.GetIsTabStop(this))
             KeyboardNavigation.SetIsTabStop(this, true);
+        JoinLayout();
     }
 
     private void OnPaymentPressed(object? sender, PointerPressedEventArgs e)
     {
-        // The handler only acts when the pressed Border's DataContext is a BillingViewModel. For
-        // any other sender or context the press is left unhandled.
-        if (sender is not Border { DataContext: DorvoNex.Vpos.App.ViewModels.BillingViewModel vm } b) return;
-        vm.DetailPaymentCommand.Execute(b.DataContext);
+        // The handler only acts when the pressed Border's DataContext is a payment row and the view
+        // has a BillingViewModel. For any other sender or context the press is left unhandled.
+        if (sender is not Border { DataContext: DorvoNex.Vpos.App.ViewModels.BillPaymentRow row }
+            || DataContext is not DorvoNex.Vpos.App.ViewModels.BillingViewModel vm) return;
+        vm.DetailPaymentCommand.Execute(row);
         e.Handled = true;
     }
 
@@ -237,7 +240,7 @@ public partial class BillingView : UserControl
         cancelButton.Bind(Button.CommandParameterProperty, new Binding());
         // The button is disabled while the view model reports busy, so a second cancel cannot be
         // sent while a terminal transaction is in progress.
-        cancelButton.Bind(IsEnabledProperty, new Binding("DataContext.IsNotBusy")
+        cancelButton.Bind(IsEnabledProperty, new Binding("DataContext.IsIdle")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });

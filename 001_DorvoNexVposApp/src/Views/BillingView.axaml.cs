@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -24,6 +25,8 @@ public partial class BillingView : UserControl
         // Adds the "active" class while the bound item's IsSelected is true, so the selected month
         // can be styled.
         card.BindClass("active", new Binding("IsSelected"), null!);
+        // OnMonthPressed reads the month's key from the card's Tag.
+        card.Bind(TagProperty, new Binding("Key"));
         // Direct and Bubble are both registered so the card sees presses on itself and on its
         // child elements.
         card.AddHandler(PointerPressedEvent, OnMonthPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -170,5 +173,169 @@ public partial class BillingView : UserControl
             && DataContext is BillingViewModel vm)
             vm.SelectMonth(t);
         ((Control)sender!).Focus();
+    }
+
+    private BillingViewModel? Vm => DataContext as BillingViewModel;
+
+    private Control? Focused => TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() as Control;
+
+    private static bool Has(KeyModifiers modifiers, KeyModifiers flag) => (modifiers & flag) == flag;
+
+    // The layout's lists take the card builders as their templates; keys are seen before the controls.
+    private void JoinLayout()
+    {
+        MonthList.ItemTemplate = new FuncDataTemplate<BillMonthRow>((_, _) => BuildMonthCard());
+        PayItemsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildItemsPanel());
+        PayItemsList.ItemTemplate = new FuncDataTemplate<PayItemRow>((_, _) => BuildBillingCard());
+        EditItemsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildItemsPanel());
+        EditItemsList.ItemTemplate = new FuncDataTemplate<EditItemRow>((_, _) => BuildItemRow());
+        PaymentsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildItemsPanel());
+        PaymentsList.ItemTemplate = new FuncDataTemplate<BillPaymentRow>((_, _) => BuildPaymentCard());
+        UnpaidSummaryHost.Content = BuildUnpaidSummary();
+        AddHandler(KeyDownEvent, OnViewKeyDown, RoutingStrategies.Tunnel);
+        StudentList.DoubleTapped += async (_, _) => { if (Vm is { } vm) await EnterFromSearchAsync(vm); };
+    }
+
+    private List<Control> Descendants(Func<Control, bool> match) =>
+        this.GetVisualDescendants().OfType<Control>().Where(c => c.IsEffectivelyVisible && match(c)).ToList();
+
+    private List<Control> MonthCards() => Descendants(c => c is Border b && b.Classes.Contains("month"));
+
+    private List<Control> AmountBoxes() => Descendants(c => c is TextBox t && t.Classes.Contains("amount"));
+
+    private List<Control> PaymentCards() => Descendants(c => c is Border b && b.Classes.Contains("payment"));
+
+    private List<Control> EditBoxes() => Descendants(c => c is TextBox t && (t.Classes.Contains("edit-name") || t.Classes.Contains("edit-cost")));
+
+    /// <summary>Moves focus by delta within the list; with wrap it goes round, else it stops at the ends.</summary>
+    private void MoveFocus(List<Control> list, int delta, bool wrap)
+    {
+        if (list.Count == 0) return;
+        var i = list.IndexOf(Focused!);
+        var next = i < 0 ? 0 : wrap ? (i + delta + list.Count) % list.Count : Math.Clamp(i + delta, 0, list.Count - 1);
+        list[next].Focus();
+        list[next].BringIntoView();
+        if (FocusKeyOf(list[next]) is { } key && Vm is { } vm) vm.LastFocusKey = key;
+        if (list[next].DataContext is BillMonthRow month) Vm?.SelectMonth(month.Key);
+    }
+
+    // Up/down in the edit pane stays in the same column (name or amount).
+    private void MoveEditFocus(Control focused, int delta)
+    {
+        var column = focused.Classes.Contains("edit-cost") ? "edit-cost" : "edit-name";
+        MoveFocus(EditBoxes().Where(b => b.Classes.Contains(column)).ToList(), delta, false);
+    }
+
+    private static EditItemRow? EditRowOf(Control focused) => focused.DataContext as EditItemRow;
+
+    private string? FocusKeyOf(Control c) => c.DataContext switch
+    {
+        BillMonthRow m => "month:" + m.Key,
+        PayItemRow p => "amount:" + p.Item.Id,
+        BillPaymentRow p => "payment:" + p.Payment.Id,
+        EditItemRow e when Vm is { } vm => $"edit:{vm.EditItems.IndexOf(e)}:{(c.Classes.Contains("edit-cost") ? "cost" : "name")}",
+        _ => null,
+    };
+
+    private Control? EditBoxByKey(string key) => EditBoxes().FirstOrDefault(b => FocusKeyOf(b) == key);
+
+    private void FocusSearch()
+    {
+        SearchBox.Focus();
+        SearchBox.SelectAll();
+    }
+
+    private void FocusAmount(PayItemRow? row)
+    {
+        if (AmountBoxes().FirstOrDefault(b => b.DataContext == row) is TextBox box)
+        {
+            box.Focus();
+            box.SelectAll();
+        }
+    }
+
+    private async Task FocusEditRowAsync(int index)
+    {
+        await Task.Delay(50); // the new row is laid out first
+        if (Vm is { } vm && index >= 0)
+        {
+            vm.LastFocusKey = $"edit:{index}:name";
+            await RestoreFocusAsync();
+        }
+    }
+
+    private async Task EscapeAsync(BillingViewModel vm)
+    {
+        vm.ClosePane();
+        await RestoreFocusAsync();
+    }
+
+    private async Task EnterFromSearchAsync(BillingViewModel vm)
+    {
+        await vm.OpenSelectedStudentAsync();
+        await RestoreFocusAsync();
+    }
+
+    // Enter on a month creates its invoice or pays it; Shift+Enter shows its payments.
+    private async Task EnterOnMonthAsync(BillingViewModel vm, BillMonthRow month, bool ctrl, bool shift)
+    {
+        if (shift) vm.ShowHistoryCommand.Execute(month);
+        else if (month.CanCreateInvoice) vm.CreateInvoiceCommand.Execute(month);
+        else if (month.CanPay) vm.PayCommand.Execute(month);
+        else return;
+        if (vm.Pane == BillingPane.Pay && vm.PayItems.FirstOrDefault(p => p.IsPayable) is { } first)
+            vm.LastFocusKey = "amount:" + first.Item.Id;
+        await RestoreFocusAsync();
+    }
+
+    // Enter inside a pane: pay from an amount, save from an edit box, open or close a payment.
+    private async Task<bool> EnterInPaneAsync(BillingViewModel vm, Control focused)
+    {
+        switch (vm.Pane)
+        {
+            case BillingPane.Pay when focused is TextBox:
+                await vm.ConfirmPayCommand.ExecuteAsync(null);
+                break;
+            case BillingPane.Edit when focused is TextBox:
+                await vm.SaveEditCommand.ExecuteAsync(null);
+                break;
+            case BillingPane.History when focused.DataContext is BillPaymentRow row:
+                vm.DetailPaymentCommand.Execute(row);
+                return true;
+            default:
+                return false;
+        }
+        await RestoreFocusAsync();
+        return true;
+    }
+
+    // A press on a bill card ticks or unticks its item.
+    private void OnPayItemPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is PayItemRow { IsCheckEnabled: true } row) row.IsChecked = !row.IsChecked;
+    }
+
+    private static void OnSwallowPress(object? sender, PointerPressedEventArgs e) => e.Handled = true;
+
+    private void OnAmountGotFocus(object? sender, FocusChangedEventArgs e)
+    {
+        if (sender is not TextBox box) return;
+        box.SelectAll();
+        if (FocusKeyOf(box) is { } key && Vm is { } vm) vm.LastFocusKey = key;
+    }
+
+    private static Panel? BuildPaymentLinesPanel() => new StackPanel { Spacing = 4 };
+
+    private static Control BuildPaymentLine()
+    {
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        var name = new TextBlock { Classes = { "k" } };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        row.Children.Add(name);
+        var amount = new TextBlock { Classes = { "v" } };
+        Grid.SetColumn(amount, 1);
+        amount.Bind(TextBlock.TextProperty, new Binding("AmountText"));
+        row.Children.Add(amount);
+        return row;
     }
 }

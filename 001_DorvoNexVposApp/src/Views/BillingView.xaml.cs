@@ -177,9 +177,9 @@ public partial class BillingView : UserControl
                     e.Handled = true;
                     // Space is consumed even when the item can't toggle, so it never types into
                     // the amount box.
-                    if (item.CanToggle)
+                    if (item.IsCheckEnabled)
                     {
-                        item.IsSelected = !item.IsSelected;
+                        item.IsChecked = !item.IsChecked;
                     }
                 }
 

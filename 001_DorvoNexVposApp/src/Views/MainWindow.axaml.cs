@@ -65,6 +65,7 @@ public partial class MainWindow : Window
             {
                 if (e.PropertyName is nameof(SettingsViewModel.UiScalePercent) or nameof(SettingsViewModel.QuadSplit)) ApplyLayout();
             };
+            _views[0] = new BillingView { DataContext = Vm.Billing };
             _views[1] = new TerminalView { DataContext = Vm.Terminal };
             _views[3] = new SettingsView { DataContext = settings };
         }
