@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorvoNex.Vpos.App.Services;
 using DorvoNex.Vpos.App.ViewModels;
@@ -256,13 +257,16 @@ public partial class BillingView : UserControl
 
     private async Task FocusEditRowAsync(int index)
     {
-        await Task.Delay(50); // the new row is laid out first
         if (Vm is { } vm && index >= 0)
         {
             vm.LastFocusKey = $"edit:{index}:name";
+            await AfterLayoutAsync();
             await RestoreFocusAsync();
         }
     }
+
+    // A pane that has just opened is laid out before its controls can take focus.
+    private static Task AfterLayoutAsync() => Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Loaded).GetTask();
 
     private async Task EscapeAsync(BillingViewModel vm)
     {
@@ -285,6 +289,7 @@ public partial class BillingView : UserControl
         else return;
         if (vm.Pane == BillingPane.Pay && vm.PayItems.FirstOrDefault(p => p.IsPayable) is { } first)
             vm.LastFocusKey = "amount:" + first.Item.Id;
+        await AfterLayoutAsync();
         await RestoreFocusAsync();
     }
 
