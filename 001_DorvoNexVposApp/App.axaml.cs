@@ -17,7 +17,7 @@ public partial class App : Application
         {
             var splash = new SplashWindow();
             desktop.MainWindow = splash;
-            _ = StartAsync(desktop, splash);
+            _ = StartAsync(desktop, splash).ContinueWith(t => Console.Error.WriteLine(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
         base.OnFrameworkInitializationCompleted();
     }

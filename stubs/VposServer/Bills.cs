@@ -108,6 +108,24 @@ public sealed class BillBook
         };
     }
 
+    /// <summary>한 달(결제일 기준, yyyy-MM)의 청구서 결제, 달이 없으면 최근 30건.</summary>
+    public List<object> History(string? month)
+    {
+        lock (_lock)
+        {
+            var all = Bills.SelectMany(b => b.Payments.Select(p => (b, p)))
+                .OrderByDescending(x => x.p.ApprovedAt)
+                .Where(x => month is null || "20" + x.p.ApprovedAt[..2] + "-" + x.p.ApprovedAt[2..4] == month);
+            return all.Take(month is null ? 30 : int.MaxValue).Select(x => (object)new
+            {
+                BillId = x.b.Id, PaymentId = x.p.Id, StudentName = Students.FirstOrDefault(s => s.Id == x.b.StudentId)?.Name,
+                BillMonth = x.b.Month, x.p.Amount, x.p.ApprovalNo, x.p.ApprovedAt, x.p.IssuerName, x.p.MaskedCardNo, x.p.Installment,
+                x.p.ApprovalCatId, x.p.CancelledAt, x.p.CancelApprovalNo, CanCancel = x.p.CancelledAt is null,
+                Items = string.Join(", ", x.p.Lines.Select(l => x.b.Items.FirstOrDefault(i => i.Id == l.ItemId)?.Name ?? "")),
+            }).ToList();
+        }
+    }
+
     /// <summary>학생의 수납설정(기본 항목)으로 그 달 청구서를 만든다.</summary>
     public (bool Ok, string Message) Create(Student s, string month)
     {

@@ -58,6 +58,15 @@ public static class Server
             : BillOf(id) is { } b ? Answer(book.Pay(b, p)) : Results.NotFound());
         app.MapPost("/api/bills/{id}/payments/{pid}/cancel", (HttpRequest req, string id, string pid, CancelRequest c) =>
             state.Session(req) is null ? Unauthorized() : BillOf(id) is { } b ? Answer(book.Cancel(b, pid, c.CancelApprovalNo)) : Results.NotFound());
+        app.MapGet("/api/history/direct", (HttpRequest req, string? month) => state.Session(req) is null ? Unauthorized()
+            : Results.Ok(state.DirectHistory(month)));
+        app.MapGet("/api/history/bills", (HttpRequest req, string? month) => state.Session(req) is null ? Unauthorized()
+            : Results.Ok(book.History(month)));
+        app.MapPost("/api/direct-payments/{vdp}/cancel", (HttpRequest req, long vdp, CancelRequest c) => state.Session(req) is null ? Unauthorized()
+            : Answer(state.CancelDirectPay(vdp, c.CancelApprovalNo)));
+        app.MapPost("/api/direct-payments/{vdp}/memo", (HttpRequest req, long vdp, Memo m) => state.Session(req) is null ? Unauthorized()
+            : state.SetMemo(vdp, m) ? Results.Ok(new { resultCode = "0000", message = "" })
+            : Results.NotFound(new { resultCode = "9004", message = "없는 결제예요." }));
         return app;
 
         Bill? BillOf(string id) => book.Bills.FirstOrDefault(b => b.Id == id);
@@ -72,6 +81,8 @@ public static class Server
 }
 
 public sealed record CreateBill(string Month);
+
+public sealed record Memo(string? StudentName, string? PhoneNumber, string? PayComment);
 
 public sealed record CancelRequest(string? CancelApprovalNo);
 

@@ -100,6 +100,38 @@ public sealed class State
     public HashSet<string> Online { get; } = new();
     public List<DirectPay> DirectPays { get; } = new();
 
+    /// <summary>한 달(yyyy-MM)의 키패드 결제, 달이 없으면 최근 30건 — 최근 것부터.</summary>
+    public List<DirectPay> DirectHistory(string? month)
+    {
+        lock (_lock)
+        {
+            var list = DirectPays.OrderByDescending(d => d.CrtDT).ToList();
+            return month is null ? list.Take(30).ToList() : list.Where(d => d.CrtDT.ToString("yyyy-MM") == month).ToList();
+        }
+    }
+
+    public (bool Ok, string Message) CancelDirectPay(long vdp, string? cancelApprovalNo)
+    {
+        lock (_lock)
+        {
+            var i = DirectPays.FindIndex(d => d.VDPCode == vdp);
+            if (i < 0 || DirectPays[i].CancelledAt is not null) return (false, "취소할 결제가 없어요.");
+            DirectPays[i] = DirectPays[i] with { CancelledAt = DateTime.Now, CancelApprovalNo = cancelApprovalNo };
+            return (true, "");
+        }
+    }
+
+    public bool SetMemo(long vdp, Memo m)
+    {
+        lock (_lock)
+        {
+            var i = DirectPays.FindIndex(d => d.VDPCode == vdp);
+            if (i < 0) return false;
+            DirectPays[i] = DirectPays[i] with { StudentName = m.StudentName, PhoneNumber = m.PhoneNumber, PayComment = m.PayComment };
+            return true;
+        }
+    }
+
     /// <summary>키패드(직접) 결제를 장부에 남긴다. 같은 승인을 다시 보내면 9000(이미 있음).</summary>
     public object RecordDirectPay(Session s, DirectPay p)
     {

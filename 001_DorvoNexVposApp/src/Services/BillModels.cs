@@ -19,3 +19,8 @@ public sealed record PaymentLineInfo(string ItemId, string Name, decimal Amount)
 
 /// <summary>서버의 처리 결과 — 실패면 그 문구.</summary>
 public sealed record ApiResult(bool Ok, string Message);
+
+/// <summary>결제내역의 청구서 결제 한 건.</summary>
+public sealed record InvoicePayment(string BillId, string PaymentId, string? StudentName, string BillMonth, decimal Amount,
+    string ApprovalNo, string ApprovedAt, string? IssuerName, string? MaskedCardNo, string? Installment, string? ApprovalCatId,
+    DateTime? CancelledAt, string? CancelApprovalNo, bool CanCancel, string Items);

@@ -105,6 +105,17 @@ public sealed class VposApiClient
     public Task<ApiResult> CancelBillPaymentAsync(string billId, string paymentId, string cancelApprovalNo) =>
         CallAsync(HttpMethod.Post, $"api/bills/{billId}/payments/{paymentId}/cancel", new { cancelApprovalNo });
 
+    /// <summary>한 달(yyyy-MM)의 키패드 결제, null 이면 최근 30건.</summary>
+    public async Task<List<DirectPayItem>> GetDirectHistoryAsync(string? month) =>
+        await GetAsync<List<DirectPayItem>>("api/history/direct" + (month is null ? "" : "?month=" + month)).ConfigureAwait(false) ?? [];
+
+    /// <summary>한 달(yyyy-MM)의 청구서 결제, null 이면 최근 30건.</summary>
+    public async Task<List<InvoicePayment>> GetBillHistoryAsync(string? month) =>
+        await GetAsync<List<InvoicePayment>>("api/history/bills" + (month is null ? "" : "?month=" + month)).ConfigureAwait(false) ?? [];
+
+    public Task<ApiResult> CancelDirectPayAsync(long vdpCode, string cancelApprovalNo) =>
+        CallAsync(HttpMethod.Post, $"api/direct-payments/{vdpCode}/cancel", new { cancelApprovalNo });
+
     // 처리 요청: 2xx 면 성공, 아니면 서버의 문구.
     private async Task<ApiResult> CallAsync(HttpMethod method, string path, object? body = null)
     {

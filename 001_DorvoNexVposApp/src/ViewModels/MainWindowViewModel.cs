@@ -32,6 +32,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private SettingsViewModel? settings;
     [ObservableProperty] private TerminalViewModel? terminal;
     [ObservableProperty] private BillingViewModel? billing;
+    [ObservableProperty] private HistoryViewModel? history;
 
     private void OnSignedIn(LoginResult r)
     {
@@ -39,6 +40,7 @@ public partial class MainWindowViewModel : ViewModelBase
         UserName = r.EeName ?? "";
         Billing = new BillingViewModel(_api);
         Terminal = new TerminalViewModel(_api, _outbox);
+        History = new HistoryViewModel(_api, _outbox);
         Settings = new SettingsViewModel(_api);
         IsSignedIn = true;
         _ = _outbox.FlushAsync();
@@ -49,6 +51,7 @@ public partial class MainWindowViewModel : ViewModelBase
         IsSignedIn = false;
         Billing = null;
         Terminal = null;
+        History = null;
         Settings = null;
         Login.Message = message;
     }

@@ -13,7 +13,7 @@ using System.Diagnostics;
 namespace DorvoNex.Vpos.App.Views;
 
 /// <summary>
-/// 거래내역 행의 번호 셀(.idx)을 클릭하면 그 거래를 OS 기본 브라우저로 연다.
+/// 왼쪽 날짜 목록의 한 줄(.idx)을 누르면 그날의 거래가 보이는 곳으로 옮긴다.
 /// </summary>
 public partial class HistoryView : UserControl
 {
@@ -115,13 +115,10 @@ public partial class HistoryView : UserControl
                     : src as Border;
         // Presses that land outside an "idx" Border are ignored and left unhandled.
         if (idx == null || !idx.Classes.Contains("idx")) return;
-        // Rows without an OpenUrl do nothing and leave the event unhandled.
-        if (idx.DataContext is not TradeRow t || t.OpenUrl == null) return;
-        // UseShellExecute hands the URL to the OS so its default browser opens it; without it the
-        // URL would be started as a program path.
-        var psi = new ProcessStartInfo(t.OpenUrl) { UseShellExecute = true };
-        Process.Start(psi);
-        // Marked handled only after a launch, so other presses keep bubbling.
+        // A row that is not a day does nothing and leaves the event unhandled.
+        if (idx.DataContext is not HistorySection section) return;
+        ShowSection(section);
+        // Marked handled only after the move, so other presses keep bubbling.
         e.Handled = true;
     }
 }

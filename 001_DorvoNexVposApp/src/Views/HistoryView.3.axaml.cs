@@ -17,7 +17,7 @@ public partial class HistoryView : UserControl
     /// resolve against whatever DataContext the section is given, which needs Title, Subtitle and
     /// Items. Only HistoryRow items match the row template.
     /// </summary>
-    private static Control BuildHistorySection()
+    private Control BuildHistorySection()
     {
         // The 14 bottom margin exceeds the 8 spacing used inside a section, so gaps between
         // sections read wider than gaps between rows.

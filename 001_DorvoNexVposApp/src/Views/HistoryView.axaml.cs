@@ -8,6 +8,8 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Controls.Primitives;
+using Avalonia.VisualTree;
 using DorvoNex.Vpos.App.Services;
 using DorvoNex.Vpos.App.ViewModels;
 using Path = Avalonia.Controls.Shapes.Path;
@@ -68,8 +70,8 @@ public partial class HistoryView : UserControl
     private const string RightArrow = "M 0,0 L 8,7 L 0,14 Z";
 
     /// <summary>
-    /// The scope is attached and completed at the end so the ElementName bindings to MonthButton
-    /// can resolve.
+    /// The scope is attached and completed at the end; the arrows take their height from
+    /// MonthButton through a source binding.
     /// </summary>
     private void InitializeComponent()
     {
@@ -143,7 +145,6 @@ public partial class HistoryView : UserControl
 
         var prevMonth = CreateArrowButton(LeftArrow, "PrevMonthCommand", "CanGoPrev");
         prevMonth.Width = 40;
-        prevMonth[!HeightProperty] = new Binding("Bounds.Height") { ElementName = "MonthButton" };
         KeyHint.SetText(prevMonth, "←");
         monthNav.Children.Add(prevMonth);
 
@@ -155,6 +156,7 @@ public partial class HistoryView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         scope.Register("MonthButton", monthButton);
+        prevMonth[!HeightProperty] = new Binding("Bounds.Height") { Source = monthButton };
         KeyHint.SetText(monthButton, "M");
         ToolTip.SetTip(monthButton, "달을 골라 바로 보기");
         monthButton.Flyout = CreateMonthPicker();
@@ -168,7 +170,7 @@ public partial class HistoryView : UserControl
 
         var nextMonth = CreateArrowButton(RightArrow, "NextMonthCommand", "CanGoNext");
         nextMonth.Width = 40;
-        nextMonth[!HeightProperty] = new Binding("Bounds.Height") { ElementName = "MonthButton" };
+        nextMonth[!HeightProperty] = new Binding("Bounds.Height") { Source = monthButton };
         KeyHint.SetText(nextMonth, "→");
         monthNav.Children.Add(nextMonth);
 
@@ -307,7 +309,7 @@ public partial class HistoryView : UserControl
             Name = "IndexList",
             [!ItemsControl.ItemsSourceProperty] = new Binding("Sections"),
             ItemsPanel = new FuncTemplate<Panel?>(CreateIndexPanel),
-            ItemTemplate = new FuncDataTemplate<HistorySection>((_, _) => CreateIndexItem()),
+            ItemTemplate = new FuncDataTemplate<HistorySection>((_, _) => BuildIndexRow()),
         };
         scope.Register("IndexList", indexList);
 
@@ -336,7 +338,7 @@ public partial class HistoryView : UserControl
             Name = "SectionList",
             [!ItemsControl.ItemsSourceProperty] = new Binding("Sections"),
             ItemsPanel = new FuncTemplate<Panel?>(CreateSectionPanel),
-            ItemTemplate = new FuncDataTemplate<HistorySection>((_, _) => CreateSectionItem()),
+            ItemTemplate = new FuncDataTemplate<HistorySection>((_, _) => BuildHistorySection()),
         };
         scope.Register("SectionList", sectionList);
 
@@ -481,4 +483,79 @@ public partial class HistoryView : UserControl
     /// </summary>
     private static void BindResource(Control target, AvaloniaProperty property, string key) =>
         target.Bind(property, target.GetResourceObservable(key));
+
+    private static Panel? CreateIndexPanel() => new StackPanel { Spacing = 0 };
+
+    private static Panel? CreateSectionPanel() => new StackPanel { Spacing = 4 };
+
+    private static Panel? CreatePickerMonthPanel() => new UniformGrid { Columns = 4, RowSpacing = 6, ColumnSpacing = 6 };
+
+    /// <summary>One month of the picker; a click shows that month and closes the picker.</summary>
+    private Control CreatePickerMonthItem()
+    {
+        var button = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
+        button.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        button.Bind(IsEnabledProperty, new Binding("IsEnabled"));
+        button.BindClass("primary", new Binding("IsCurrent"), null!);
+        button.Click += async (_, _) =>
+        {
+            if (button.DataContext is PickerMonth m && DataContext is HistoryViewModel vm) await vm.PickMonthAsync(m);
+        };
+        button.AddHandler(Button.ClickEvent, OnPickerMonthClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        return button;
+    }
+
+    private void OnPickerMonthClick(object? sender, RoutedEventArgs e) =>
+        (this.FindControl<Button>("MonthButton")?.Flyout as Flyout)?.Hide();
+
+    // A press on a row selects it and gives it the focus, so its key hints apply.
+    private void OnRowPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is Control { DataContext: HistoryRow row } card && DataContext is HistoryViewModel vm)
+        {
+            vm.SelectRow(row);
+            card.Focus();
+        }
+    }
+
+    /// <summary>Scrolls the sections so that the day's header stands at the top.</summary>
+    private void ShowSection(HistorySection section)
+    {
+        var scroller = this.FindControl<ScrollViewer>("Scroller")!;
+        var head = scroller.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("section-head") && b.DataContext == section);
+        if (head?.TranslatePoint(default, (Visual)scroller.Content!) is { } top) scroller.Offset = new Vector(0, top.Y);
+    }
+
+    // The sticky header names the day at the top of the scrolled sections; the spacer lets the last
+    // day scroll up to the top; the selected row is kept in view; Esc aborts and M opens the picker.
+    protected override void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+        if (DataContext is not HistoryViewModel vm || this.FindControl<ScrollViewer>("Scroller") is not { } scroller) return;
+        var sticky = this.FindControl<Border>("StickyHeader")!;
+        scroller.SizeChanged += (_, a) => this.FindControl<Border>("BottomSpacer")!.Height = a.NewSize.Height * 0.6;
+        scroller.ScrollChanged += (_, _) =>
+        {
+            var heads = scroller.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("section-head") && !b.Classes.Contains("sticky"));
+            var above = heads.LastOrDefault(h => h.TranslatePoint(default, (Visual)scroller.Content!)?.Y < scroller.Offset.Y);
+            vm.StickyTitle = (above?.DataContext as HistorySection)?.Title ?? "";
+            sticky.IsVisible = above is not null;
+        };
+        vm.PropertyChanged += (_, a) =>
+        {
+            if (a.PropertyName != nameof(HistoryViewModel.SelectedRow) || vm.SelectedRow is not { } row) return;
+            scroller.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("hrow") && b.DataContext == row)?.BringIntoView();
+        };
+        if (this.FindControl<Button>("MonthButton")?.Flyout is Flyout picker) picker.Opening += (_, _) => vm.FillPicker();
+        KeyDown += (_, k) =>
+        {
+            if (k.Key == Key.Escape && vm.CanAbort) vm.AbortCommand.Execute(null);
+            else if (k.Key == Key.M && !vm.IsBusy) this.FindControl<Button>("MonthButton")?.Flyout?.ShowAt(this.FindControl<Button>("MonthButton")!);
+            else return;
+            k.Handled = true;
+        };
+        vm.ShowMemo = memo => new MemoWindow(memo).ShowDialog<bool>((Window)TopLevel.GetTopLevel(this)!);
+        vm.Confirm = text => ConfirmWindow.AskAsync((Window)TopLevel.GetTopLevel(this)!, text);
+        _ = vm.LoadAsync();
+    }
 }

@@ -67,6 +67,7 @@ public partial class MainWindow : Window
             };
             _views[0] = new BillingView { DataContext = Vm.Billing };
             _views[1] = new TerminalView { DataContext = Vm.Terminal };
+            _views[2] = new HistoryView { DataContext = Vm.History };
             _views[3] = new SettingsView { DataContext = settings };
         }
         _open = _before = [0];

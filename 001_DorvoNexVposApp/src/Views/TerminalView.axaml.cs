@@ -95,7 +95,8 @@ public partial class TerminalView : UserControl, IServiceProvider, IRootObjectPr
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (DataContext is not TerminalViewModel vm) return;
+        // Ctrl/Alt keys belong to the window (Ctrl+1~4 tabs), not to the amount.
+        if (DataContext is not TerminalViewModel vm || (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Alt)) != 0) return;
         var inText = e.Source is TextBox;
         if (e.Key is >= Key.D0 and <= Key.D9 && !inText) vm.TypeDigit(e.Key - Key.D0);
         else if (e.Key is >= Key.NumPad0 and <= Key.NumPad9 && !inText) vm.TypeDigit(e.Key - Key.NumPad0);

@@ -1,0 +1,70 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using DorvoNex.Vpos.App.Services;
+using DorvoNex.Vpos.App.ViewModels;
+
+namespace DorvoNex.Vpos.App.Views;
+
+/// <summary>결제 메모 창: 이름·전화·비고와 바이트 폭 경고. 저장하면 true 로 닫힌다.</summary>
+public sealed class MemoWindow : Window
+{
+    public MemoWindow(MemoViewModel memo)
+    {
+        (Title, Width, SizeToContent, WindowStartupLocation, DataContext) = ("결제 메모", 420, SizeToContent.Height, WindowStartupLocation.CenterOwner, memo);
+        var panel = new StackPanel { Margin = new Thickness(20), Spacing = 6 };
+        panel.Children.Add(Field("이름", "Name", "NameWarning", true));
+        panel.Children.Add(Field("전화번호", "Phone", null, false));
+        panel.Children.Add(Field("비고", "Comment", "CommentWarning", true));
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        var save = new Button { Content = "저장", Classes = { "primary" }, IsDefault = true };
+        save.Click += (_, _) => Close(true);
+        var cancel = new Button { Content = "취소", IsCancel = true };
+        cancel.Click += (_, _) => Close(false);
+        buttons.Children.Add(save);
+        buttons.Children.Add(cancel);
+        panel.Children.Add(buttons);
+        Content = panel;
+    }
+
+    private static Control Field(string label, string path, string? warning, bool hangul)
+    {
+        var field = new StackPanel { Spacing = 3 };
+        field.Children.Add(new TextBlock { Text = label, Classes = { "label" } });
+        var box = new TextBox { AcceptsReturn = path == "Comment", MinHeight = path == "Comment" ? 70 : 0 };
+        box.Bind(TextBox.TextProperty, new Binding(path));
+        ImeMode.SetHangul(box, hangul);
+        field.Children.Add(box);
+        if (warning is not null)
+        {
+            var text = new TextBlock { Classes = { "bad" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+            text.Bind(TextBlock.TextProperty, new Binding(warning));
+            field.Children.Add(text);
+        }
+        return field;
+    }
+}
+
+/// <summary>예·아니오 확인 창.</summary>
+public static class ConfirmWindow
+{
+    public static Task<bool> AskAsync(Window owner, string text)
+    {
+        var window = new Window { Title = "확인", Width = 400, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var yes = new Button { Content = "진행", Classes = { "danger" } };
+        yes.Click += (_, _) => window.Close(true);
+        var no = new Button { Content = "아니오", IsCancel = true };
+        no.Click += (_, _) => window.Close(false);
+        window.Content = new StackPanel
+        {
+            Margin = new Thickness(20), Spacing = 14,
+            Children =
+            {
+                new TextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { yes, no } },
+            },
+        };
+        return window.ShowDialog<bool>(owner);
+    }
+}
