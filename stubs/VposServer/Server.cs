@@ -13,6 +13,8 @@ public static class Server
         var seed = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
         state ??= new State(JsonDocument.Parse(File.ReadAllText(seed)).RootElement);
         builder.Services.AddSingleton(state);
+        builder.Services.AddSignalR();
+        builder.Services.AddSingleton<Commands>();
         var book = state.Book;
         var app = builder.Build();
 
@@ -67,6 +69,12 @@ public static class Server
         app.MapPost("/api/direct-payments/{vdp}/memo", (HttpRequest req, long vdp, Memo m) => state.Session(req) is null ? Unauthorized()
             : state.SetMemo(vdp, m) ? Results.Ok(new { resultCode = "0000", message = "" })
             : Results.NotFound(new { resultCode = "9004", message = "없는 결제예요." }));
+        app.MapHub<VposHub>("/hubs/vpos");
+        // The web's command to one PC (stand-in for the academy's web): sends it and returns the PC's answer.
+        app.MapPost("/api/devices/{vposId}/command", async (string vposId, CommandRequest c, Commands commands) =>
+            await commands.SendAsync(vposId, c.Action, c.Payload, TimeSpan.FromSeconds(120)) is { } answer
+                ? Results.Ok(answer)
+                : Results.Json(new { ok = false, message = "기기가 연결되어 있지 않거나 답하지 않았어요." }, statusCode: 504));
         return app;
 
         Bill? BillOf(string id) => book.Bills.FirstOrDefault(b => b.Id == id);

@@ -67,7 +67,7 @@ public sealed class State
     /// <summary>The signed-in session of the request's bearer token, or null.</summary>
     public Session? Session(HttpRequest req)
     {
-        var auth = req.Headers.Authorization.ToString();
+        var auth = req.Query.TryGetValue("access_token", out var t) ? "Bearer " + t : req.Headers.Authorization.ToString();
         lock (_lock)
         {
             if (!auth.StartsWith("Bearer ") || (!_sessions.TryGetValue(auth[7..], out var s) && (s = Restore(auth[7..])) is null)) return null;
@@ -152,7 +152,7 @@ public sealed class State
                 .Select(d => (object)new
                 {
                     d.VposId, d.Label, d.AppVersion, d.PortName, d.LastSeen, d.LoggedOutAt,
-                    IsOnline = Online.Contains(d.VposId), IsThisDevice = d.VposId == me.VposId,
+                    IsOnline = Online.Contains(d.VposId) && d.LoggedOutAt is null, IsThisDevice = d.VposId == me.VposId,
                 }).ToList();
     }
 

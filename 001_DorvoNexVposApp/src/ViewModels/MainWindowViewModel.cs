@@ -9,11 +9,13 @@ public partial class MainWindowViewModel : ViewModelBase
 {
     private readonly VposApiClient _api;
     private readonly Outbox _outbox;
+    private readonly CommandHub? _hub;
 
-    public MainWindowViewModel(VposApiClient api, Outbox outbox)
+    public MainWindowViewModel(VposApiClient api, Outbox outbox, CommandHub? hub = null)
     {
         _api = api;
         _outbox = outbox;
+        _hub = hub;
         Login = new LoginViewModel(api, OnSignedIn);
         var ui = SynchronizationContext.Current;
         api.SignedOut += () =>
@@ -44,11 +46,13 @@ public partial class MainWindowViewModel : ViewModelBase
         Settings = new SettingsViewModel(_api);
         IsSignedIn = true;
         _ = _outbox.FlushAsync();
+        _ = _hub?.StartAsync();
     }
 
     private void SignOut(string message = "로그인이 끝났습니다. 다시 로그인해 주세요.")
     {
         IsSignedIn = false;
+        _ = _hub?.StopAsync();
         Billing = null;
         Terminal = null;
         History = null;

@@ -27,6 +27,9 @@ public partial class BatchLine : ObservableObject
     [ObservableProperty] private bool isOk;
     [ObservableProperty] private bool isBad;
 
+    /// <summary>마지막 승인의 승인번호(웹 결제 명령의 답에 쓴다).</summary>
+    public string? ApprovalNo { get; set; }
+
     public string AmountText => Amount.ToString("#,0", CultureInfo.InvariantCulture);
     public bool IsCaretVisible => IsTarget;
     public bool HasStatus => StatusText.Length > 0;
@@ -168,6 +171,7 @@ public partial class TerminalViewModel : ViewModelBase
         if (ok)
         {
             var res = r.Response!;
+            line.ApprovalNo = res.ApprovalNo;
             line.StatusText = $"승인 {res.ApprovalNo}" + (await RecordAsync(line, res, catId).ConfigureAwait(true) ? "" : " · 기록 대기");
             var copies = IsCash ? s.CashAutoPrintCopies : s.CardAutoPrintCopies;
             var receipt = Receipts.For(line.Business, s.AaName ?? "", line.Amount, IsCash, res);
