@@ -64,9 +64,10 @@ while (!input.IsCompleted)
 bool Aborted()
 {
     var until = DateTime.UtcNow + readDelay;
-    while (DateTime.UtcNow < until)
+    // Bytes already waiting are read even after the time is up, so a late EOT is not missed.
+    while (input.TryTake(out var b, DateTime.UtcNow < until ? 50 : 0) || DateTime.UtcNow < until)
     {
-        if (input.TryTake(out var b, 50) && b == EOT)
+        if (b == EOT)
         {
             Write([EOT]);
             Console.WriteLine("-> EOT (aborted by POS)");

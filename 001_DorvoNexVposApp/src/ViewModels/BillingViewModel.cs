@@ -15,6 +15,10 @@ internal static class Won
 {
     public static string Text(decimal v) => v.ToString("#,0", CultureInfo.InvariantCulture) + "원";
 
+    /// <summary>기록된 할부개월을 "일시불" 또는 "n개월"로.</summary>
+    public static string Installment(string? recorded) =>
+        InstallmentRules.ToField(recorded) is var f && f == "00" ? "일시불" : $"{int.Parse(f, CultureInfo.InvariantCulture)}개월";
+
     public static long Parse(string? text) =>
         long.TryParse(new string((text ?? "").Where(c => char.IsDigit(c) || c == '-').ToArray()), out var v) ? v : 0;
 }
@@ -120,7 +124,7 @@ public partial class BillPaymentRow(BillPaymentInfo p) : ObservableObject
     public bool HasPaidAt => Payment.ApprovedAt.Length > 0;
     public string CardNumber => Payment.MaskedCardNo ?? "";
     public bool HasCardNumber => CardNumber.Length > 0;
-    public string InstallmentText => InstallmentRules.ToField(Payment.Installment) is var f && f == "00" ? "일시불" : $"{int.Parse(f)}개월";
+    public string InstallmentText => Won.Installment(Payment.Installment);
     public bool HasInstallment => !string.IsNullOrEmpty(Payment.Installment);
     public bool HasMeta => HasApprovalNo || HasPaidAt || HasCardNumber;
     public bool IsCancelled => Payment.CancelledAt is not null;

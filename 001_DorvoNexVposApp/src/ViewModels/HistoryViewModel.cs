@@ -63,7 +63,7 @@ public partial class HistoryRow : ObservableObject
     public bool HasCard => !string.IsNullOrEmpty(CardText);
     public bool HasCardNo => !string.IsNullOrEmpty(CardNo);
     public bool HasInstallment => !IsCash && !string.IsNullOrEmpty(Installment);
-    public string InstallmentText => InstallmentRules.ToField(Installment) is var f && f == "00" ? "일시불" : $"{int.Parse(f)}개월";
+    public string InstallmentText => Won.Installment(Installment);
     public string CancelledAtText => CancelledAt?.ToString("MM-dd HH:mm", CultureInfo.InvariantCulture) ?? "";
     public bool HasCancelApprovalNo => !string.IsNullOrEmpty(CancelApprovalNo);
     public bool HasWarning => false;
