@@ -75,6 +75,8 @@ public partial class MainWindowViewModel : ViewModelBase
             }
             AcademyName = a.AaName;
             UserName = a.EeName;
+            // 시작할 때마다 이 기기의 이름·포트·버전을 서버에 알린다.
+            await _api.UpdateThisDeviceAsync().ConfigureAwait(true);
         }
         catch (HttpRequestException)
         {
