@@ -343,6 +343,8 @@ public partial class HistoryViewModel : ViewModelBase
         if (SelectedRow is not { Direct: { } d } row) return;
         var memo = new MemoViewModel(d);
         if (!await ShowMemo(memo).ConfigureAwait(true)) return;
+        // 비어 있는 메모는 지울 메모가 있을 때만 보낸다.
+        if (MemoRules.IsEmpty(memo.Name, memo.Phone, memo.Comment) && !row.HasMemo) return;
         var (name, phone, comment) = (MemoRules.NameToSave(memo.Name), MemoRules.PhoneToSave(memo.Phone), MemoRules.CommentToSave(memo.Comment));
         row.SetMemo(name, phone, comment);
         var sent = await _outbox.EnqueueAsync("memo", $"api/direct-payments/{d.VDPCode}/memo",

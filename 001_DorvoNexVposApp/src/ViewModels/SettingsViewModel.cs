@@ -273,7 +273,8 @@ public partial class SettingsViewModel : ViewModelBase
 
     private UpdateManager? Updates()
     {
-        try { return new UpdateManager(string.IsNullOrWhiteSpace(_s.UpdateFeedUrl) ? "https://localhost/" : _s.UpdateFeedUrl); }
+        // 주소가 없어도 설치 여부는 알 수 있다(확인은 주소가 있을 때만 한다).
+        try { return new UpdateManager(string.IsNullOrWhiteSpace(_s.UpdateFeedUrl) ? "about:blank" : _s.UpdateFeedUrl); }
         catch (Exception) { return null; }
     }
 
@@ -287,6 +288,11 @@ public partial class SettingsViewModel : ViewModelBase
             if (um is not { IsInstalled: true })
             {
                 UpdateStatus = "설치된 앱이 아니어서 업데이트를 확인할 수 없어요.";
+                return;
+            }
+            if (string.IsNullOrWhiteSpace(_s.UpdateFeedUrl))
+            {
+                UpdateStatus = "설정 파일에 업데이트 주소(updateFeedUrl)가 없어요.";
                 return;
             }
             _update = await um.CheckForUpdatesAsync().ConfigureAwait(true);
