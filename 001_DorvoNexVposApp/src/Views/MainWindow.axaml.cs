@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         }
         for (var k = 0; k < _open.Count; k++)
         {
-            var view = _views[_open[k]] ??= new TextBlock { Text = $"{TabNames[_open[k]]} — 준비 중", Margin = new Thickness(24) };
+            if (_views[_open[k]] is not { } view) continue; // 로그인 전에는 탭 화면이 없다.
             Grid.SetColumn(view, k % cols * 2);
             Grid.SetRow(view, k / cols * 2);
             TabHost.Children.Add(view);
