@@ -44,8 +44,8 @@ public sealed class VposApiClient
         finally { Settings.SignOut(); }
     }
 
-    /// <summary>학원·사업자·로그인 사용자. 로그인이 끝났으면(401) null.</summary>
-    public async Task<AcademyInfo?> GetAcademyAsync() => await GetAsync<AcademyInfo>("api/academy").ConfigureAwait(false);
+    /// <summary>학원·사업자·로그인 사용자.</summary>
+    public async Task<AcademyInfo> GetAcademyAsync() => (await GetAsync<AcademyInfo>("api/academy").ConfigureAwait(false))!;
 
     /// <summary>이 학원의 기기 목록(관리자만).</summary>
     public async Task<List<DeviceInfo>> GetDevicesAsync() =>
@@ -144,7 +144,6 @@ public sealed class VposApiClient
     private async Task<T?> GetAsync<T>(string path) where T : class
     {
         using var res = await SendAsync(HttpMethod.Get, path).ConfigureAwait(false);
-        if (res.StatusCode == HttpStatusCode.Unauthorized && typeof(T) == typeof(AcademyInfo)) return null;
         Check(res);
         return await res.Content.ReadFromJsonAsync<T>(Json).ConfigureAwait(false);
     }

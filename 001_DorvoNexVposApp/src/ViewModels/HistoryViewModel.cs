@@ -193,7 +193,7 @@ public partial class HistoryViewModel : ViewModelBase
         var key = IsRecentMode ? null : Month.ToString("yyyy-MM", CultureInfo.InvariantCulture);
         try
         {
-            _businesses = (await _api.GetAcademyAsync().ConfigureAwait(true))?.Businesses ?? [];
+            _businesses = (await _api.GetAcademyAsync().ConfigureAwait(true)).Businesses;
             var direct = await _api.GetDirectHistoryAsync(key).ConfigureAwait(true);
             List<InvoicePayment> invoices;
             try

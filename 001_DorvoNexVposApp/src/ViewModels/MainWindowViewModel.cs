@@ -67,12 +67,6 @@ public partial class MainWindowViewModel : ViewModelBase
         try
         {
             var a = await _api.GetAcademyAsync().ConfigureAwait(true);
-            if (a is null)
-            {
-                _api.Settings.SignOut();
-                SignOut();
-                return;
-            }
             AcademyName = a.AaName;
             UserName = a.EeName;
             // 시작할 때마다 이 기기의 이름·포트·버전을 서버에 알린다.
@@ -80,7 +74,8 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         catch (HttpRequestException)
         {
-            // 서버에 닿지 않아도 저장된 로그인으로 계속한다.
+            // 서버가 로그인을 끝냈으면(401) SignedOut 이 이미 로그인 화면으로 돌렸다.
+            // 서버에 닿지 않으면 저장된 로그인으로 계속한다.
         }
     }
 

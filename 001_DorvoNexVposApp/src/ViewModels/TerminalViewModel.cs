@@ -66,7 +66,7 @@ public partial class TerminalViewModel : ViewModelBase
         try
         {
             var academy = await _api.GetAcademyAsync().ConfigureAwait(true);
-            var list = academy?.Businesses.Where(b => !b.Deleted).ToList() ?? [];
+            var list = academy.Businesses.Where(b => !b.Deleted).ToList();
             Lines.Clear();
             for (var i = 0; i < list.Count; i++) Lines.Add(new BatchLine((i + 1).ToString(CultureInfo.InvariantCulture), list[i]));
             if (Lines.Count > 0) Lines[0].IsTarget = true;
