@@ -157,12 +157,13 @@ public partial class BillingViewModel : ViewModelBase
     [ObservableProperty] private StudentInfo? selectedStudent;
     [ObservableProperty] private StudentInfo? openStudent;
     [ObservableProperty] private BillMonthRow? selectedBill;
-    [ObservableProperty] private BillingPane pane;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsPayPane), nameof(IsCreatePane), nameof(IsEditPane), nameof(IsHistoryPane))]
+    private BillingPane pane;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsIdle))] private bool isBusy;
     [ObservableProperty] private bool isLoadingBills;
     [ObservableProperty] private string message = "";
     [ObservableProperty] private bool isMessageBad;
-    [ObservableProperty] private int installmentMonths = 1;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(InstallmentText))] private int installmentMonths = 1;
     [ObservableProperty] private string payTotalText = "";
     [ObservableProperty] private bool discountPayable = true;
 
@@ -175,16 +176,6 @@ public partial class BillingViewModel : ViewModelBase
     public bool IsCreatePane => Pane == BillingPane.Create;
     public bool IsEditPane => Pane == BillingPane.Edit;
     public bool IsHistoryPane => Pane == BillingPane.History;
-
-    partial void OnPaneChanged(BillingPane value)
-    {
-        OnPropertyChanged(nameof(IsPayPane));
-        OnPropertyChanged(nameof(IsCreatePane));
-        OnPropertyChanged(nameof(IsEditPane));
-        OnPropertyChanged(nameof(IsHistoryPane));
-    }
-
-    partial void OnInstallmentMonthsChanged(int value) => OnPropertyChanged(nameof(InstallmentText));
 
     private void Say(string text, bool bad = false) => (Message, IsMessageBad) = (text, bad);
 
