@@ -12,6 +12,9 @@ public sealed class AppSettings
     public static string DefaultPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DorvoNexVpos", "settings.json");
 
+    private readonly object _terminalLock = new();
+    private SerialCatTerminal? _terminal;
+
     [JsonIgnore] public string FilePath { get; private set; } = DefaultPath;
 
     public string ServerUrl { get; set; } = "http://127.0.0.1:5080";
@@ -37,8 +40,20 @@ public sealed class AppSettings
 
     [JsonIgnore] public bool IsSignedIn => !string.IsNullOrEmpty(AccessToken);
 
-    /// <summary>설정의 포트·속도로 단말기를 연다(요청마다 포트를 열고 닫는다).</summary>
-    public SerialCatTerminal Terminal() => new(new SerialCatOptions { PortName = PortName, BaudRate = BaudRate });
+    /// <summary>
+    /// The app's one terminal for the saved port and speed, so that every request waits at its gate.
+    /// It is made again only when those values change.
+    /// </summary>
+    public SerialCatTerminal Terminal()
+    {
+        lock (_terminalLock)
+        {
+            var options = new SerialCatOptions { PortName = PortName, BaudRate = BaudRate };
+            if (_terminal is null || _terminal.Options != options)
+                _terminal = new SerialCatTerminal(options);
+            return _terminal;
+        }
+    }
 
     public static AppSettings Load(string? path = null)
     {

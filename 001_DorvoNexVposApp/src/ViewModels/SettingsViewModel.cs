@@ -183,7 +183,14 @@ public partial class SettingsViewModel : ViewModelBase
         }
     }
 
-    private SerialCatTerminal ChosenTerminal() => new(new SerialCatOptions { PortName = SelectedPort ?? "", BaudRate = SelectedBaud });
+    // A test runs on the chosen port and speed under the gate of the app's one terminal, so that no other
+    // request opens the port meanwhile.
+    private Task<T> OnChosenTerminalAsync<T>(Func<SerialCatTerminal, Task<T>> test)
+    {
+        var terminal = _s.Terminal();
+        var chosen = terminal.Options with { PortName = SelectedPort ?? "", BaudRate = SelectedBaud };
+        return terminal.HoldAsync(() => test(chosen == terminal.Options ? terminal : new SerialCatTerminal(chosen)));
+    }
 
     [RelayCommand]
     private async Task TestConnectionAsync()
@@ -192,7 +199,8 @@ public partial class SettingsViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            var r = await ChosenTerminal().SendAsync(CatRequest.StatusCheck(AppendLrc), TimeSpan.FromSeconds(5)).ConfigureAwait(true);
+            var r = await OnChosenTerminalAsync(terminal =>
+                terminal.SendAsync(CatRequest.StatusCheck(AppendLrc), TimeSpan.FromSeconds(5))).ConfigureAwait(true);
             if (r.IsOk && r.Response!.Matches(CatService.StatusCheck))
                 Say($"단말기가 응답했어요 — {r.Response.RejectMessage1} ({r.Response.ServiceCode} {r.Response.RejectCode})", 0);
             else
@@ -213,7 +221,7 @@ public partial class SettingsViewModel : ViewModelBase
                 Title = "테스트 인쇄", BusinessName = AcademyName, PrintMessage = "프린터 연결 확인용 인쇄입니다.",
                 ApprovedAt = DateTime.Now.ToString("yyMMddHHmmss"),
             });
-            var status = await ChosenTerminal().WriteRawAsync(receipt).ConfigureAwait(true);
+            var status = await OnChosenTerminalAsync(terminal => terminal.WriteRawAsync(receipt)).ConfigureAwait(true);
             if (status == CatStatus.Ok) Say("테스트 영수증을 보냈어요.", 0); else Say(CatWords.Describe(status), 2);
         }
         finally { IsBusy = false; }

@@ -131,7 +131,9 @@ public partial class TerminalViewModel : ViewModelBase
             foreach (var line in lines)
             {
                 line.StatusText = "단말기 대기 중…";
-                var step = await PayLineAsync(terminal, line, type, customerId).ConfigureAwait(true);
+                // The receipt is printed before another request takes the terminal.
+                var step = await terminal.HoldAsync(() => PayLineAsync(terminal, line, type, customerId))
+                    .ConfigureAwait(true);
                 if (line.IsOk) approved++;
                 if (step != BatchStep.Continue)
                 {

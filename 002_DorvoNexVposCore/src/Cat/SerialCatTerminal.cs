@@ -11,6 +11,9 @@ public sealed class SerialCatTerminal : ICatTerminal
 
     private readonly SemaphoreSlim _gate = new(1, 1);
 
+    // True inside HoldAsync's sequence, whose sends and writes pass the gate that it already holds.
+    private readonly AsyncLocal<bool> _holding = new();
+
     public SerialCatTerminal(SerialCatOptions options)
     {
         Options = options;
@@ -24,11 +27,31 @@ public sealed class SerialCatTerminal : ICatTerminal
     /// </summary>
     public bool IsBusy => _gate.CurrentCount == 0;
 
+    /// <summary>
+    /// Runs a caller's sequence of sends and writes (an approval and its receipt) under one hold of
+    /// the gate, so that no other request comes between them.
+    /// </summary>
+    public async Task<T> HoldAsync<T>(Func<Task<T>> sequence)
+    {
+        // No ConfigureAwait(false): the sequence goes on in the caller's context.
+        await _gate.WaitAsync();
+        try
+        {
+            _holding.Value = true;
+            return await sequence();
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
     public async Task<CatResult> SendAsync(byte[] frame, TimeSpan responseTimeout, CancellationToken ct = default)
     {
         // One exchange at a time: the port is opened and closed per call, so overlapping calls
         // would fight over the same port.
-        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        var held = _holding.Value;
+        if (!held) await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             return await Task.Run(() => SendCore(frame, responseTimeout, ct), ct).ConfigureAwait(false);
@@ -41,14 +64,15 @@ public sealed class SerialCatTerminal : ICatTerminal
         }
         finally
         {
-            _gate.Release();
+            if (!held) _gate.Release();
         }
     }
 
     // 원본 바이트를 그대로 보낸다 — 응답은 읽지 않는다.
     public async Task<CatStatus> WriteRawAsync(byte[] bytes, CancellationToken ct = default)
     {
-        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        var held = _holding.Value;
+        if (!held) await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             return await Task.Run(() =>
@@ -76,7 +100,7 @@ public sealed class SerialCatTerminal : ICatTerminal
         }
         finally
         {
-            _gate.Release();
+            if (!held) _gate.Release();
         }
     }
 

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using DorvoNex.Vpos.App.Services;
+using DorvoNex.Vpos.App.ViewModels;
 using DorvoNex.Vpos.Core;
 using DorvoNexVpos.Tests.Support;
 
@@ -10,6 +11,7 @@ public class RemoteCommandTests : IClassFixture<CatTerminalStandIn>, IAsyncLifet
 {
     private readonly CatTerminalStandIn _cat;
     private readonly VposServerStandIn _server = new();
+    private Outbox _outbox = null!;
     private CommandHub _hub = null!;
     private VposApiClient _api = null!;
     private HttpClient _web = null!;
@@ -20,8 +22,8 @@ public class RemoteCommandTests : IClassFixture<CatTerminalStandIn>, IAsyncLifet
     {
         _api = await _server.SignedInAsync();
         _api.Settings.PortName = _cat.PortName;
-        var outbox = new Outbox(_api);
-        _hub = new CommandHub(_api, new RemoteCommands(_api, outbox));
+        _outbox = new Outbox(_api);
+        _hub = new CommandHub(_api, new RemoteCommands(_api, _outbox));
         await _hub.StartAsync();
         _web = new HttpClient { BaseAddress = new Uri(_server.Url) };
     }
@@ -69,5 +71,23 @@ public class RemoteCommandTests : IClassFixture<CatTerminalStandIn>, IAsyncLifet
         Assert.Single(answers, a => a.GetProperty("ok").GetBoolean());
         Assert.Single(answers, a => a.TryGetProperty("busy", out var b) && b.GetBoolean());
         Assert.Single(_server.State.DirectPays);
+    }
+
+    [Fact]
+    public async Task A_print_sent_while_a_keypad_payment_waits_for_the_card_is_printed_after_its_receipt()
+    {
+        var before = _cat.Printed(0).Length;
+        var keypad = new TerminalViewModel(_api, _outbox);
+        await keypad.LoadAsync();
+        keypad.Lines[0].Amount = 9000;
+        var pay = keypad.PayCommand.ExecuteAsync(null);
+        await Task.Delay(300);
+        var answer = await SendAsync("print", new { studentName = "웹인쇄", totalAmount = 7000 });
+        await pay;
+        Assert.True(keypad.Lines[0].IsOk, keypad.Lines[0].StatusText);
+        var record = Assert.Single(_server.State.DirectPays);
+        Assert.True(answer.GetProperty("ok").GetBoolean());
+        var text = KoreanText.GetString(_cat.Printed(before + 1)[before..]);
+        Assert.True(text.IndexOf("승인번호 : " + record.ApprovalNo) is >= 0 and var paid && paid < text.IndexOf("웹인쇄"), text);
     }
 }
