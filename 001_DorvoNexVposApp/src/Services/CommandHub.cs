@@ -120,7 +120,9 @@ public sealed class RemoteCommands(VposApiClient api, Outbox outbox)
             if (payload.TryGetProperty("installment", out var months))
                 terminal.InstallmentIndex = Math.Max(0, int.Parse(InstallmentRules.ToField(months.ToString())) - 1);
             await terminal.PayCommand.ExecuteAsync(null).ConfigureAwait(false);
-            return new { ok = line.IsOk, message = line.StatusText, approvalNo = line.ApprovalNo, amount = line.Amount };
+            // A line that sent nothing (no amount) has no status: the terminal's message says why.
+            var message = line.HasStatus ? line.StatusText : terminal.Message;
+            return new { ok = line.IsOk, message, approvalNo = line.ApprovalNo, amount = line.Amount };
         }
         finally { Interlocked.Exchange(ref _paying, 0); }
     }

@@ -124,6 +124,9 @@ public partial class SettingsViewModel : ViewModelBase
     private void LoadPorts()
     {
         var keep = SelectedPort;
+        // The port box keeps its value but loses its choice when the list is cleared: it is emptied
+        // first, so that setting the port again shows it.
+        SelectedPort = null;
         Ports.Clear();
         foreach (var p in SerialPortCatalog.List())
             Ports.Add(new PortItem(p.PortName, p.Description is { } d ? $"{p.PortName} ({d})" : p.PortName));

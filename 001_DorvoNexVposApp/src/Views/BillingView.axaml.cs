@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Input;
 using DorvoNex.Vpos.App.Services;
 using DorvoNex.Vpos.App.ViewModels;
 
@@ -195,6 +196,23 @@ public partial class BillingView : UserControl
         UnpaidSummaryHost.Content = BuildUnpaidSummary();
         AddHandler(KeyDownEvent, OnViewKeyDown, RoutingStrategies.Tunnel);
         StudentList.DoubleTapped += async (_, _) => { if (Vm is { } vm) await EnterFromSearchAsync(vm); };
+        DataContextChanged += (_, _) => RestoreFocusAfterCommands();
+    }
+
+    // After create, save and delete, however they were started, the keyboard goes back to the
+    // view's focus key (the month's card), as after Esc.
+    private void RestoreFocusAfterCommands()
+    {
+        if (Vm is not { } vm)
+            return;
+        foreach (var command in new IAsyncRelayCommand[] { vm.ConfirmCreateCommand, vm.SaveEditCommand, vm.DeleteBillCommand })
+        {
+            command.PropertyChanged += async (_, e) =>
+            {
+                if (e.PropertyName == nameof(IAsyncRelayCommand.IsRunning) && !command.IsRunning)
+                    await RestoreFocusAsync();
+            };
+        }
     }
 
     private List<Control> Descendants(Func<Control, bool> match) =>

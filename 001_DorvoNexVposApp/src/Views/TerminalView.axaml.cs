@@ -77,6 +77,8 @@ public partial class TerminalView : UserControl, IServiceProvider, IRootObjectPr
         top.Children.Add(message);
 
         KeyDown += OnKeyDown;
+        // When the tab is shown, its active line takes the keyboard.
+        Loaded += (_, _) => Focus();
         DataContextChanged += (_, _) => _ = (DataContext as TerminalViewModel)?.LoadAsync();
     }
 

@@ -65,6 +65,14 @@ public class RemoteCommandTests : IClassFixture<CatTerminalStandIn>, IAsyncLifet
     }
 
     [Fact]
+    public async Task A_pay_command_without_an_amount_is_answered_with_the_terminal_message()
+    {
+        var answer = await SendAsync("pay", new { amount = 0 });
+        Assert.Equal("결제할 금액을 입력해 주세요.", answer.GetProperty("message").GetString());
+        Assert.Empty(_server.State.DirectPays);
+    }
+
+    [Fact]
     public async Task A_second_pay_while_one_is_out_is_answered_busy()
     {
         var answers = await Task.WhenAll(SendAsync("pay", new { amount = 1000 }), SendAsync("pay", new { amount = 2000 }));
