@@ -46,12 +46,46 @@ public partial class App : Application
         };
         desktop.MainWindow = main;
         AddTrayIcon(desktop, main);
+        _ = UpdateOnScheduleAsync(main, load.Result);
         if (splash is not null)
         {
             main.Show();
             splash.Close();
         }
         await vm.RefreshSessionAsync();
+    }
+
+    /// <summary>
+    /// A new version is checked 30 seconds after start and every 6 hours, and downloaded. While the window is hidden
+    /// in the tray and no payment is on the terminal, it is applied a few minutes later and the app starts again in
+    /// the tray; one downloaded while the window is open is applied by Velopack at the next start. A copy that isn't
+    /// installed, or has no feed address, does nothing.
+    /// </summary>
+    private static async Task UpdateOnScheduleAsync(MainWindow main, AppSettings settings)
+    {
+        await Task.Delay(TimeSpan.FromSeconds(30));
+        while (SettingsViewModel.Updates(settings) is { IsInstalled: true } updates
+               && !string.IsNullOrWhiteSpace(settings.UpdateFeedUrl))
+        {
+            try
+            {
+                if (await updates.CheckForUpdatesAsync() is { } update)
+                {
+                    await updates.DownloadUpdatesAsync(update);
+                    if (!main.IsVisible)
+                    {
+                        await Task.Delay(TimeSpan.FromMinutes(3));
+                        if (!main.IsVisible && !settings.Terminal().IsBusy)
+                            updates.ApplyUpdatesAndRestart(update, ["--tray"]);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // A feed that can't be reached is tried again at the next check.
+            }
+            await Task.Delay(TimeSpan.FromHours(6));
+        }
     }
 
     private void AddTrayIcon(IClassicDesktopStyleApplicationLifetime desktop, MainWindow main)

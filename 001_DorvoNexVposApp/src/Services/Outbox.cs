@@ -28,6 +28,13 @@ public sealed class Outbox
 
     public int Pending => _items.Count;
 
+    /// <summary>The direct-payment records that have not reached the server yet.</summary>
+    public List<DirectPayItem> PendingDirectPays() =>
+        _items.ToArray()
+            .Where(item => item.Kind == "ledger")
+            .Select(item => item.Body.Deserialize<DirectPayItem>(Json)!)
+            .ToList();
+
     /// <summary>기록을 쌓고 바로 보내 본다. 보냈으면 true.</summary>
     public async Task<bool> EnqueueAsync(string kind, string path, object body)
     {

@@ -13,13 +13,15 @@ namespace DorvoNex.Vpos.App.ViewModels;
 /// <summary>결제내역 한 줄 — 키패드 결제(DirectPayItem) 또는 청구서 결제.</summary>
 public partial class HistoryRow : ObservableObject
 {
-    public HistoryRow(DirectPayItem d, string thisDevice, BusinessEntry? business, bool multiBiz)
+    public HistoryRow(DirectPayItem d, string thisDevice, BusinessEntry? business, bool multiBiz, bool isPending = false)
     {
         Direct = d;
+        IsPending = isPending;
         (At, Amount, ApprovalNo, ApprovedAt, IsCash) = (d.CrtDT, d.Amount, d.ApprovalNo, d.ApprovedAt, d.Kind == "cash");
         (CardText, CardNo, Installment, CancelledAt, CancelApprovalNo) = (d.IssuerName, d.MaskedCardNo, d.Installment, d.CancelledAt, d.CancelApprovalNo);
         (Business, BusinessName, IsOtherTerminal) = (business, multiBiz ? business?.Label ?? "" : "", d.VposId != thisDevice);
-        CanCancel = HistoryCancelRules.FallbackDirectCanCancel(d.CancelledAt, d.ApprovalNo, d.CodePayCode ?? "");
+        // The server can't cancel a record that it doesn't hold yet.
+        CanCancel = !isPending && HistoryCancelRules.FallbackDirectCanCancel(d.CancelledAt, d.ApprovalNo, d.CodePayCode ?? "");
     }
 
     public HistoryRow(InvoicePayment p)
@@ -53,9 +55,10 @@ public partial class HistoryRow : ObservableObject
     public bool IsInvoice => Invoice is not null;
     public bool IsTerminal => Direct is not null;
     public bool IsCancelled => CancelledAt is not null;
-    public bool IsApproved => !IsCancelled;
-    public bool IsPending => false;
-    public string StatusText => IsCancelled ? "취소" : "승인";
+    public bool IsApproved => !IsCancelled && !IsPending;
+    /// <summary>An approval whose record still waits in the outbox for the server.</summary>
+    public bool IsPending { get; }
+    public string StatusText => IsCancelled ? "취소" : IsPending ? "기록 대기" : "승인";
     public string AmountText => Won.Text(Amount);
     public string InvoiceText => Invoice is { } p ? $"{p.StudentName} · {p.BillMonth} 청구서" : "";
     public bool HasBusiness => BusinessName.Length > 0;
@@ -66,13 +69,13 @@ public partial class HistoryRow : ObservableObject
     public string InstallmentText => Won.Installment(Installment);
     public string CancelledAtText => CancelledAt?.ToString("MM-dd HH:mm", CultureInfo.InvariantCulture) ?? "";
     public bool HasCancelApprovalNo => !string.IsNullOrEmpty(CancelApprovalNo);
-    public bool HasWarning => false;
-    public string WarningText => "";
+    public bool HasWarning => IsPending;
+    public string WarningText => IsPending ? "승인은 됐지만 서버에 아직 기록되지 않았어요. 서버에 닿으면 보내요." : "";
     public string ItemsText => Invoice?.Items ?? "";
     public bool HasItems => ItemsText.Length > 0;
     public string MemoText => Direct is { } d ? string.Join(" — ", new[] { MemoRules.WhoLine(d.StudentName ?? "", d.PhoneNumber ?? ""), d.PayComment ?? "" }.Where(s => s.Length > 0)) : "";
     public bool HasMemo => MemoText.Length > 0;
-    public bool CanPrint => IsApproved;
+    public bool CanPrint => !IsCancelled;
     public string PrintLabel => "2매 인쇄";
 
     [ObservableProperty] private bool isSelected;
@@ -157,6 +160,9 @@ public partial class HistoryViewModel : ViewModelBase
     /// <summary>확인 창(현금영수증 취소 전 거래 확인). 진행하면 true.</summary>
     public Func<string, Task<bool>> Confirm { get; set; } = _ => Task.FromResult(false);
 
+    /// <summary>The saved UI scale, at which the memo and confirm windows open.</summary>
+    public double UiScale => _api.Settings.UiScalePercent / 100.0;
+
     public ObservableCollection<HistorySection> Sections { get; } = new();
     public ObservableCollection<PickerMonth> PickerMonths { get; } = new();
 
@@ -191,11 +197,12 @@ public partial class HistoryViewModel : ViewModelBase
         IsLoading = true;
         ErrorMessage = "";
         var key = IsRecentMode ? null : Month.ToString("yyyy-MM", CultureInfo.InvariantCulture);
+        List<DirectPayItem> direct = [];
+        List<InvoicePayment> invoices = [];
         try
         {
             _businesses = (await _api.GetAcademyAsync().ConfigureAwait(true)).Businesses;
-            var direct = await _api.GetDirectHistoryAsync(key).ConfigureAwait(true);
-            List<InvoicePayment> invoices;
+            direct = await _api.GetDirectHistoryAsync(key).ConfigureAwait(true);
             try
             {
                 invoices = await _api.GetBillHistoryAsync(key).ConfigureAwait(true);
@@ -203,20 +210,27 @@ public partial class HistoryViewModel : ViewModelBase
             }
             catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
             {
-                (invoices, BillingLoadFailed) = ([], true);
+                BillingLoadFailed = true;
             }
-            var multi = _businesses.Count > 1;
-            var rows = direct.Select(d => new HistoryRow(d, _api.Settings.DeviceId,
-                    _businesses.FirstOrDefault(b => MultiBizRules.NormalizeCatId(b.CatId) == MultiBizRules.NormalizeCatId(d.ApprovalCatId)), multi))
-                .Concat(invoices.Select(p => new HistoryRow(p))).OrderByDescending(r => r.At).ToList();
-            if (IsRecentMode) rows = rows.Take(30).ToList();
-            Sections.Clear();
-            foreach (var g in rows.GroupBy(r => r.At.Date)) Sections.Add(new HistorySection(g.Key, g.ToList()));
-            HasRows = rows.Count > 0;
-            Select(rows.FirstOrDefault());
         }
         catch (HttpRequestException ex) { ErrorMessage = $"결제내역을 불러오지 못했어요: {ex.Message}"; }
         finally { IsLoading = false; }
+        // Approvals whose records still wait in the outbox show as rows of their own, also while the
+        // server can't be reached; once delivered, the server's row takes their place.
+        var pending = _outbox.PendingDirectPays()
+            .Where(d => key is null || d.CrtDT.ToString("yyyy-MM", CultureInfo.InvariantCulture) == key);
+        var multi = _businesses.Count > 1;
+        HistoryRow DirectRow(DirectPayItem d, bool isPending) => new(d, _api.Settings.DeviceId,
+            _businesses.FirstOrDefault(b => MultiBizRules.NormalizeCatId(b.CatId) == MultiBizRules.NormalizeCatId(d.ApprovalCatId)),
+            multi, isPending);
+        var rows = direct.Select(d => DirectRow(d, false))
+            .Concat(pending.Select(d => DirectRow(d, true)))
+            .Concat(invoices.Select(p => new HistoryRow(p))).OrderByDescending(r => r.At).ToList();
+        if (IsRecentMode) rows = rows.Take(30).ToList();
+        Sections.Clear();
+        foreach (var g in rows.GroupBy(r => r.At.Date)) Sections.Add(new HistorySection(g.Key, g.ToList()));
+        HasRows = rows.Count > 0;
+        Select(rows.FirstOrDefault());
     }
 
     private void Select(HistoryRow? row)
@@ -340,7 +354,8 @@ public partial class HistoryViewModel : ViewModelBase
     [RelayCommand]
     private async Task QuickMemoAsync()
     {
-        if (SelectedRow is not { Direct: { } d } row) return;
+        // The server can't take a memo for a record that it doesn't hold yet.
+        if (SelectedRow is not { Direct: { } d, IsPending: false } row) return;
         var memo = new MemoViewModel(d);
         if (!await ShowMemo(memo).ConfigureAwait(true)) return;
         // 비어 있는 메모는 지울 메모가 있을 때만 보낸다.

@@ -282,10 +282,14 @@ public partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private void CancelLogout() => (PendingLogout, LogoutConfirmText) = (null, "");
 
-    private UpdateManager? Updates()
+    private UpdateManager? Updates() => Updates(_s);
+
+    /// <summary>Velopack's manager for the feed address; the schedule in App uses it as the manual check does.</summary>
+    internal static UpdateManager? Updates(AppSettings settings)
     {
         // 주소가 없어도 설치 여부는 알 수 있다(확인은 주소가 있을 때만 한다).
-        try { return new UpdateManager(string.IsNullOrWhiteSpace(_s.UpdateFeedUrl) ? "about:blank" : _s.UpdateFeedUrl); }
+        var feedUrl = string.IsNullOrWhiteSpace(settings.UpdateFeedUrl) ? "about:blank" : settings.UpdateFeedUrl;
+        try { return new UpdateManager(feedUrl); }
         catch (Exception) { return null; }
     }
 

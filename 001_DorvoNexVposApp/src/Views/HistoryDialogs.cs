@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Media;
 using DorvoNex.Vpos.App.Services;
 using DorvoNex.Vpos.App.ViewModels;
 
@@ -49,7 +50,7 @@ public sealed class MemoWindow : Window
 /// <summary>예·아니오 확인 창.</summary>
 public static class ConfirmWindow
 {
-    public static Task<bool> AskAsync(Window owner, string text)
+    public static Task<bool> AskAsync(Window owner, string text, double scale)
     {
         var window = new Window { Title = "확인", Width = 400, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         var yes = new Button { Content = "진행", Classes = { "danger" } };
@@ -65,6 +66,19 @@ public static class ConfirmWindow
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { yes, no } },
             },
         };
-        return window.ShowDialog<bool>(owner);
+        return window.ShowAtScaleAsync(owner, scale);
+    }
+}
+
+/// <summary>The memo and confirm windows open at the saved UI scale, as the main window scales its content.</summary>
+public static class DialogScale
+{
+    public static Task<bool> ShowAtScaleAsync(this Window dialog, Window owner, double scale)
+    {
+        var content = (Control)dialog.Content!;
+        dialog.Content = null;
+        dialog.Width *= scale;
+        dialog.Content = new LayoutTransformControl { LayoutTransform = new ScaleTransform(scale, scale), Child = content };
+        return dialog.ShowDialog<bool>(owner);
     }
 }

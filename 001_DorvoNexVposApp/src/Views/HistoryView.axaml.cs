@@ -554,8 +554,8 @@ public partial class HistoryView : UserControl
             else return;
             k.Handled = true;
         };
-        vm.ShowMemo = memo => new MemoWindow(memo).ShowDialog<bool>((Window)TopLevel.GetTopLevel(this)!);
-        vm.Confirm = text => ConfirmWindow.AskAsync((Window)TopLevel.GetTopLevel(this)!, text);
+        vm.ShowMemo = memo => new MemoWindow(memo).ShowAtScaleAsync((Window)TopLevel.GetTopLevel(this)!, vm.UiScale);
+        vm.Confirm = text => ConfirmWindow.AskAsync((Window)TopLevel.GetTopLevel(this)!, text, vm.UiScale);
         _ = vm.LoadAsync();
     }
 }

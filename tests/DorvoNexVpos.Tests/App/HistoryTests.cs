@@ -62,6 +62,26 @@ public class HistoryTests : IClassFixture<CatTerminalStandIn>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_approval_waiting_in_the_outbox_shows_as_pending_until_the_server_has_it()
+    {
+        var terminal = new TerminalViewModel(_api, _outbox);
+        await terminal.LoadAsync();
+        await _server.StopAsync();
+        terminal.Lines[0].Amount = 8000;
+        await terminal.PayCommand.ExecuteAsync(null);
+
+        await _vm.LoadAsync();
+        var pending = Assert.Single(Assert.Single(_vm.Sections).Items);
+        Assert.Equal(("기록 대기", 8000m, true, false), (pending.StatusText, pending.Amount, pending.HasWarning, pending.CanCancel));
+
+        _server.Restart();
+        await _outbox.FlushAsync();
+        await _vm.LoadAsync();
+        var recorded = Assert.Single(Assert.Single(_vm.Sections).Items);
+        Assert.Equal(("승인", false, true), (recorded.StatusText, recorded.HasWarning, recorded.CanCancel));
+    }
+
+    [Fact]
     public async Task Months_the_picker_recent_list_and_row_keys_move_as_they_say()
     {
         await PayOnTerminalAsync();
