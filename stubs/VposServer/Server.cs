@@ -10,7 +10,7 @@ public static class Server
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var seed = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
+        var seed = Path.Combine(AppContext.BaseDirectory, "seed.json");
         state ??= new State(JsonDocument.Parse(File.ReadAllText(seed)).RootElement);
         builder.Services.AddSingleton(state);
         builder.Services.AddSignalR();

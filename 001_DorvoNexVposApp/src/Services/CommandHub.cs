@@ -16,8 +16,6 @@ public sealed class CommandHub(VposApiClient api, RemoteCommands commands)
     private HubConnection? _connection;
     private CancellationTokenSource? _stop;
 
-    public bool IsConnected => _connection?.State == HubConnectionState.Connected;
-
     public async Task StartAsync()
     {
         await StopAsync().ConfigureAwait(false);

@@ -26,8 +26,6 @@ public sealed class Outbox
         _items = File.Exists(_path) ? JsonSerializer.Deserialize<List<OutboxItem>>(File.ReadAllText(_path), Json) ?? [] : [];
     }
 
-    public int Pending => _items.Count;
-
     /// <summary>The direct-payment records that have not reached the server yet.</summary>
     public List<DirectPayItem> PendingDirectPays() =>
         _items.ToArray()

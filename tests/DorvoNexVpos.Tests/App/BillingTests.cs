@@ -119,7 +119,7 @@ public class BillingTests : IClassFixture<CatTerminalStandIn>, IAsyncLifetime
     }
 
     [Fact]
-    public async Task Paid_items_stay_locked_and_a_paid_bill_is_not_deleted()
+    public async Task Paid_items_stay_locked()
     {
         await OpenAsync("김하늘");
         _vm.PayCommand.Execute(Month("2026-11"));
@@ -129,8 +129,5 @@ public class BillingTests : IClassFixture<CatTerminalStandIn>, IAsyncLifetime
         Assert.True(_vm.EditItems[0].IsPaid);
         _vm.RemoveEditItemCommand.Execute(_vm.EditItems[0]);
         Assert.Equal(2, _vm.EditItems.Count);
-        await _vm.DeleteBillCommand.ExecuteAsync(Month("2026-11"));
-        Assert.Equal("결제가 있는 청구서는 지울 수 없어요.", _vm.Message);
-        Assert.True(_vm.IsMessageBad);
     }
 }

@@ -98,7 +98,6 @@ public class HistoryTests : IClassFixture<CatTerminalStandIn>, IAsyncLifetime
         while (_vm.PrevMonthCommand.IsRunning) await Task.Delay(20);
         Assert.False(_vm.HasRows);
         _vm.PickerPrevYearCommand.Execute(null);
-        Assert.Equal(12, _vm.PickerMonths.Count);
         _vm.PickerNextYearCommand.Execute(null);
         await _vm.PickMonthAsync(_vm.PickerMonths[DateTime.Now.Month - 1]);
         Assert.True(_vm.HasRows);

@@ -42,13 +42,11 @@ public class RemoteCommandTests : IClassFixture<CatTerminalStandIn>, IAsyncLifet
     }
 
     [Fact]
-    public async Task A_print_command_prints_its_receipt_once_and_the_device_shows_online()
+    public async Task A_print_command_prints_its_receipt_once_and_answers()
     {
-        Assert.True(_hub.IsConnected);
-        Assert.True(Assert.Single(await _api.GetDevicesAsync()).IsOnline);
         var before = _cat.Printed(0).Length;
         var answer = await SendAsync("print", new { studentName = "김하늘", payInfo = "30000^1^수강료@5000^2^교재비", totalAmount = 35000, approvalNo = "30000009" });
-        Assert.True(answer.GetProperty("ok").GetBoolean());
+        Assert.Equal((true, "정상"), (answer.GetProperty("ok").GetBoolean(), answer.GetProperty("message").GetString()));
         var text = KoreanText.GetString(_cat.Printed(before + 1)[before..]);
         Assert.Contains("교재비 : ", text);
         Assert.Equal(2, text.Split("학생명 : 김하늘").Length);

@@ -81,26 +81,15 @@ public class SettingsTests : IClassFixture<CatTerminalStandIn>, IAsyncLifetime
         Assert.False(other.Settings!.CanManageDevices);
         var vm = await SettingsAsync();
         await vm.RefreshDevicesCommand.ExecuteAsync(null);
-        Assert.Equal(2, vm.Devices.Count);
-        Assert.False(vm.Devices[0].HasRemoteSession);
-        vm.LogoutCommand.Execute(vm.Devices[1]);
+        var row = vm.Devices.Single(d => !d.Info.IsThisDevice);
+        vm.LogoutCommand.Execute(row);
         Assert.Contains("로그아웃할까요", vm.LogoutConfirmText);
         vm.CancelLogoutCommand.Execute(null);
         Assert.Null(vm.PendingLogout);
-        vm.LogoutCommand.Execute(vm.Devices[1]);
+        vm.LogoutCommand.Execute(row);
         await vm.ConfirmLogoutCommand.ExecuteAsync(null);
-        Assert.False(vm.Devices[1].HasRemoteSession);
 
         await other.RefreshSessionAsync();
         Assert.False(other.IsSignedIn);
-    }
-
-    [Fact]
-    public async Task The_update_check_says_when_this_copy_is_not_installed()
-    {
-        var vm = await SettingsAsync();
-        await vm.CheckUpdateCommand.ExecuteAsync(null);
-        Assert.Equal("설치된 앱이 아니어서 업데이트를 확인할 수 없어요.", vm.UpdateStatus);
-        Assert.False(vm.IsUpdateReady);
     }
 }

@@ -91,12 +91,12 @@ public class TerminalTests : IClassFixture<CatTerminalStandIn>, IAsyncLifetime
         Type("5000");
         await _vm.PayCommand.ExecuteAsync(null);
         Assert.EndsWith("· 기록 대기", _vm.Lines[0].StatusText);
-        Assert.Equal(1, _outbox.Pending);
-        Assert.Equal(1, new Outbox(new VposApiClient(_server.Settings())).Pending);
+        Assert.Single(_outbox.PendingDirectPays());
+        Assert.Single(new Outbox(new VposApiClient(_server.Settings())).PendingDirectPays());
 
         _server.Restart();
         await _outbox.FlushAsync();
-        Assert.Equal(0, _outbox.Pending);
+        Assert.Empty(_outbox.PendingDirectPays());
         Assert.Equal(5000m, Assert.Single(_server.State.DirectPays).Amount);
     }
 }

@@ -49,8 +49,9 @@ public class CatFrameTests
     [Fact]
     public void Requests_leave_out_the_pay_version_when_none_is_given_and_refuse_a_bad_catid()
     {
-        Assert.EndsWith(FS + "" + FS, Body(CatRequest.CreditApproval("1000", payVersion: null, appendLrc: false), false));
-        Assert.Equal(12, Body(CatRequest.CreditApproval("1000", payVersion: null, appendLrc: false), false).Split(FS).Length);
+        var body = Body(CatRequest.CreditApproval("1000", payVersion: null, appendLrc: false), false);
+        Assert.EndsWith(FS + "" + FS, body);
+        Assert.Equal(12, body.Split(FS).Length);
         Assert.Throws<ArgumentException>(() => CatRequest.CreditApproval("1000", multiBizCatId: "12345"));
         Assert.Contains(FS + "1" + FS, Body(CatRequest.CashCancel("1", "2", "3", CashCancelReason.Transaction), true));
     }

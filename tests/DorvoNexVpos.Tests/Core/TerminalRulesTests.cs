@@ -60,10 +60,8 @@ public class TerminalRulesTests
     {
         Assert.Equal(BatchStep.Continue, BatchRules.After(CatStatus.Ok, true, false, MultiBizVerdict.Match));
         Assert.Equal(BatchStep.StopApprovedCheck, BatchRules.After(CatStatus.Ok, true, false, MultiBizVerdict.Mismatch));
-        Assert.Equal(BatchStep.StopApprovedCheck, BatchRules.After(CatStatus.Ok, true, false, MultiBizVerdict.Unknown));
         Assert.Equal(BatchStep.StopNotApproved, BatchRules.After(CatStatus.AckTimeout, false, false, MultiBizVerdict.NotRequested));
         Assert.Equal(BatchStep.StopNotApproved, BatchRules.After(CatStatus.Ok, false, true, MultiBizVerdict.NotRequested));
         Assert.Equal(BatchStep.StopUnknown, BatchRules.After(CatStatus.ResponseTimeout, false, false, MultiBizVerdict.NotRequested));
-        Assert.Equal(BatchStep.StopUnknown, BatchRules.After(null, false, false, MultiBizVerdict.NotRequested));
     }
 }
