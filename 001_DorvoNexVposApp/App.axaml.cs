@@ -19,7 +19,8 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            // 창을 닫아도 트레이에서 웹의 결제·인쇄 명령을 계속 받는다. 끝내기는 트레이의 「종료」.
+            // With the window closed, the tray keeps taking the web's pay and print commands; the tray's quit item
+            // ends the app.
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var hidden = desktop.Args?.Contains("--tray") == true;
             var splash = new SplashWindow();
@@ -29,19 +30,20 @@ public partial class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    // 설정을 읽는 동안 스플래시를 띄우고, 서비스를 한 번 만들어 메인 창에 넘긴다.
+    // The splash shows while the settings load; the services are made once and handed to the main window.
     private async Task StartAsync(IClassicDesktopStyleApplicationLifetime desktop, SplashWindow? splash)
     {
         var load = Task.Run(() => AppSettings.Load());
         await Task.WhenAll(load, Task.Delay(800));
         var api = new VposApiClient(load.Result);
         var outbox = new Outbox(api);
-        var vm = new MainWindowViewModel(api, outbox, new CommandHub(api, new RemoteCommands(api, outbox)));
-        var main = new MainWindow { DataContext = vm };
-        main.Closing += (_, e) =>
+        var hub = new CommandHub(api, new RemoteCommands(api, outbox));
+        var mainViewModel = new MainWindowViewModel(api, outbox, hub);
+        var main = new MainWindow { DataContext = mainViewModel };
+        main.Closing += (_, closing) =>
         {
             if (_quitting) return;
-            e.Cancel = true;
+            closing.Cancel = true;
             main.Hide();
         };
         desktop.MainWindow = main;
@@ -52,7 +54,7 @@ public partial class App : Application
             main.Show();
             splash.Close();
         }
-        await vm.RefreshSessionAsync();
+        await mainViewModel.RefreshSessionAsync();
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // 설치본의 설치·업데이트 훅을 먼저 처리한다(설치되지 않은 실행본에서는 아무 일도 하지 않는다).
+        // The installed copy's install and update hooks run first (a copy that isn't installed does nothing here).
         VelopackApp.Build().Run();
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }

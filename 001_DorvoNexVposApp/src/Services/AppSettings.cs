@@ -4,7 +4,7 @@ using DorvoNex.Vpos.Core.Cat;
 
 namespace DorvoNex.Vpos.App.Services;
 
-/// <summary>이 PC 의 설정 — 사용자 설정 폴더의 JSON 파일 하나.</summary>
+/// <summary>This PC's settings: one JSON file in the user's config folder.</summary>
 public sealed class AppSettings
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
@@ -33,7 +33,7 @@ public sealed class AppSettings
     public int CashAutoPrintCopies { get; set; } = 1;
     public bool AutoStart { get; set; }
     public int UiScalePercent { get; set; } = 100;
-    /// <summary>탭(청구서·터미널·결제내역·설정)마다 묶음: 0 = 묶지 않음, 1 = A, 2 = B.</summary>
+    /// <summary>The group of each tab (billing, terminal, history, settings): 0 = none, 1 = A, 2 = B.</summary>
     public int[] TabGroups { get; set; } = [0, 0, 0, 0];
     public bool QuadSplit { get; set; }
     public string UpdateFeedUrl { get; set; } = "";
@@ -58,10 +58,12 @@ public sealed class AppSettings
     public static AppSettings Load(string? path = null)
     {
         path ??= DefaultPath;
-        var s = File.Exists(path) ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path), Json) ?? new() : new();
-        s.FilePath = path;
-        if (!File.Exists(path)) s.Save(); // 기기 ID 를 처음 한 번 남긴다.
-        return s;
+        var settings = File.Exists(path)
+            ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path), Json) ?? new()
+            : new();
+        settings.FilePath = path;
+        if (!File.Exists(path)) settings.Save(); // The device id is kept from the first start on.
+        return settings;
     }
 
     public void Save()
@@ -70,15 +72,21 @@ public sealed class AppSettings
         File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
     }
 
-    public void SignIn(LoginResult r)
+    public void SignIn(LoginResult login)
     {
-        (AccessToken, RefreshToken, AaCode, AaName, EeName, Role) = (r.AccessToken, r.RefreshToken, r.AaCode, r.AaName, r.EeName, r.Role);
+        AccessToken = login.AccessToken;
+        RefreshToken = login.RefreshToken;
+        AaCode = login.AaCode;
+        AaName = login.AaName;
+        EeName = login.EeName;
+        Role = login.Role;
         Save();
     }
 
     public void SignOut()
     {
-        (AccessToken, RefreshToken) = (null, null);
+        AccessToken = null;
+        RefreshToken = null;
         Save();
     }
 }

@@ -2,7 +2,7 @@ using Microsoft.Win32;
 
 namespace DorvoNex.Vpos.App.Services;
 
-/// <summary>자동 실행 — Windows 에서는 현재 사용자의 Run 키, 다른 OS 에서는 설정에만 남는다.</summary>
+/// <summary>Auto start: the current user's Run key on Windows; on other systems only the settings keep it.</summary>
 public static class AutoStartKey
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -10,9 +10,9 @@ public static class AutoStartKey
 
     public static void Apply(bool on)
     {
-        if (!OperatingSystem.IsWindows() || Environment.ProcessPath is not { } exe) return;
+        if (!OperatingSystem.IsWindows() || Environment.ProcessPath is not { } executablePath) return;
         using var key = Registry.CurrentUser.CreateSubKey(RunKey);
-        if (on) key.SetValue(Name, $"\"{exe}\" --tray");
+        if (on) key.SetValue(Name, $"\"{executablePath}\" --tray");
         else key.DeleteValue(Name, false);
     }
 }

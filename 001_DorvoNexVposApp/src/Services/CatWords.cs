@@ -2,7 +2,7 @@ using DorvoNex.Vpos.Core.Cat;
 
 namespace DorvoNex.Vpos.App.Services;
 
-/// <summary>단말기 통신 결과를 사람이 읽는 말로.</summary>
+/// <summary>The terminal's exchange results in words a person reads.</summary>
 public static class CatWords
 {
     public static string Describe(CatStatus status) => status switch
@@ -19,8 +19,8 @@ public static class CatWords
         _ => status.ToString(),
     };
 
-    /// <summary>응답이 있으면 승인·거절 문구, 없으면 통신 상태.</summary>
-    public static string Describe(CatResult r) => r.Response is { } res
-        ? res.IsApproved ? "승인" : $"거절: {res.RejectMessage1} {res.RejectMessage2}".Trim()
-        : Describe(r.Status);
+    /// <summary>With a reply, the approval or refusal text; without one, the exchange status.</summary>
+    public static string Describe(CatResult result) => result.Response is { } response
+        ? response.IsApproved ? "승인" : $"거절: {response.RejectMessage1} {response.RejectMessage2}".Trim()
+        : Describe(result.Status);
 }

@@ -8,8 +8,9 @@ using Microsoft.AspNetCore.SignalR.Client;
 namespace DorvoNex.Vpos.App.Services;
 
 /// <summary>
-/// 로그인한 동안 서버 허브에 붙어 있으면서 학원 웹이 이 PC 로 보낸 결제·인쇄 명령을 받아 처리하고
-/// ReqId 와 함께 답한다. 끊기면 <see cref="ReconnectRules.NextHubBackoff"/> 간격으로 다시 붙는다.
+/// While signed in, stays connected to the server's hub, carries out the pay and print commands that the academy's
+/// web sends to this PC and answers each with its ReqId. When cut off, it connects again at
+/// <see cref="ReconnectRules.NextHubBackoff"/> intervals.
 /// </summary>
 public sealed class CommandHub(VposApiClient api, RemoteCommands commands)
 {
@@ -19,16 +20,19 @@ public sealed class CommandHub(VposApiClient api, RemoteCommands commands)
     public async Task StartAsync()
     {
         await StopAsync().ConfigureAwait(false);
-        var stop = _stop = new CancellationTokenSource();
-        var connection = _connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(new Uri(api.Settings.ServerUrl), "hubs/vpos"), o => o.AccessTokenProvider = () => Task.FromResult(api.Settings.AccessToken))
+        var stop = new CancellationTokenSource();
+        _stop = stop;
+        var hubUrl = new Uri(new Uri(api.Settings.ServerUrl), "hubs/vpos");
+        var connection = new HubConnectionBuilder()
+            .WithUrl(hubUrl, options => options.AccessTokenProvider = () => Task.FromResult(api.Settings.AccessToken))
             .WithAutomaticReconnect(new Backoff())
             .Build();
+        _connection = connection;
         // The client runs one handler at a time: each command goes on by itself, so a second pay
         // while one is out can be answered busy.
-        connection.On<ServerCommand>("Command", cmd =>
+        connection.On<ServerCommand>("Command", received =>
         {
-            var command = cmd with { Payload = cmd.Payload.Clone() };
+            var command = received with { Payload = received.Payload.Clone() };
             _ = Task.Run(async () =>
             {
                 var answer = await commands.RunAsync(command).ConfigureAwait(false);
@@ -36,7 +40,8 @@ public sealed class CommandHub(VposApiClient api, RemoteCommands commands)
             });
             return Task.CompletedTask;
         });
-        // 자동 재연결이 포기하면(또는 처음 연결이 안 되면) 같은 간격으로 다시 붙는다.
+        // When the automatic reconnect gives up (or the first connection fails), it connects again at the same
+        // intervals.
         connection.Closed += _ => ConnectAsync(connection, stop.Token);
         await ConnectAsync(connection, stop.Token).ConfigureAwait(false);
     }
@@ -64,14 +69,14 @@ public sealed class CommandHub(VposApiClient api, RemoteCommands commands)
     public async Task StopAsync()
     {
         _stop?.Cancel();
-        if (_connection is { } c)
+        if (_connection is { } connection)
         {
             _connection = null;
-            await c.DisposeAsync().ConfigureAwait(false);
+            await connection.DisposeAsync().ConfigureAwait(false);
         }
     }
 
-    // 첫 재시도는 1초, 그 뒤로 두 배씩 60초까지 — 포기하지 않는다.
+    // The first retry waits 1 second, each next one twice as long up to 60 seconds; it never gives up.
     private sealed class Backoff : IRetryPolicy
     {
         private TimeSpan _current;
@@ -81,21 +86,24 @@ public sealed class CommandHub(VposApiClient api, RemoteCommands commands)
     }
 }
 
-/// <summary>웹에서 온 명령: pay 는 터미널 탭의 한 줄처럼 카드 승인·기록, print 는 영수증 1매.</summary>
+/// <summary>
+/// Commands from the web: pay approves and records a card payment as one line of the terminal tab does; print prints
+/// one receipt.
+/// </summary>
 public sealed class RemoteCommands(VposApiClient api, Outbox outbox)
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private int _paying;
 
-    public async Task<object> RunAsync(ServerCommand cmd)
+    public async Task<object> RunAsync(ServerCommand command)
     {
         try
         {
-            return cmd.Action switch
+            return command.Action switch
             {
-                "pay" => await PayAsync(cmd.Payload).ConfigureAwait(false),
-                "print" => await PrintAsync(cmd.Payload).ConfigureAwait(false),
-                _ => new { ok = false, message = $"모르는 명령이에요: {cmd.Action}" },
+                "pay" => await PayAsync(command.Payload).ConfigureAwait(false),
+                "print" => await PrintAsync(command.Payload).ConfigureAwait(false),
+                _ => new { ok = false, message = $"모르는 명령이에요: {command.Action}" },
             };
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
@@ -106,13 +114,16 @@ public sealed class RemoteCommands(VposApiClient api, Outbox outbox)
 
     private async Task<object> PayAsync(JsonElement payload)
     {
-        if (Interlocked.Exchange(ref _paying, 1) == 1) return new { ok = false, busy = true, message = "다른 결제가 진행 중이에요." };
+        if (Interlocked.Exchange(ref _paying, 1) == 1)
+            return new { ok = false, busy = true, message = "다른 결제가 진행 중이에요." };
         try
         {
             var terminal = new TerminalViewModel(api, outbox);
             await terminal.LoadAsync().ConfigureAwait(false);
-            var catId = payload.TryGetProperty("catId", out var c) ? c.GetString() : null;
-            var line = terminal.Lines.FirstOrDefault(l => catId is not null && l.Business.CatId == catId) ?? terminal.Lines.FirstOrDefault();
+            var catId = payload.TryGetProperty("catId", out var catIdValue) ? catIdValue.GetString() : null;
+            var line = terminal.Lines
+                .FirstOrDefault(candidate => catId is not null && candidate.Business.CatId == catId)
+                ?? terminal.Lines.FirstOrDefault();
             if (line is null) return new { ok = false, message = terminal.Message };
             line.Amount = payload.GetProperty("amount").GetInt64();
             if (payload.TryGetProperty("installment", out var months))

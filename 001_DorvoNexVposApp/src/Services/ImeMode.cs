@@ -3,7 +3,7 @@ using Avalonia.Input;
 
 namespace DorvoNex.Vpos.App.Services;
 
-/// <summary>입력기(한글) 모드 — Hangul 이 false 면 그 컨트롤의 입력기를 끈다.</summary>
+/// <summary>Input method (Hangul) mode: a false Hangul turns the control's input method off.</summary>
 public sealed class ImeMode
 {
     public static readonly AttachedProperty<bool> HangulProperty =
@@ -11,11 +11,11 @@ public sealed class ImeMode
 
     static ImeMode()
     {
-        HangulProperty.Changed.AddClassHandler<InputElement>((e, a) =>
-            InputMethod.SetIsInputMethodEnabled(e, a.GetNewValue<bool>()));
+        HangulProperty.Changed.AddClassHandler<InputElement>((element, change) =>
+            InputMethod.SetIsInputMethodEnabled(element, change.GetNewValue<bool>()));
     }
 
-    public static bool GetHangul(InputElement e) => e.GetValue(HangulProperty);
+    public static bool GetHangul(InputElement element) => element.GetValue(HangulProperty);
 
-    public static void SetHangul(InputElement e, bool value) => e.SetValue(HangulProperty, value);
+    public static void SetHangul(InputElement element, bool value) => element.SetValue(HangulProperty, value);
 }

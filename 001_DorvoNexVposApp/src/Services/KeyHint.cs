@@ -3,7 +3,7 @@ using Avalonia.Controls;
 
 namespace DorvoNex.Vpos.App.Services;
 
-/// <summary>버튼의 단축키 안내. FocusScoped 면 그 키는 포커스가 있는 화면 안에서만 듣는다.</summary>
+/// <summary>A button's shortcut hint. With FocusScoped, the key is heard only inside the focused screen.</summary>
 public sealed class KeyHint
 {
     public static readonly AttachedProperty<string?> TextProperty =
@@ -14,19 +14,19 @@ public sealed class KeyHint
 
     static KeyHint()
     {
-        // 툴팁이 없는 컨트롤은 단축키를 툴팁으로 보여 준다.
-        TextProperty.Changed.AddClassHandler<Control>((c, a) =>
+        // A control without a tooltip shows its shortcut as the tooltip.
+        TextProperty.Changed.AddClassHandler<Control>((control, change) =>
         {
-            if (ToolTip.GetTip(c) is null && a.GetNewValue<string?>() is { Length: > 0 } key)
-                ToolTip.SetTip(c, key);
+            if (ToolTip.GetTip(control) is null && change.GetNewValue<string?>() is { Length: > 0 } key)
+                ToolTip.SetTip(control, key);
         });
     }
 
-    public static string? GetText(Control c) => c.GetValue(TextProperty);
+    public static string? GetText(Control control) => control.GetValue(TextProperty);
 
-    public static void SetText(Control c, string? value) => c.SetValue(TextProperty, value);
+    public static void SetText(Control control, string? value) => control.SetValue(TextProperty, value);
 
-    public static bool GetFocusScoped(Control c) => c.GetValue(FocusScopedProperty);
+    public static bool GetFocusScoped(Control control) => control.GetValue(FocusScopedProperty);
 
-    public static void SetFocusScoped(Control c, bool value) => c.SetValue(FocusScopedProperty, value);
+    public static void SetFocusScoped(Control control, bool value) => control.SetValue(FocusScopedProperty, value);
 }

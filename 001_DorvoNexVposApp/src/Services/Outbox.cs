@@ -6,8 +6,8 @@ using DorvoNex.Vpos.Core.Billing;
 namespace DorvoNex.Vpos.App.Services;
 
 /// <summary>
-/// 서버에 남길 기록(결제 장부·메모)을 파일에 먼저 쌓고 보낸다. 서버에 닿지 않으면 남겨 두고
-/// <see cref="ReconnectRules.RestoreDelaySeconds"/> 간격으로 다시 보낸다.
+/// Records for the server (the payment ledger and memos) are first kept in a file, then sent. While the server
+/// can't be reached they stay, and are sent again at <see cref="ReconnectRules.RestoreDelaySeconds"/> intervals.
 /// </summary>
 public sealed class Outbox
 {
@@ -23,7 +23,9 @@ public sealed class Outbox
     {
         _api = api;
         _path = Path.Combine(Path.GetDirectoryName(api.Settings.FilePath)!, "outbox.json");
-        _items = File.Exists(_path) ? JsonSerializer.Deserialize<List<OutboxItem>>(File.ReadAllText(_path), Json) ?? [] : [];
+        _items = File.Exists(_path)
+            ? JsonSerializer.Deserialize<List<OutboxItem>>(File.ReadAllText(_path), Json) ?? []
+            : [];
     }
 
     /// <summary>The direct-payment records that have not reached the server yet.</summary>
@@ -33,7 +35,7 @@ public sealed class Outbox
             .Select(item => item.Body.Deserialize<DirectPayItem>(Json)!)
             .ToList();
 
-    /// <summary>기록을 쌓고 바로 보내 본다. 보냈으면 true.</summary>
+    /// <summary>Keeps a record and tries to send it at once; true when it was sent.</summary>
     public async Task<bool> EnqueueAsync(string kind, string path, object body)
     {
         var item = new OutboxItem(kind, path, JsonSerializer.SerializeToNode(body, Json)!);
@@ -48,7 +50,7 @@ public sealed class Outbox
         return !_items.Contains(item);
     }
 
-    /// <summary>남은 기록을 차례로 보낸다. 남은 것이 있으면 다음 시도를 예약한다.</summary>
+    /// <summary>Sends the kept records in order; when some remain, the next try is scheduled.</summary>
     public async Task FlushAsync()
     {
         await _gate.WaitAsync().ConfigureAwait(false);
@@ -77,9 +79,12 @@ public sealed class Outbox
             _retries = 0;
             return;
         }
-        var cts = _retry = new CancellationTokenSource();
-        var delay = TimeSpan.FromSeconds(ReconnectRules.RestoreDelaySeconds(++_retries));
-        _ = Task.Delay(delay, cts.Token).ContinueWith(t => t.IsCanceled ? Task.CompletedTask : FlushAsync(), TaskScheduler.Default);
+        var retry = new CancellationTokenSource();
+        _retry = retry;
+        _retries++;
+        var delay = TimeSpan.FromSeconds(ReconnectRules.RestoreDelaySeconds(_retries));
+        _ = Task.Delay(delay, retry.Token)
+            .ContinueWith(wait => wait.IsCanceled ? Task.CompletedTask : FlushAsync(), TaskScheduler.Default);
     }
 
     private void Save()

@@ -3,17 +3,23 @@ using DorvoNex.Vpos.Core.Printing;
 
 namespace DorvoNex.Vpos.App.Services;
 
-/// <summary>승인 영수증: 사업자 정보와 승인 응답으로 채우고, 단말기 프린터로 매수만큼 찍는다.</summary>
+/// <summary>
+/// Approval receipts: filled from the business and the approval reply, and printed on the terminal's printer
+/// in the number of copies asked.
+/// </summary>
 public static class Receipts
 {
-    public static ReceiptData For(BusinessEntry? biz, string academyName, long amount, bool cash, string? approvedAt, string? approvalNo,
-        string? issuer, string? masked, string? installment, string? printMessage = null) => new()
+    public static ReceiptData For(BusinessEntry? business, string academyName, long amount, bool cash,
+        string? approvedAt, string? approvalNo, string? issuer, string? masked, string? installment,
+        string? printMessage = null) => new()
     {
         Title = cash ? "현금영수증" : null,
-        BusinessName = biz is null || string.IsNullOrEmpty(biz.Label) ? academyName : $"{academyName} {biz.Label}",
-        BusinessNumber = biz?.BusinessNumber,
-        Representative = biz?.Representative,
-        Address1 = biz?.Addr,
+        BusinessName = business is null || string.IsNullOrEmpty(business.Label)
+            ? academyName
+            : $"{academyName} {business.Label}",
+        BusinessNumber = business?.BusinessNumber,
+        Representative = business?.Representative,
+        Address1 = business?.Addr,
         TotalAmount = amount,
         ApprovedAt = approvedAt,
         ApprovalNo = approvalNo,
@@ -24,16 +30,19 @@ public static class Receipts
         PrintMessage = printMessage,
     };
 
-    public static ReceiptData For(BusinessEntry? biz, string academyName, long amount, bool cash, CatResponse r) =>
-        For(biz, academyName, amount, cash, r.ApprovedAt, r.ApprovalNo, r.IssuerName, r.MaskedCardNo, r.Installment, r.PrintMessage);
+    public static ReceiptData For(BusinessEntry? business, string academyName, long amount, bool cash,
+        CatResponse reply) =>
+        For(business, academyName, amount, cash, reply.ApprovedAt, reply.ApprovalNo, reply.IssuerName,
+            reply.MaskedCardNo, reply.Installment, reply.PrintMessage);
 
-    /// <summary>1매는 고객용, 2매는 고객용과 학원용.</summary>
+    /// <summary>One copy is the customer's; two are the customer's and the academy's.</summary>
     public static async Task<CatStatus> PrintAsync(ICatTerminal terminal, ReceiptData receipt, int copies)
     {
         var status = CatStatus.Ok;
-        for (var i = 0; i < copies && status == CatStatus.Ok; i++)
+        for (var copyIndex = 0; copyIndex < copies && status == CatStatus.Ok; copyIndex++)
         {
-            var copy = receipt with { CopyLabel = copies > 1 ? (i == 0 ? "고객용" : "학원용") : receipt.CopyLabel };
+            var copyLabel = copies > 1 ? (copyIndex == 0 ? "고객용" : "학원용") : receipt.CopyLabel;
+            var copy = receipt with { CopyLabel = copyLabel };
             status = await terminal.WriteRawAsync(ReceiptComposer.Compose(copy)).ConfigureAwait(false);
         }
         return status;

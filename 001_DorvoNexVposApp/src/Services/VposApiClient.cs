@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace DorvoNex.Vpos.App.Services;
 
-/// <summary>학원 서버 API — 뷰모델이 부르는 호출 하나에 메서드 하나.</summary>
+/// <summary>The academy server's API: one method for each call that a view model makes.</summary>
 public sealed class VposApiClient
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -20,74 +20,79 @@ public sealed class VposApiClient
 
     public AppSettings Settings { get; }
 
-    /// <summary>로그인 — 성공하면 토큰을 설정에 남긴다.</summary>
+    /// <summary>Signs in; on success the tokens are kept in the settings.</summary>
     public async Task<LoginResult> LoginAsync(string loginId, string password)
     {
-        using var res = await _http.PostAsJsonAsync("api/auth/login", new
+        using var response = await _http.PostAsJsonAsync("api/auth/login", new
         {
             loginId, password, vposId = Settings.DeviceId, label = Settings.TerminalLabel, appVersion = AppVersion,
         }, Json).ConfigureAwait(false);
-        var r = await res.Content.ReadFromJsonAsync<LoginResult>(Json).ConfigureAwait(false)
-            ?? new LoginResult(false, $"서버 응답이 없습니다({(int)res.StatusCode}).");
-        if (r.Ok) Settings.SignIn(r);
-        return r;
+        var login = await response.Content.ReadFromJsonAsync<LoginResult>(Json).ConfigureAwait(false)
+            ?? new LoginResult(false, $"서버 응답이 없습니다({(int)response.StatusCode}).");
+        if (login.Ok) Settings.SignIn(login);
+        return login;
     }
 
-    /// <summary>로그아웃 — 서버에 알리지 못해도 이 PC 의 토큰은 지운다.</summary>
+    /// <summary>Signs out; this PC's tokens are cleared even when the server can't be told.</summary>
     public async Task LogoutAsync()
     {
         try
         {
-            using var res = await SendAsync(HttpMethod.Post, "api/auth/logout").ConfigureAwait(false);
+            using var response = await SendAsync(HttpMethod.Post, "api/auth/logout").ConfigureAwait(false);
         }
         catch (HttpRequestException) { }
         finally { Settings.SignOut(); }
     }
 
-    /// <summary>학원·사업자·로그인 사용자.</summary>
-    public async Task<AcademyInfo> GetAcademyAsync() => (await GetAsync<AcademyInfo>("api/academy").ConfigureAwait(false))!;
+    /// <summary>The academy, its businesses and the signed-in user.</summary>
+    public async Task<AcademyInfo> GetAcademyAsync() =>
+        (await GetAsync<AcademyInfo>("api/academy").ConfigureAwait(false))!;
 
-    /// <summary>이 학원의 기기 목록(관리자만).</summary>
+    /// <summary>This academy's devices (managers only).</summary>
     public async Task<List<DeviceInfo>> GetDevicesAsync() =>
         await GetAsync<List<DeviceInfo>>("api/devices").ConfigureAwait(false) ?? [];
 
-    /// <summary>다른 기기를 원격 로그아웃한다.</summary>
+    /// <summary>Signs another device out from here.</summary>
     public async Task LogoutDeviceAsync(string vposId)
     {
-        using var res = await SendAsync(HttpMethod.Post, $"api/devices/{Uri.EscapeDataString(vposId)}/logout").ConfigureAwait(false);
-        Check(res);
+        var path = $"api/devices/{Uri.EscapeDataString(vposId)}/logout";
+        using var response = await SendAsync(HttpMethod.Post, path).ConfigureAwait(false);
+        Check(response);
     }
 
-    /// <summary>이 기기의 이름과 포트를 서버에 알린다.</summary>
+    /// <summary>Tells the server this device's label and port.</summary>
     public async Task UpdateThisDeviceAsync()
     {
-        using var res = await SendAsync(HttpMethod.Put, "api/devices/me",
-            new { label = Settings.TerminalLabel, portName = Settings.PortName, appVersion = AppVersion }).ConfigureAwait(false);
-        Check(res);
+        var device = new { label = Settings.TerminalLabel, portName = Settings.PortName, appVersion = AppVersion };
+        using var response = await SendAsync(HttpMethod.Put, "api/devices/me", device).ConfigureAwait(false);
+        Check(response);
     }
 
     /// <summary>
-    /// 기록 하나를 보낸다(아웃박스가 부른다): JSON 응답인지, HTTP 상태(닿지 않으면 0), 결과 코드.
+    /// Sends one record (for the outbox): whether the answer was JSON, the HTTP status (0 when the server can't be
+    /// reached) and the result code.
     /// </summary>
     public async Task<(bool JsonOk, int Status, string? ResultCode)> PostRecordAsync(string path, JsonNode body)
     {
         try
         {
-            using var res = await SendAsync(HttpMethod.Post, path, body).ConfigureAwait(false);
-            if (res.StatusCode == HttpStatusCode.Unauthorized) Check(res);
+            using var response = await SendAsync(HttpMethod.Post, path, body).ConfigureAwait(false);
+            if (response.StatusCode == HttpStatusCode.Unauthorized) Check(response);
             try
             {
-                var json = await res.Content.ReadFromJsonAsync<JsonElement>(Json).ConfigureAwait(false);
-                return (true, (int)res.StatusCode, json.TryGetProperty("resultCode", out var c) ? c.GetString() : null);
+                var json = await response.Content.ReadFromJsonAsync<JsonElement>(Json).ConfigureAwait(false);
+                var resultCode = json.TryGetProperty("resultCode", out var code) ? code.GetString() : null;
+                return (true, (int)response.StatusCode, resultCode);
             }
-            catch (JsonException) { return (false, (int)res.StatusCode, null); }
+            catch (JsonException) { return (false, (int)response.StatusCode, null); }
         }
         catch (HttpRequestException) { return (false, 0, null); }
         catch (TaskCanceledException) { return (false, 0, null); }
     }
 
     public async Task<List<StudentInfo>> SearchStudentsAsync(string keyword) =>
-        await GetAsync<List<StudentInfo>>($"api/students?q={Uri.EscapeDataString(keyword.Trim())}").ConfigureAwait(false) ?? [];
+        await GetAsync<List<StudentInfo>>($"api/students?q={Uri.EscapeDataString(keyword.Trim())}")
+            .ConfigureAwait(false) ?? [];
 
     public async Task<StudentBills> GetBillsAsync(string studentId) =>
         (await GetAsync<StudentBills>($"api/students/{studentId}/bills").ConfigureAwait(false))!;
@@ -100,61 +105,69 @@ public sealed class VposApiClient
 
     public Task<ApiResult> DeleteBillAsync(string billId) => CallAsync(HttpMethod.Delete, $"api/bills/{billId}");
 
-    public Task<ApiResult> PayBillAsync(string billId, object payment) => CallAsync(HttpMethod.Post, $"api/bills/{billId}/payments", payment);
+    public Task<ApiResult> PayBillAsync(string billId, object payment) =>
+        CallAsync(HttpMethod.Post, $"api/bills/{billId}/payments", payment);
 
     public Task<ApiResult> CancelBillPaymentAsync(string billId, string paymentId, string cancelApprovalNo) =>
         CallAsync(HttpMethod.Post, $"api/bills/{billId}/payments/{paymentId}/cancel", new { cancelApprovalNo });
 
-    /// <summary>한 달(yyyy-MM)의 키패드 결제, null 이면 최근 30건.</summary>
+    /// <summary>The keypad payments of one month (yyyy-MM), or with null the recent 30.</summary>
     public async Task<List<DirectPayItem>> GetDirectHistoryAsync(string? month) =>
-        await GetAsync<List<DirectPayItem>>("api/history/direct" + (month is null ? "" : "?month=" + month)).ConfigureAwait(false) ?? [];
+        await GetAsync<List<DirectPayItem>>("api/history/direct" + (month is null ? "" : "?month=" + month))
+            .ConfigureAwait(false) ?? [];
 
-    /// <summary>한 달(yyyy-MM)의 청구서 결제, null 이면 최근 30건.</summary>
+    /// <summary>The invoice payments of one month (yyyy-MM), or with null the recent 30.</summary>
     public async Task<List<InvoicePayment>> GetBillHistoryAsync(string? month) =>
-        await GetAsync<List<InvoicePayment>>("api/history/bills" + (month is null ? "" : "?month=" + month)).ConfigureAwait(false) ?? [];
+        await GetAsync<List<InvoicePayment>>("api/history/bills" + (month is null ? "" : "?month=" + month))
+            .ConfigureAwait(false) ?? [];
 
     public Task<ApiResult> CancelDirectPayAsync(long vdpCode, string cancelApprovalNo) =>
         CallAsync(HttpMethod.Post, $"api/direct-payments/{vdpCode}/cancel", new { cancelApprovalNo });
 
-    // 처리 요청: 2xx 면 성공, 아니면 서버의 문구.
+    // A request to act: a 2xx status is success, anything else carries the server's message.
     private async Task<ApiResult> CallAsync(HttpMethod method, string path, object? body = null)
     {
-        using var res = await SendAsync(method, path, body).ConfigureAwait(false);
-        if (res.IsSuccessStatusCode) return new ApiResult(true, "");
-        if (res.StatusCode == HttpStatusCode.Unauthorized) Check(res);
-        var json = await res.Content.ReadFromJsonAsync<JsonElement>(Json).ConfigureAwait(false);
-        return new ApiResult(false, json.TryGetProperty("message", out var m) ? m.GetString() ?? "" : $"서버 오류({(int)res.StatusCode})");
+        using var response = await SendAsync(method, path, body).ConfigureAwait(false);
+        if (response.IsSuccessStatusCode) return new ApiResult(true, "");
+        if (response.StatusCode == HttpStatusCode.Unauthorized) Check(response);
+        var json = await response.Content.ReadFromJsonAsync<JsonElement>(Json).ConfigureAwait(false);
+        var message = json.TryGetProperty("message", out var text)
+            ? text.GetString() ?? ""
+            : $"서버 오류({(int)response.StatusCode})";
+        return new ApiResult(false, message);
     }
 
-    /// <summary>서버가 이 기기의 로그인을 끝냈을 때(401).</summary>
+    /// <summary>Raised when the server has ended this device's sign-in (401).</summary>
     public event Action? SignedOut;
 
-    private void Check(HttpResponseMessage res)
+    private void Check(HttpResponseMessage response)
     {
-        if (res.StatusCode == HttpStatusCode.Unauthorized)
+        if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
             Settings.SignOut();
             SignedOut?.Invoke();
         }
-        res.EnsureSuccessStatusCode();
+        response.EnsureSuccessStatusCode();
     }
 
     public static string AppVersion => typeof(VposApiClient).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
     private async Task<T?> GetAsync<T>(string path) where T : class
     {
-        using var res = await SendAsync(HttpMethod.Get, path).ConfigureAwait(false);
-        Check(res);
-        return await res.Content.ReadFromJsonAsync<T>(Json).ConfigureAwait(false);
+        using var response = await SendAsync(HttpMethod.Get, path).ConfigureAwait(false);
+        Check(response);
+        return await response.Content.ReadFromJsonAsync<T>(Json).ConfigureAwait(false);
     }
 
     private Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null)
     {
-        var req = new HttpRequestMessage(method, path);
-        if (Settings.AccessToken is { } token) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        if (body is not null) req.Content = JsonContent.Create(body, options: Json);
-        return _http.SendAsync(req);
+        var request = new HttpRequestMessage(method, path);
+        if (Settings.AccessToken is { } token)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (body is not null) request.Content = JsonContent.Create(body, options: Json);
+        return _http.SendAsync(request);
     }
 }
 
-public sealed record AcademyInfo(string AaCode, string AaName, string EeName, string Role, List<BusinessEntry> Businesses);
+public sealed record AcademyInfo(string AaCode, string AaName, string EeName, string Role,
+    List<BusinessEntry> Businesses);

@@ -8,28 +8,35 @@ using DorvoNex.Vpos.Core.Cat;
 
 namespace DorvoNex.Vpos.App.ViewModels;
 
-/// <summary>청구서 탭 오른쪽 칸: 없음, 청구서 생성, 결제, 항목 수정, 결제내역.</summary>
+/// <summary>The billing tab's right pane: none, create an invoice, pay, edit items, payments.</summary>
 public enum BillingPane { None, Create, Pay, Edit, History }
 
 internal static class Won
 {
-    public static string Text(decimal v) => v.ToString("#,0", CultureInfo.InvariantCulture) + "원";
+    public static string Text(decimal amount) => amount.ToString("#,0", CultureInfo.InvariantCulture) + "원";
 
-    /// <summary>기록된 할부개월을 "일시불" 또는 "n개월"로.</summary>
+    /// <summary>Recorded installment months as a single payment or a number of months.</summary>
     public static string Installment(string? recorded) =>
-        InstallmentRules.ToField(recorded) is var f && f == "00" ? "일시불" : $"{int.Parse(f, CultureInfo.InvariantCulture)}개월";
+        InstallmentRules.ToField(recorded) is var field && field == "00"
+            ? "일시불"
+            : $"{int.Parse(field, CultureInfo.InvariantCulture)}개월";
 
-    public static long Parse(string? text) =>
-        long.TryParse(new string((text ?? "").Where(c => char.IsDigit(c) || c == '-').ToArray()), out var v) ? v : 0;
+    public static long Parse(string? text)
+    {
+        var digits = new string((text ?? "").Where(character => char.IsDigit(character) || character == '-').ToArray());
+        return long.TryParse(digits, out var amount) ? amount : 0;
+    }
 }
 
-/// <summary>학생의 한 달: 청구·납부·미납과 그 달에 할 수 있는 일.</summary>
-public partial class BillMonthRow(BillMonth m) : ObservableObject
+/// <summary>One month of a student: billed, paid, unpaid, and what can be done in that month.</summary>
+public partial class BillMonthRow(BillMonth month) : ObservableObject
 {
-    public BillMonth Month { get; } = m;
+    public BillMonth Month { get; } = month;
     public string Key => Month.Month;
-    public string MonthLabel => DateTime.TryParseExact(Key, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-        ? $"{d.Year}년 {d.Month}월" : Key;
+    public string MonthLabel =>
+        DateTime.TryParseExact(Key, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var firstDay)
+            ? $"{firstDay.Year}년 {firstDay.Month}월"
+            : Key;
     public string AmountText => Month.BillId is null ? "청구서 없음" : Won.Text(Month.Billed);
     public string Note => Month.Note;
     public string PaidText => "납부 " + Won.Text(Month.Paid);
@@ -42,13 +49,14 @@ public partial class BillMonthRow(BillMonth m) : ObservableObject
     public bool CanCreateInvoice => Month.BillId is null && !Month.NoPaymentSetting;
     public bool CanPay => Month.BillId is not null && !IsUnsupported && Remains > 0;
     public bool HasHistory => Month.Payments.Count > 0;
-    public long Remains => PayRules.BillRemains(Month.Items.Select(i => new PayRules.PayRowInput(i.Amount, i.Unpaid)));
+    public long Remains =>
+        PayRules.BillRemains(Month.Items.Select(item => new PayRules.PayRowInput(item.Amount, item.Unpaid)));
     public string DisplayUnpaidRemaining => $"{MonthLabel} 남은 미납 {Won.Text(Remains)}";
 
     [ObservableProperty] private bool isSelected;
 }
 
-/// <summary>결제 칸의 청구 항목 한 줄.</summary>
+/// <summary>One billed item in the pay pane.</summary>
 public partial class PayItemRow : ObservableObject
 {
     private readonly BillingViewModel _owner;
@@ -73,20 +81,27 @@ public partial class PayItemRow : ObservableObject
     public bool IsCheckEnabled => State == PayItemState.Normal || State == PayItemState.Discount && DiscountPayable;
     public bool IsPayable => State == PayItemState.Normal;
     public bool HasBadge => State != PayItemState.Normal;
-    public string BadgeText => State switch { PayItemState.Paid => "완납", PayItemState.Discount => "할인", _ => "미납 없음" };
+    public string BadgeText => State switch
+    {
+        PayItemState.Paid => "완납",
+        PayItemState.Discount => "할인",
+        _ => "미납 없음",
+    };
     public string PayInfoText => State == PayItemState.Discount && DiscountPayable ? Won.Text(Item.Unpaid) : "—";
     public string PayInfoTooltip => PayRules.LockReason(State, true, DiscountPayable);
-    public long Payable => IsChecked ? PayRules.PayableAmount(State, Item.Unpaid, Won.Parse(PayAmountText), DiscountPayable) : 0;
+    public long Payable =>
+        IsChecked ? PayRules.PayableAmount(State, Item.Unpaid, Won.Parse(PayAmountText), DiscountPayable) : 0;
 
     [ObservableProperty] private bool isChecked;
     [ObservableProperty] private string payAmountText;
 
     partial void OnIsCheckedChanged(bool value) => _owner.OnPayRowsChanged();
 
-    partial void OnPayAmountTextChanged(string? oldValue, string newValue) => _owner.OnAmountEdited(this, oldValue ?? "");
+    partial void OnPayAmountTextChanged(string? oldValue, string newValue) =>
+        _owner.OnAmountEdited(this, oldValue ?? "");
 }
 
-/// <summary>항목 수정 칸의 한 줄. 납부가 있는 항목은 고칠 수 없다.</summary>
+/// <summary>One line of the edit pane. An item with a payment can't be changed.</summary>
 public partial class EditItemRow : ObservableObject
 {
     public EditItemRow(BillItemInfo? item)
@@ -106,21 +121,24 @@ public partial class EditItemRow : ObservableObject
     [ObservableProperty] private string amountText;
 }
 
-/// <summary>청구서 결제의 항목별 금액.</summary>
+/// <summary>The amount of one item in an invoice payment.</summary>
 public sealed record BillPaymentLine(string Name, decimal Amount)
 {
     public string AmountText => Won.Text(Amount);
 }
 
-/// <summary>청구서의 결제 한 건.</summary>
-public partial class BillPaymentRow(BillPaymentInfo p) : ObservableObject
+/// <summary>One payment of an invoice.</summary>
+public partial class BillPaymentRow(BillPaymentInfo payment) : ObservableObject
 {
-    public BillPaymentInfo Payment { get; } = p;
+    public BillPaymentInfo Payment { get; } = payment;
     public string Title => string.IsNullOrEmpty(Payment.IssuerName) ? "카드 결제" : Payment.IssuerName;
     public bool HasApprovalNo => Payment.ApprovalNo.Length > 0;
     public string ApprovalNo => Payment.ApprovalNo;
-    public string PaidAtText => DateTime.TryParseExact(Payment.ApprovedAt, "yyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-        ? d.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) : Payment.ApprovedAt;
+    public string PaidAtText =>
+        DateTime.TryParseExact(Payment.ApprovedAt, "yyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None,
+            out var paidAt)
+            ? paidAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)
+            : Payment.ApprovedAt;
     public bool HasPaidAt => Payment.ApprovedAt.Length > 0;
     public string CardNumber => Payment.MaskedCardNo ?? "";
     public bool HasCardNumber => CardNumber.Length > 0;
@@ -130,8 +148,10 @@ public partial class BillPaymentRow(BillPaymentInfo p) : ObservableObject
     public bool IsCancelled => Payment.CancelledAt is not null;
     public string StatusText => IsCancelled ? "취소됨" : "승인";
     public string AmountText => Won.Text(Payment.Amount);
-    public string MethodText => "신용카드" + (string.IsNullOrEmpty(Payment.IssuerName) ? "" : " · " + Payment.IssuerName);
-    public List<BillPaymentLine> Lines => Payment.Lines.Select(l => new BillPaymentLine(l.Name, l.Amount)).ToList();
+    public string MethodText =>
+        "신용카드" + (string.IsNullOrEmpty(Payment.IssuerName) ? "" : " · " + Payment.IssuerName);
+    public List<BillPaymentLine> Lines =>
+        Payment.Lines.Select(line => new BillPaymentLine(line.Name, line.Amount)).ToList();
     public bool CanCancel => Payment.CanCancel && !IsCancelled;
 
     [ObservableProperty] private bool isExpanded;
@@ -157,7 +177,8 @@ public partial class BillingViewModel : ViewModelBase
     [ObservableProperty] private StudentInfo? selectedStudent;
     [ObservableProperty] private StudentInfo? openStudent;
     [ObservableProperty] private BillMonthRow? selectedBill;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsPayPane), nameof(IsCreatePane), nameof(IsEditPane), nameof(IsHistoryPane))]
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsPayPane), nameof(IsCreatePane), nameof(IsEditPane), nameof(IsHistoryPane))]
     private BillingPane pane;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsIdle))] private bool isBusy;
     [ObservableProperty] private bool isLoadingBills;
@@ -170,25 +191,33 @@ public partial class BillingViewModel : ViewModelBase
     public bool IsLoggedIn => _api.Settings.IsSignedIn;
     public bool IsIdle => !IsBusy;
     public string? LastFocusKey { get; set; }
-    public int UnpaidCount => Months.Count(m => m.NoPaymentSetting);
+    public int UnpaidCount => Months.Count(month => month.NoPaymentSetting);
     public string InstallmentText => InstallmentMonths <= 1 ? "일시불" : $"{InstallmentMonths}개월";
     public bool IsPayPane => Pane == BillingPane.Pay;
     public bool IsCreatePane => Pane == BillingPane.Create;
     public bool IsEditPane => Pane == BillingPane.Edit;
     public bool IsHistoryPane => Pane == BillingPane.History;
 
-    private void Say(string text, bool bad = false) => (Message, IsMessageBad) = (text, bad);
+    private void Say(string text, bool bad = false)
+    {
+        Message = text;
+        IsMessageBad = bad;
+    }
 
-    // 검색어가 바뀌면 잠깐 기다렸다 찾는다.
+    // A changed search text waits a moment before it searches.
     partial void OnSearchTextChanged(string value)
     {
         _search?.Cancel();
-        var cts = _search = new CancellationTokenSource();
-        _ = Task.Delay(250, cts.Token).ContinueWith(_ => SearchAsync(), cts.Token, TaskContinuationOptions.OnlyOnRanToCompletion,
-            SynchronizationContext.Current is null ? TaskScheduler.Default : TaskScheduler.FromCurrentSynchronizationContext());
+        var search = new CancellationTokenSource();
+        _search = search;
+        var scheduler = SynchronizationContext.Current is null
+            ? TaskScheduler.Default
+            : TaskScheduler.FromCurrentSynchronizationContext();
+        _ = Task.Delay(250, search.Token).ContinueWith(_ => SearchAsync(), search.Token,
+            TaskContinuationOptions.OnlyOnRanToCompletion, scheduler);
     }
 
-    /// <summary>두 글자 이상이거나 한글이 있으면 학생을 찾는다.</summary>
+    /// <summary>Searches for students when the text has two characters or more, or any Hangul.</summary>
     public async Task SearchAsync()
     {
         var keyword = SearchText;
@@ -202,7 +231,7 @@ public partial class BillingViewModel : ViewModelBase
             var found = await _api.SearchStudentsAsync(keyword).ConfigureAwait(true);
             if (keyword != SearchText) return;
             Students.Clear();
-            foreach (var s in found) Students.Add(s);
+            foreach (var student in found) Students.Add(student);
             SelectedStudent = Students.FirstOrDefault();
         }
         catch (HttpRequestException ex) { Say($"학생을 찾지 못했어요: {ex.Message}", true); }
@@ -211,15 +240,15 @@ public partial class BillingViewModel : ViewModelBase
     public void MoveStudent(int delta)
     {
         if (Students.Count == 0) return;
-        var i = SelectedStudent is null ? -1 : Students.IndexOf(SelectedStudent);
-        SelectedStudent = Students[Math.Clamp(i + delta, 0, Students.Count - 1)];
+        var index = SelectedStudent is null ? -1 : Students.IndexOf(SelectedStudent);
+        SelectedStudent = Students[Math.Clamp(index + delta, 0, Students.Count - 1)];
     }
 
-    /// <summary>고른 학생의 달들을 연다.</summary>
+    /// <summary>Opens the chosen student's months.</summary>
     public async Task OpenSelectedStudentAsync()
     {
-        if (SelectedStudent is not { } s) return;
-        OpenStudent = s;
+        if (SelectedStudent is not { } student) return;
+        OpenStudent = student;
         Pane = BillingPane.None;
         await ReloadAsync().ConfigureAwait(true);
         if (Months.FirstOrDefault() is { } first) SelectMonth(first.Key);
@@ -227,15 +256,15 @@ public partial class BillingViewModel : ViewModelBase
 
     private async Task ReloadAsync()
     {
-        if (OpenStudent is not { } s) return;
+        if (OpenStudent is not { } student) return;
         IsLoadingBills = true;
         try
         {
-            var bills = await _api.GetBillsAsync(s.Id).ConfigureAwait(true);
+            var bills = await _api.GetBillsAsync(student.Id).ConfigureAwait(true);
             DiscountPayable = bills.DiscountPayable;
             var selected = SelectedBill?.Key;
             Months.Clear();
-            foreach (var m in bills.Months) Months.Add(new BillMonthRow(m));
+            foreach (var month in bills.Months) Months.Add(new BillMonthRow(month));
             OnPropertyChanged(nameof(UnpaidCount));
             SelectedBill = null;
             if (selected is not null) SelectMonth(selected);
@@ -246,8 +275,8 @@ public partial class BillingViewModel : ViewModelBase
 
     public void SelectMonth(string key)
     {
-        if (Months.FirstOrDefault(m => m.Key == key) is not { } month) return;
-        foreach (var m in Months) m.IsSelected = m == month;
+        if (Months.FirstOrDefault(candidate => candidate.Key == key) is not { } month) return;
+        foreach (var other in Months) other.IsSelected = other == month;
         if (SelectedBill != month) Pane = BillingPane.None;
         SelectedBill = month;
         LastFocusKey = "month:" + key;
@@ -259,43 +288,46 @@ public partial class BillingViewModel : ViewModelBase
         return SelectedBill;
     }
 
-    // 청구서 생성 칸을 연다.
+    // Opens the pane that creates an invoice.
     [RelayCommand]
     private void CreateInvoice(BillMonthRow? month)
     {
-        if (Pick(month) is { CanCreateInvoice: true }) (Pane, LastFocusKey) = (BillingPane.Create, "create");
+        if (Pick(month) is not { CanCreateInvoice: true }) return;
+        Pane = BillingPane.Create;
+        LastFocusKey = "create";
     }
 
     [RelayCommand]
     private async Task ConfirmCreateAsync()
     {
-        if (OpenStudent is not { } s || SelectedBill is not { CanCreateInvoice: true } m || IsBusy) return;
+        if (OpenStudent is not { } student || SelectedBill is not { CanCreateInvoice: true } month || IsBusy) return;
         IsBusy = true;
         try
         {
-            var r = await _api.CreateBillAsync(s.Id, m.Key).ConfigureAwait(true);
-            Say(r.Ok ? $"{m.MonthLabel} 청구서를 만들었어요." : r.Message, !r.Ok);
-            if (r.Ok) Pane = BillingPane.None;
+            var result = await _api.CreateBillAsync(student.Id, month.Key).ConfigureAwait(true);
+            Say(result.Ok ? $"{month.MonthLabel} 청구서를 만들었어요." : result.Message, !result.Ok);
+            if (result.Ok) Pane = BillingPane.None;
             await ReloadAsync().ConfigureAwait(true);
         }
         finally { IsBusy = false; }
     }
 
-    // 결제 칸을 연다: 남은 항목을 고르고 금액을 정한다.
+    // Opens the pay pane: the remaining items are chosen and their amounts set.
     [RelayCommand]
     private void Pay(BillMonthRow? month)
     {
-        if (Pick(month) is not { CanPay: true } m) return;
+        if (Pick(month) is not { CanPay: true } payable) return;
         PayItems.Clear();
-        foreach (var i in m.Month.Items) PayItems.Add(new PayItemRow(this, i, DiscountPayable));
+        foreach (var item in payable.Month.Items) PayItems.Add(new PayItemRow(this, item, DiscountPayable));
         _undo.Clear();
         _redo.Clear();
         InstallmentMonths = 1;
-        (Pane, LastFocusKey) = (BillingPane.Pay, "pay");
+        Pane = BillingPane.Pay;
+        LastFocusKey = "pay";
         OnPayRowsChanged();
     }
 
-    public long PayTotal => PayItems.Sum(r => r.Payable);
+    public long PayTotal => PayItems.Sum(row => row.Payable);
 
     internal void OnPayRowsChanged() => PayTotalText = "결제 " + Won.Text(PayTotal);
 
@@ -309,10 +341,10 @@ public partial class BillingViewModel : ViewModelBase
         OnPayRowsChanged();
     }
 
-    /// <summary>금액 되돌리기(Ctrl+Z) — 바뀐 줄을 돌려준다.</summary>
+    /// <summary>Undoes an amount (Ctrl+Z) and gives back the line that changed.</summary>
     public PayItemRow? UndoAmount() => Replay(_undo, _redo);
 
-    /// <summary>금액 다시 하기(Ctrl+Y).</summary>
+    /// <summary>Redoes an amount (Ctrl+Y).</summary>
     public PayItemRow? RedoAmount() => Replay(_redo, _undo);
 
     private PayItemRow? Replay(Stack<(PayItemRow Row, string Text)> from, Stack<(PayItemRow Row, string Text)> to)
@@ -325,15 +357,18 @@ public partial class BillingViewModel : ViewModelBase
         return step.Row;
     }
 
-    /// <summary>F1~F12: 할부 개월(F1 은 일시불).</summary>
+    /// <summary>F1 to F12: installment months (F1 is a single payment).</summary>
     public void SelectInstallmentMonths(int months) => InstallmentMonths = months;
 
-    /// <summary>규칙이 허락하면 단말기로 승인받아 청구서에 결제를 남긴다(자동 인쇄 없음).</summary>
+    /// <summary>
+    /// When the rules allow it, has the payment approved on the terminal and records it on the invoice (no automatic
+    /// print).
+    /// </summary>
     [RelayCommand]
     private async Task ConfirmPayAsync()
     {
-        if (SelectedBill is not { } m || Pane != BillingPane.Pay || IsBusy) return;
-        var inputs = m.Month.Items.Select(i => new PayRules.PayRowInput(i.Amount, i.Unpaid)).ToList();
+        if (SelectedBill is not { } month || Pane != BillingPane.Pay || IsBusy) return;
+        var inputs = month.Month.Items.Select(item => new PayRules.PayRowInput(item.Amount, item.Unpaid)).ToList();
         var total = PayTotal;
         var (ok, refusal) = PayRules.Gate(inputs, total, DiscountPayable);
         if (!ok)
@@ -345,43 +380,54 @@ public partial class BillingViewModel : ViewModelBase
         try
         {
             Say("단말기에서 결제해 주세요…");
-            var s = _api.Settings;
-            var frame = CatRequest.CreditApproval(total.ToString(CultureInfo.InvariantCulture),
-                InstallmentRules.ToField(InstallmentMonths.ToString(CultureInfo.InvariantCulture)), appendLrc: s.AppendLrc);
-            var r = await s.Terminal().SendAsync(frame, TimeSpan.FromSeconds(90)).ConfigureAwait(true);
-            if (!r.IsApproved(CatService.ResponsesFor(CatService.CreditApproval)))
+            var settings = _api.Settings;
+            var installment = InstallmentRules.ToField(InstallmentMonths.ToString(CultureInfo.InvariantCulture));
+            var frame = CatRequest.CreditApproval(total.ToString(CultureInfo.InvariantCulture), installment,
+                appendLrc: settings.AppendLrc);
+            var result = await settings.Terminal().SendAsync(frame, TimeSpan.FromSeconds(90)).ConfigureAwait(true);
+            if (!result.IsApproved(CatService.ResponsesFor(CatService.CreditApproval)))
             {
-                Say($"결제되지 않았어요: {CatWords.Describe(r)}", true);
+                Say($"결제되지 않았어요: {CatWords.Describe(result)}", true);
                 return;
             }
-            var res = r.Response!;
-            var saved = await _api.PayBillAsync(m.Month.BillId!, new
+            var reply = result.Response!;
+            var saved = await _api.PayBillAsync(month.Month.BillId!, new
             {
-                res.ApprovalNo, res.ApprovedAt, Amount = total, res.IssuerName, res.MaskedCardNo, res.Installment, res.ApprovalCatId,
-                Lines = PayItems.Where(p => p.Payable != 0).Select(p => new { ItemId = p.Item.Id, Amount = p.Payable }),
+                reply.ApprovalNo,
+                reply.ApprovedAt,
+                Amount = total,
+                reply.IssuerName,
+                reply.MaskedCardNo,
+                reply.Installment,
+                reply.ApprovalCatId,
+                Lines = PayItems.Where(row => row.Payable != 0)
+                    .Select(row => new { ItemId = row.Item.Id, Amount = row.Payable }),
             }).ConfigureAwait(true);
-            Say(saved.Ok ? $"{Won.Text(total)} 결제됐어요(승인 {res.ApprovalNo})."
-                : $"승인 {res.ApprovalNo} 는 됐지만 서버에 남기지 못했어요: {saved.Message} 결제내역에서 취소해 주세요.", !saved.Ok);
+            Say(saved.Ok
+                ? $"{Won.Text(total)} 결제됐어요(승인 {reply.ApprovalNo})."
+                : $"승인 {reply.ApprovalNo} 는 됐지만 서버에 남기지 못했어요: {saved.Message} 결제내역에서 취소해 주세요.",
+                !saved.Ok);
             Pane = BillingPane.None;
             await ReloadAsync().ConfigureAwait(true);
         }
         finally { IsBusy = false; }
     }
 
-    // 항목 수정 칸을 연다.
+    // Opens the pane that edits the items.
     [RelayCommand]
     private void OpenEdit(BillMonthRow? month)
     {
-        if (Pick(month) is not { Month.BillId: not null } m || m.IsUnsupported) return;
+        if (Pick(month) is not { Month.BillId: not null } editable || editable.IsUnsupported) return;
         EditItems.Clear();
-        foreach (var i in m.Month.Items) EditItems.Add(new EditItemRow(i));
-        (Pane, LastFocusKey) = (BillingPane.Edit, "edit:0:name");
+        foreach (var item in editable.Month.Items) EditItems.Add(new EditItemRow(item));
+        Pane = BillingPane.Edit;
+        LastFocusKey = "edit:0:name";
     }
 
     [RelayCommand]
     private void AddEditItem() => EditItems.Add(new EditItemRow(null));
 
-    /// <summary>항목 한 줄을 뺀다(납부된 항목은 뺄 수 없다).</summary>
+    /// <summary>Removes one item line (a paid item can't be removed).</summary>
     [RelayCommand]
     private void RemoveEditItem(EditItemRow? row)
     {
@@ -395,10 +441,10 @@ public partial class BillingViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            var r = await _api.SaveBillItemsAsync(billId, EditItems.Select(e => (object)new { e.Id, e.Name, Amount = Won.Parse(e.AmountText) }))
-                .ConfigureAwait(true);
-            Say(r.Ok ? "항목을 저장했어요." : r.Message, !r.Ok);
-            if (r.Ok) Pane = BillingPane.None;
+            var items = EditItems.Select(row => (object)new { row.Id, row.Name, Amount = Won.Parse(row.AmountText) });
+            var result = await _api.SaveBillItemsAsync(billId, items).ConfigureAwait(true);
+            Say(result.Ok ? "항목을 저장했어요." : result.Message, !result.Ok);
+            if (result.Ok) Pane = BillingPane.None;
             await ReloadAsync().ConfigureAwait(true);
         }
         finally { IsBusy = false; }
@@ -407,26 +453,27 @@ public partial class BillingViewModel : ViewModelBase
     [RelayCommand]
     private async Task DeleteBillAsync(BillMonthRow? month)
     {
-        if (Pick(month) is not { Month.BillId: { } billId } m || IsBusy) return;
+        if (Pick(month) is not { Month.BillId: { } billId } deleted || IsBusy) return;
         IsBusy = true;
         try
         {
-            var r = await _api.DeleteBillAsync(billId).ConfigureAwait(true);
-            Say(r.Ok ? $"{m.MonthLabel} 청구서를 지웠어요." : r.Message, !r.Ok);
+            var result = await _api.DeleteBillAsync(billId).ConfigureAwait(true);
+            Say(result.Ok ? $"{deleted.MonthLabel} 청구서를 지웠어요." : result.Message, !result.Ok);
             Pane = BillingPane.None;
             await ReloadAsync().ConfigureAwait(true);
         }
         finally { IsBusy = false; }
     }
 
-    // 결제내역 칸을 연다.
+    // Opens the pane with the month's payments.
     [RelayCommand]
     private void ShowHistory(BillMonthRow? month)
     {
-        if (Pick(month) is not { HasHistory: true } m) return;
+        if (Pick(month) is not { HasHistory: true } paid) return;
         Payments.Clear();
-        foreach (var p in m.Month.Payments) Payments.Add(new BillPaymentRow(p));
-        (Pane, LastFocusKey) = (BillingPane.History, Payments.Count > 0 ? "payment:" + Payments[0].Payment.Id : null);
+        foreach (var payment in paid.Month.Payments) Payments.Add(new BillPaymentRow(payment));
+        Pane = BillingPane.History;
+        LastFocusKey = Payments.Count > 0 ? "payment:" + Payments[0].Payment.Id : null;
     }
 
     [RelayCommand]
@@ -437,7 +484,7 @@ public partial class BillingViewModel : ViewModelBase
         LastFocusKey = "payment:" + row.Payment.Id;
     }
 
-    /// <summary>단말기로 취소를 보내고, 취소되면 서버에 남긴다.</summary>
+    /// <summary>Sends the cancel to the terminal and, once it is cancelled, records it on the server.</summary>
     [RelayCommand]
     private async Task CancelPaymentAsync(BillPaymentRow? row)
     {
@@ -446,28 +493,32 @@ public partial class BillingViewModel : ViewModelBase
         try
         {
             Say("단말기에서 취소를 진행해 주세요…");
-            var p = row.Payment;
-            var s = _api.Settings;
-            var frame = CatRequest.CreditCancel(((long)p.Amount).ToString(CultureInfo.InvariantCulture), p.ApprovalNo,
-                p.ApprovedAt.Length >= 6 ? p.ApprovedAt[..6] : p.ApprovedAt, InstallmentRules.ToField(p.Installment), s.AppendLrc);
-            var r = await s.Terminal().SendAsync(frame, TimeSpan.FromSeconds(90)).ConfigureAwait(true);
-            if (!r.IsApproved(CatService.ResponsesFor(CatService.CreditCancel)))
+            var payment = row.Payment;
+            var settings = _api.Settings;
+            var approvedDate = payment.ApprovedAt.Length >= 6 ? payment.ApprovedAt[..6] : payment.ApprovedAt;
+            var frame = CatRequest.CreditCancel(((long)payment.Amount).ToString(CultureInfo.InvariantCulture),
+                payment.ApprovalNo, approvedDate, InstallmentRules.ToField(payment.Installment), settings.AppendLrc);
+            var result = await settings.Terminal().SendAsync(frame, TimeSpan.FromSeconds(90)).ConfigureAwait(true);
+            if (!result.IsApproved(CatService.ResponsesFor(CatService.CreditCancel)))
             {
-                Say($"취소되지 않았어요: {CatWords.Describe(r)}", true);
+                Say($"취소되지 않았어요: {CatWords.Describe(result)}", true);
                 return;
             }
-            var saved = await _api.CancelBillPaymentAsync(billId, p.Id, r.Response!.ApprovalNo).ConfigureAwait(true);
-            Say(saved.Ok ? $"{Won.Text(p.Amount)} 결제를 취소했어요." : $"단말기 취소는 됐지만 서버에 남기지 못했어요: {saved.Message}", !saved.Ok);
+            var saved = await _api.CancelBillPaymentAsync(billId, payment.Id, result.Response!.ApprovalNo)
+                .ConfigureAwait(true);
+            Say(saved.Ok
+                ? $"{Won.Text(payment.Amount)} 결제를 취소했어요."
+                : $"단말기 취소는 됐지만 서버에 남기지 못했어요: {saved.Message}", !saved.Ok);
             await ReloadAsync().ConfigureAwait(true);
             ShowHistory(SelectedBill);
         }
         finally { IsBusy = false; }
     }
 
-    /// <summary>열린 칸을 닫는다(Esc).</summary>
+    /// <summary>Closes the open pane (Esc).</summary>
     public void ClosePane()
     {
         Pane = BillingPane.None;
-        if (SelectedBill is { } m) LastFocusKey = "month:" + m.Key;
+        if (SelectedBill is { } month) LastFocusKey = "month:" + month.Key;
     }
 }

@@ -4,7 +4,7 @@ using DorvoNex.Vpos.App.Services;
 
 namespace DorvoNex.Vpos.App.ViewModels;
 
-/// <summary>메인 창: 로그인 전에는 로그인 화면, 로그인 뒤에는 머리글과 탭.</summary>
+/// <summary>The main window: the sign-in screen before signing in, the header and tabs after.</summary>
 public partial class MainWindowViewModel : ViewModelBase
 {
     private readonly VposApiClient _api;
@@ -17,13 +17,20 @@ public partial class MainWindowViewModel : ViewModelBase
         _outbox = outbox;
         _hub = hub;
         Login = new LoginViewModel(api, OnSignedIn);
-        var ui = SynchronizationContext.Current;
+        var uiContext = SynchronizationContext.Current;
         api.SignedOut += () =>
         {
-            if (ui is null) SignOut(); else ui.Post(_ => SignOut(), null);
+            if (uiContext is null)
+                SignOut();
+            else
+                uiContext.Post(_ => SignOut(), null);
         };
-        var s = api.Settings;
-        if (s.IsSignedIn) OnSignedIn(new LoginResult(true, "", s.AccessToken, s.RefreshToken, s.AaCode, s.AaName, s.EeName, s.Role));
+        var saved = api.Settings;
+        if (saved.IsSignedIn)
+        {
+            OnSignedIn(new LoginResult(true, "", saved.AccessToken, saved.RefreshToken, saved.AaCode, saved.AaName,
+                saved.EeName, saved.Role));
+        }
     }
 
     public LoginViewModel Login { get; }
@@ -36,10 +43,10 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private BillingViewModel? billing;
     [ObservableProperty] private HistoryViewModel? history;
 
-    private void OnSignedIn(LoginResult r)
+    private void OnSignedIn(LoginResult login)
     {
-        AcademyName = r.AaName ?? "";
-        UserName = r.EeName ?? "";
+        AcademyName = login.AaName ?? "";
+        UserName = login.EeName ?? "";
         Billing = new BillingViewModel(_api);
         Terminal = new TerminalViewModel(_api, _outbox);
         History = new HistoryViewModel(_api, _outbox);
@@ -60,22 +67,22 @@ public partial class MainWindowViewModel : ViewModelBase
         Login.Message = message;
     }
 
-    /// <summary>저장된 로그인을 서버에 확인한다 — 서버가 로그인을 끝냈으면 로그인 화면으로.</summary>
+    /// <summary>Checks the saved sign-in with the server; when the server has ended it, back to sign-in.</summary>
     public async Task RefreshSessionAsync()
     {
         if (!IsSignedIn) return;
         try
         {
-            var a = await _api.GetAcademyAsync().ConfigureAwait(true);
-            AcademyName = a.AaName;
-            UserName = a.EeName;
-            // 시작할 때마다 이 기기의 이름·포트·버전을 서버에 알린다.
+            var academy = await _api.GetAcademyAsync().ConfigureAwait(true);
+            AcademyName = academy.AaName;
+            UserName = academy.EeName;
+            // Each start tells the server this device's label, port and version.
             await _api.UpdateThisDeviceAsync().ConfigureAwait(true);
         }
         catch (HttpRequestException)
         {
-            // 서버가 로그인을 끝냈으면(401) SignedOut 이 이미 로그인 화면으로 돌렸다.
-            // 서버에 닿지 않으면 저장된 로그인으로 계속한다.
+            // When the server has ended the sign-in (401), SignedOut has already gone back to sign-in.
+            // When the server can't be reached, the saved sign-in carries on.
         }
     }
 

@@ -9,10 +9,10 @@ using Velopack;
 
 namespace DorvoNex.Vpos.App.ViewModels;
 
-/// <summary>포트 목록 항목 — 값은 Name, 보이는 글은 Display.</summary>
+/// <summary>An item of the port list: the value is Name, the text shown is Display.</summary>
 public sealed record PortItem(string Name, string Display);
 
-/// <summary>자동 찾기의 한 칸(포트×속도)의 진행.</summary>
+/// <summary>The progress of one cell (port × speed) of the detection sweep.</summary>
 public sealed record DetectRow(string PortName, int BaudRate, CatProbeState State, string? Detail)
 {
     public string Display => $"{PortName} · {BaudRate:#,0}bps — {StateText}";
@@ -28,7 +28,7 @@ public sealed record DetectRow(string PortName, int BaudRate, CatProbeState Stat
     };
 }
 
-/// <summary>이 학원의 기기 한 대.</summary>
+/// <summary>One device of this academy.</summary>
 public sealed record DeviceRow(DeviceInfo Info)
 {
     public bool IsIdle => Info.IsOnline;
@@ -39,32 +39,37 @@ public sealed record DeviceRow(DeviceInfo Info)
     public string StatusSummary => string.Join(" · ", new[]
     {
         Info.IsOnline ? "연결됨" : "연결 안 됨",
-        Info.AppVersion is { Length: > 0 } v ? "v" + v : null,
-        Info.PortName is { Length: > 0 } p ? p : null,
-        Info.LoggedOutAt is { } o ? $"로그아웃 {o:MM-dd HH:mm}" : Info.LastSeen is { } s ? $"마지막 접속 {s:MM-dd HH:mm}" : null,
-    }.Where(x => x is not null));
+        Info.AppVersion is { Length: > 0 } version ? "v" + version : null,
+        Info.PortName is { Length: > 0 } portName ? portName : null,
+        Info.LoggedOutAt is { } loggedOutAt
+            ? $"로그아웃 {loggedOutAt:MM-dd HH:mm}"
+            : Info.LastSeen is { } lastSeen ? $"마지막 접속 {lastSeen:MM-dd HH:mm}" : null,
+    }.Where(part => part is not null));
 }
 
 public partial class SettingsViewModel : ViewModelBase
 {
     private readonly VposApiClient _api;
-    private readonly AppSettings _s;
+    private readonly AppSettings _settings;
     private UpdateInfo? _update;
 
     public SettingsViewModel(VposApiClient api)
     {
         _api = api;
-        _s = api.Settings;
-        terminalLabel = _s.TerminalLabel;
-        selectedPort = _s.PortName;
-        selectedBaud = _s.BaudRate;
-        appendLrc = _s.AppendLrc;
-        cardAutoPrintCopies = _s.CardAutoPrintCopies;
-        cashAutoPrintCopies = _s.CashAutoPrintCopies;
-        autoStart = _s.AutoStart;
-        uiScalePercent = _s.UiScalePercent;
-        (invoiceTabGroup, terminalTabGroup, historyTabGroup, settingsTabGroup) = (_s.TabGroups[0], _s.TabGroups[1], _s.TabGroups[2], _s.TabGroups[3]);
-        quadSplit = _s.QuadSplit;
+        _settings = api.Settings;
+        terminalLabel = _settings.TerminalLabel;
+        selectedPort = _settings.PortName;
+        selectedBaud = _settings.BaudRate;
+        appendLrc = _settings.AppendLrc;
+        cardAutoPrintCopies = _settings.CardAutoPrintCopies;
+        cashAutoPrintCopies = _settings.CashAutoPrintCopies;
+        autoStart = _settings.AutoStart;
+        uiScalePercent = _settings.UiScalePercent;
+        invoiceTabGroup = _settings.TabGroups[0];
+        terminalTabGroup = _settings.TabGroups[1];
+        historyTabGroup = _settings.TabGroups[2];
+        settingsTabGroup = _settings.TabGroups[3];
+        quadSplit = _settings.QuadSplit;
         LoadPorts();
     }
 
@@ -109,18 +114,23 @@ public partial class SettingsViewModel : ViewModelBase
     public bool IsMessageWarn => MessageLevel == 1;
     public bool IsMessageBad => MessageLevel == 2;
     public string UiScaleText => $"{UiScalePercent}%";
-    public bool CanManageDevices => _s.Role == "admin";
-    public string AcademyName => _s.AaName ?? "";
-    public string DeviceId => _s.DeviceId;
+    public bool CanManageDevices => _settings.Role == "admin";
+    public string AcademyName => _settings.AaName ?? "";
+    public string DeviceId => _settings.DeviceId;
     public string AppVersion => VposApiClient.AppVersion;
-    public string InstallInfo => Updates() is { IsInstalled: true } ? "설치된 앱 (자동 업데이트)" : "설치되지 않은 실행본 — 자동 업데이트 없음";
+    public string InstallInfo =>
+        Updates() is { IsInstalled: true } ? "설치된 앱 (자동 업데이트)" : "설치되지 않은 실행본 — 자동 업데이트 없음";
 
-    /// <summary>탭마다 묶음 번호(청구서·터미널·결제내역·설정 순).</summary>
+    /// <summary>The group number of each tab (billing, terminal, history, settings in that order).</summary>
     public int[] TabGroups => [InvoiceTabGroup, TerminalTabGroup, HistoryTabGroup, SettingsTabGroup];
 
-    private void Say(string text, int level) => (Message, MessageLevel) = (text, level);
+    private void Say(string text, int level)
+    {
+        Message = text;
+        MessageLevel = level;
+    }
 
-    // 목록에 없는 설정 포트(pty 등)도 고를 수 있게 붙인다.
+    // A saved port that the list doesn't hold (a pty, say) is added so that it can be chosen.
     private void LoadPorts()
     {
         var keep = SelectedPort;
@@ -128,11 +138,14 @@ public partial class SettingsViewModel : ViewModelBase
         // first, so that setting the port again shows it.
         SelectedPort = null;
         Ports.Clear();
-        foreach (var p in SerialPortCatalog.List())
-            Ports.Add(new PortItem(p.PortName, p.Description is { } d ? $"{p.PortName} ({d})" : p.PortName));
-        foreach (var name in new[] { keep, _s.PortName })
+        foreach (var port in SerialPortCatalog.List())
         {
-            if (!string.IsNullOrEmpty(name) && Ports.All(p => p.Name != name))
+            var display = port.Description is { } description ? $"{port.PortName} ({description})" : port.PortName;
+            Ports.Add(new PortItem(port.PortName, display));
+        }
+        foreach (var name in new[] { keep, _settings.PortName })
+        {
+            if (!string.IsNullOrEmpty(name) && Ports.All(port => port.Name != name))
                 Ports.Add(new PortItem(name, name));
         }
         SelectedPort = keep;
@@ -142,7 +155,8 @@ public partial class SettingsViewModel : ViewModelBase
     private async Task DetectAsync()
     {
         if (IsBusy) return;
-        IsBusy = IsDetecting = true;
+        IsBusy = true;
+        IsDetecting = true;
         DetectRows.Clear();
         Say("단말기를 찾고 있어요…", 1);
         try
@@ -150,39 +164,50 @@ public partial class SettingsViewModel : ViewModelBase
             LoadPorts();
             var detector = new CatAutoDetector();
             var done = false;
-            // 진행 보고는 UI 스레드가 없으면 여러 스레드에서, 늦게도 온다: 잠그고, 끝난 뒤의 보고는 버린다.
-            var progress = new Progress<CatSweepCell>(c =>
+            // Without a UI thread, progress reports come from several threads and late: they are locked, and
+            // those after the end are dropped.
+            var progress = new Progress<CatSweepCell>(cell =>
             {
                 lock (DetectRows)
                 {
                     if (done) return;
-                    RunningBaud = c.State == CatProbeState.Probing ? c.BaudRate : RunningBaud;
-                    var row = new DetectRow(c.PortName, c.BaudRate, c.State, c.Detail);
-                    var i = DetectRows.ToList().FindIndex(r => r.PortName == c.PortName && r.BaudRate == c.BaudRate);
-                    if (i < 0) DetectRows.Add(row); else DetectRows[i] = row;
+                    RunningBaud = cell.State == CatProbeState.Probing ? cell.BaudRate : RunningBaud;
+                    var row = new DetectRow(cell.PortName, cell.BaudRate, cell.State, cell.Detail);
+                    var index = DetectRows.ToList()
+                        .FindIndex(shown => shown.PortName == cell.PortName && shown.BaudRate == cell.BaudRate);
+                    if (index < 0)
+                        DetectRows.Add(row);
+                    else
+                        DetectRows[index] = row;
                 }
             });
-            var r = await detector.SweepAsync(Ports.Select(p => p.Name).ToList(), BaudRates, progress).ConfigureAwait(true);
+            var portNames = Ports.Select(port => port.Name).ToList();
+            var sweep = await detector.SweepAsync(portNames, BaudRates, progress).ConfigureAwait(true);
             lock (DetectRows)
             {
                 done = true;
                 DetectRows.Clear();
-                foreach (var c in r.Cells) DetectRows.Add(new DetectRow(c.PortName, c.BaudRate, c.State, c.Detail));
+                foreach (var cell in sweep.Cells)
+                    DetectRows.Add(new DetectRow(cell.PortName, cell.BaudRate, cell.State, cell.Detail));
             }
-            if (r.First is { } f)
+            if (sweep.First is { } found)
             {
-                (SelectedPort, SelectedBaud) = (f.PortName, f.BaudRate);
-                Say($"{f.PortName} · {f.BaudRate:#,0}bps 에서 단말기를 찾았어요. 저장하면 이 설정으로 결제해요.", 0);
+                SelectedPort = found.PortName;
+                SelectedBaud = found.BaudRate;
+                Say($"{found.PortName} · {found.BaudRate:#,0}bps 에서 단말기를 찾았어요. 저장하면 이 설정으로 결제해요.", 0);
             }
             else
             {
-                Say(r.TimedOut ? "시간 안에 단말기를 찾지 못했어요." : "응답하는 단말기를 찾지 못했어요. 케이블과 전원을 확인해 주세요.", 2);
+                Say(sweep.TimedOut
+                    ? "시간 안에 단말기를 찾지 못했어요."
+                    : "응답하는 단말기를 찾지 못했어요. 케이블과 전원을 확인해 주세요.", 2);
             }
         }
         finally
         {
             RunningBaud = null;
-            IsBusy = IsDetecting = false;
+            IsBusy = false;
+            IsDetecting = false;
         }
     }
 
@@ -190,7 +215,7 @@ public partial class SettingsViewModel : ViewModelBase
     // request opens the port meanwhile.
     private Task<T> OnChosenTerminalAsync<T>(Func<SerialCatTerminal, Task<T>> test)
     {
-        var terminal = _s.Terminal();
+        var terminal = _settings.Terminal();
         var chosen = terminal.Options with { PortName = SelectedPort ?? "", BaudRate = SelectedBaud };
         return terminal.HoldAsync(() => test(chosen == terminal.Options ? terminal : new SerialCatTerminal(chosen)));
     }
@@ -202,12 +227,17 @@ public partial class SettingsViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            var r = await OnChosenTerminalAsync(terminal =>
+            var result = await OnChosenTerminalAsync(terminal =>
                 terminal.SendAsync(CatRequest.StatusCheck(AppendLrc), TimeSpan.FromSeconds(5))).ConfigureAwait(true);
-            if (r.IsOk && r.Response!.Matches(CatService.StatusCheck))
-                Say($"단말기가 응답했어요 — {r.Response.RejectMessage1} ({r.Response.ServiceCode} {r.Response.RejectCode})", 0);
+            if (result.IsOk && result.Response!.Matches(CatService.StatusCheck))
+            {
+                var reply = result.Response;
+                Say($"단말기가 응답했어요 — {reply.RejectMessage1} ({reply.ServiceCode} {reply.RejectCode})", 0);
+            }
             else
-                Say(r.IsOk ? $"다른 응답이 왔어요: {r.Response!.ServiceCode}" : CatWords.Describe(r.Status), 2);
+            {
+                Say(result.IsOk ? $"다른 응답이 왔어요: {result.Response!.ServiceCode}" : CatWords.Describe(result.Status), 2);
+            }
         }
         finally { IsBusy = false; }
     }
@@ -221,11 +251,16 @@ public partial class SettingsViewModel : ViewModelBase
         {
             var receipt = ReceiptComposer.Compose(new ReceiptData
             {
-                Title = "테스트 인쇄", BusinessName = AcademyName, PrintMessage = "프린터 연결 확인용 인쇄입니다.",
+                Title = "테스트 인쇄",
+                BusinessName = AcademyName,
+                PrintMessage = "프린터 연결 확인용 인쇄입니다.",
                 ApprovedAt = DateTime.Now.ToString("yyMMddHHmmss"),
             });
             var status = await OnChosenTerminalAsync(terminal => terminal.WriteRawAsync(receipt)).ConfigureAwait(true);
-            if (status == CatStatus.Ok) Say("테스트 영수증을 보냈어요.", 0); else Say(CatWords.Describe(status), 2);
+            if (status == CatStatus.Ok)
+                Say("테스트 영수증을 보냈어요.", 0);
+            else
+                Say(CatWords.Describe(status), 2);
         }
         finally { IsBusy = false; }
     }
@@ -236,11 +271,17 @@ public partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task SaveAsync()
     {
-        _s.TerminalLabel = TerminalLabel.Trim();
-        (_s.PortName, _s.BaudRate, _s.AppendLrc) = (SelectedPort ?? "", SelectedBaud, AppendLrc);
-        (_s.CardAutoPrintCopies, _s.CashAutoPrintCopies) = (CardAutoPrintCopies, CashAutoPrintCopies);
-        (_s.AutoStart, _s.UiScalePercent, _s.TabGroups, _s.QuadSplit) = (AutoStart, UiScalePercent, TabGroups, QuadSplit);
-        _s.Save();
+        _settings.TerminalLabel = TerminalLabel.Trim();
+        _settings.PortName = SelectedPort ?? "";
+        _settings.BaudRate = SelectedBaud;
+        _settings.AppendLrc = AppendLrc;
+        _settings.CardAutoPrintCopies = CardAutoPrintCopies;
+        _settings.CashAutoPrintCopies = CashAutoPrintCopies;
+        _settings.AutoStart = AutoStart;
+        _settings.UiScalePercent = UiScalePercent;
+        _settings.TabGroups = TabGroups;
+        _settings.QuadSplit = QuadSplit;
+        _settings.Save();
         AutoStartKey.Apply(AutoStart);
         SaveMessage = "저장했어요.";
         try { await _api.UpdateThisDeviceAsync().ConfigureAwait(true); }
@@ -254,9 +295,9 @@ public partial class SettingsViewModel : ViewModelBase
         IsLoadingDevices = true;
         try
         {
-            var list = await _api.GetDevicesAsync().ConfigureAwait(true);
+            var devices = await _api.GetDevicesAsync().ConfigureAwait(true);
             Devices.Clear();
-            foreach (var d in list) Devices.Add(new DeviceRow(d));
+            foreach (var device in devices) Devices.Add(new DeviceRow(device));
         }
         catch (HttpRequestException ex) { LogoutConfirmText = $"기기 목록을 불러오지 못했어요: {ex.Message}"; }
         finally { IsLoadingDevices = false; }
@@ -266,7 +307,8 @@ public partial class SettingsViewModel : ViewModelBase
     private void Logout(DeviceRow row)
     {
         PendingLogout = row;
-        LogoutConfirmText = $"「{row.UserName}」({row.StationDisplay})을 로그아웃할까요? 그 기기는 다시 로그인해야 결제할 수 있어요.";
+        LogoutConfirmText =
+            $"「{row.UserName}」({row.StationDisplay})을 로그아웃할까요? 그 기기는 다시 로그인해야 결제할 수 있어요.";
     }
 
     [RelayCommand]
@@ -274,20 +316,31 @@ public partial class SettingsViewModel : ViewModelBase
     {
         if (PendingLogout is not { } row) return;
         CancelLogout();
-        try { await _api.LogoutDeviceAsync(row.Info.VposId).ConfigureAwait(true); }
-        catch (HttpRequestException ex) { LogoutConfirmText = $"로그아웃하지 못했어요: {ex.Message}"; return; }
+        try
+        {
+            await _api.LogoutDeviceAsync(row.Info.VposId).ConfigureAwait(true);
+        }
+        catch (HttpRequestException ex)
+        {
+            LogoutConfirmText = $"로그아웃하지 못했어요: {ex.Message}";
+            return;
+        }
         await RefreshDevicesAsync().ConfigureAwait(true);
     }
 
     [RelayCommand]
-    private void CancelLogout() => (PendingLogout, LogoutConfirmText) = (null, "");
+    private void CancelLogout()
+    {
+        PendingLogout = null;
+        LogoutConfirmText = "";
+    }
 
-    private UpdateManager? Updates() => Updates(_s);
+    private UpdateManager? Updates() => Updates(_settings);
 
-    /// <summary>Velopack's manager for the feed address; the schedule in App uses it as the manual check does.</summary>
+    /// <summary>Velopack's manager for the feed address; App's schedule uses it as the manual check does.</summary>
     internal static UpdateManager? Updates(AppSettings settings)
     {
-        // 주소가 없어도 설치 여부는 알 수 있다(확인은 주소가 있을 때만 한다).
+        // Whether the copy is installed is known without an address; a check needs one.
         var feedUrl = string.IsNullOrWhiteSpace(settings.UpdateFeedUrl) ? "about:blank" : settings.UpdateFeedUrl;
         try { return new UpdateManager(feedUrl); }
         catch (Exception) { return null; }
@@ -299,26 +352,28 @@ public partial class SettingsViewModel : ViewModelBase
         IsCheckingUpdate = true;
         try
         {
-            var um = Updates();
-            if (um is not { IsInstalled: true })
+            var updates = Updates();
+            if (updates is not { IsInstalled: true })
             {
                 UpdateStatus = "설치된 앱이 아니어서 업데이트를 확인할 수 없어요.";
                 return;
             }
-            if (string.IsNullOrWhiteSpace(_s.UpdateFeedUrl))
+            if (string.IsNullOrWhiteSpace(_settings.UpdateFeedUrl))
             {
                 UpdateStatus = "설정 파일에 업데이트 주소(updateFeedUrl)가 없어요.";
                 return;
             }
-            _update = await um.CheckForUpdatesAsync().ConfigureAwait(true);
+            _update = await updates.CheckForUpdatesAsync().ConfigureAwait(true);
             if (_update is null)
             {
                 UpdateStatus = "최신 버전이에요.";
                 return;
             }
             UpdateStatus = "새 버전을 내려받고 있어요…";
-            await um.DownloadUpdatesAsync(_update).ConfigureAwait(true);
-            (IsUpdateReady, UpdateReadyText, UpdateStatus) = (true, $"v{_update.TargetFullRelease.Version} 준비됨", "");
+            await updates.DownloadUpdatesAsync(_update).ConfigureAwait(true);
+            IsUpdateReady = true;
+            UpdateReadyText = $"v{_update.TargetFullRelease.Version} 준비됨";
+            UpdateStatus = "";
         }
         catch (Exception ex) { UpdateStatus = $"업데이트를 확인하지 못했어요: {ex.Message}"; }
         finally { IsCheckingUpdate = false; }

@@ -195,7 +195,10 @@ public partial class BillingView : UserControl
         PaymentsList.ItemTemplate = new FuncDataTemplate<BillPaymentRow>((_, _) => BuildPaymentCard());
         UnpaidSummaryHost.Content = BuildUnpaidSummary();
         AddHandler(KeyDownEvent, OnViewKeyDown, RoutingStrategies.Tunnel);
-        StudentList.DoubleTapped += async (_, _) => { if (Vm is { } vm) await EnterFromSearchAsync(vm); };
+        StudentList.DoubleTapped += async (_, _) =>
+        {
+            if (Vm is { } vm) await EnterFromSearchAsync(vm);
+        };
         DataContextChanged += (_, _) => RestoreFocusAfterCommands();
     }
 
@@ -205,33 +208,42 @@ public partial class BillingView : UserControl
     {
         if (Vm is not { } vm)
             return;
-        foreach (var command in new IAsyncRelayCommand[] { vm.ConfirmCreateCommand, vm.SaveEditCommand, vm.DeleteBillCommand })
+        var commands = new IAsyncRelayCommand[] { vm.ConfirmCreateCommand, vm.SaveEditCommand, vm.DeleteBillCommand };
+        foreach (var command in commands)
         {
-            command.PropertyChanged += async (_, e) =>
+            command.PropertyChanged += async (_, change) =>
             {
-                if (e.PropertyName == nameof(IAsyncRelayCommand.IsRunning) && !command.IsRunning)
+                if (change.PropertyName == nameof(IAsyncRelayCommand.IsRunning) && !command.IsRunning)
                     await RestoreFocusAsync();
             };
         }
     }
 
     private List<Control> Descendants(Func<Control, bool> match) =>
-        this.GetVisualDescendants().OfType<Control>().Where(c => c.IsEffectivelyVisible && match(c)).ToList();
+        this.GetVisualDescendants().OfType<Control>().Where(control => control.IsEffectivelyVisible && match(control))
+            .ToList();
 
-    private List<Control> MonthCards() => Descendants(c => c is Border b && b.Classes.Contains("month"));
+    private List<Control> MonthCards() =>
+        Descendants(control => control is Border card && card.Classes.Contains("month"));
 
-    private List<Control> AmountBoxes() => Descendants(c => c is TextBox t && t.Classes.Contains("amount"));
+    private List<Control> AmountBoxes() =>
+        Descendants(control => control is TextBox box && box.Classes.Contains("amount"));
 
-    private List<Control> PaymentCards() => Descendants(c => c is Border b && b.Classes.Contains("payment"));
+    private List<Control> PaymentCards() =>
+        Descendants(control => control is Border card && card.Classes.Contains("payment"));
 
-    private List<Control> EditBoxes() => Descendants(c => c is TextBox t && (t.Classes.Contains("edit-name") || t.Classes.Contains("edit-cost")));
+    private List<Control> EditBoxes() =>
+        Descendants(control => control is TextBox box
+            && (box.Classes.Contains("edit-name") || box.Classes.Contains("edit-cost")));
 
     /// <summary>Moves focus by delta within the list; with wrap it goes round, else it stops at the ends.</summary>
     private void MoveFocus(List<Control> list, int delta, bool wrap)
     {
         if (list.Count == 0) return;
-        var i = list.IndexOf(Focused!);
-        var next = i < 0 ? 0 : wrap ? (i + delta + list.Count) % list.Count : Math.Clamp(i + delta, 0, list.Count - 1);
+        var index = list.IndexOf(Focused!);
+        var next = index < 0
+            ? 0
+            : wrap ? (index + delta + list.Count) % list.Count : Math.Clamp(index + delta, 0, list.Count - 1);
         list[next].Focus();
         list[next].BringIntoView();
         if (FocusKeyOf(list[next]) is { } key && Vm is { } vm) vm.LastFocusKey = key;
@@ -242,21 +254,22 @@ public partial class BillingView : UserControl
     private void MoveEditFocus(Control focused, int delta)
     {
         var column = focused.Classes.Contains("edit-cost") ? "edit-cost" : "edit-name";
-        MoveFocus(EditBoxes().Where(b => b.Classes.Contains(column)).ToList(), delta, false);
+        MoveFocus(EditBoxes().Where(box => box.Classes.Contains(column)).ToList(), delta, false);
     }
 
     private static EditItemRow? EditRowOf(Control focused) => focused.DataContext as EditItemRow;
 
-    private string? FocusKeyOf(Control c) => c.DataContext switch
+    private string? FocusKeyOf(Control control) => control.DataContext switch
     {
-        BillMonthRow m => "month:" + m.Key,
-        PayItemRow p => "amount:" + p.Item.Id,
-        BillPaymentRow p => "payment:" + p.Payment.Id,
-        EditItemRow e when Vm is { } vm => $"edit:{vm.EditItems.IndexOf(e)}:{(c.Classes.Contains("edit-cost") ? "cost" : "name")}",
+        BillMonthRow month => "month:" + month.Key,
+        PayItemRow item => "amount:" + item.Item.Id,
+        BillPaymentRow payment => "payment:" + payment.Payment.Id,
+        EditItemRow editRow when Vm is { } vm =>
+            $"edit:{vm.EditItems.IndexOf(editRow)}:{(control.Classes.Contains("edit-cost") ? "cost" : "name")}",
         _ => null,
     };
 
-    private Control? EditBoxByKey(string key) => EditBoxes().FirstOrDefault(b => FocusKeyOf(b) == key);
+    private Control? EditBoxByKey(string key) => EditBoxes().FirstOrDefault(box => FocusKeyOf(box) == key);
 
     private void FocusSearch()
     {
@@ -266,7 +279,7 @@ public partial class BillingView : UserControl
 
     private void FocusAmount(PayItemRow? row)
     {
-        if (AmountBoxes().FirstOrDefault(b => b.DataContext == row) is TextBox box)
+        if (AmountBoxes().FirstOrDefault(candidate => candidate.DataContext == row) is TextBox box)
         {
             box.Focus();
             box.SelectAll();
@@ -284,7 +297,8 @@ public partial class BillingView : UserControl
     }
 
     // A pane that has just opened is laid out before its controls can take focus.
-    private static Task AfterLayoutAsync() => Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Loaded).GetTask();
+    private static Task AfterLayoutAsync() =>
+        Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Loaded).GetTask();
 
     private async Task EscapeAsync(BillingViewModel vm)
     {
@@ -305,7 +319,7 @@ public partial class BillingView : UserControl
         else if (month.CanCreateInvoice) vm.CreateInvoiceCommand.Execute(month);
         else if (month.CanPay) vm.PayCommand.Execute(month);
         else return;
-        if (vm.Pane == BillingPane.Pay && vm.PayItems.FirstOrDefault(p => p.IsPayable) is { } first)
+        if (vm.Pane == BillingPane.Pay && vm.PayItems.FirstOrDefault(item => item.IsPayable) is { } first)
             vm.LastFocusKey = "amount:" + first.Item.Id;
         await AfterLayoutAsync();
         await RestoreFocusAsync();

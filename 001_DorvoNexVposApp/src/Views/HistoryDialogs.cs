@@ -8,17 +8,28 @@ using DorvoNex.Vpos.App.ViewModels;
 
 namespace DorvoNex.Vpos.App.Views;
 
-/// <summary>결제 메모 창: 이름·전화·비고와 바이트 폭 경고. 저장하면 true 로 닫힌다.</summary>
+/// <summary>
+/// The payment memo window: name, phone and comment, with warnings on their byte width. Saving closes it with true.
+/// </summary>
 public sealed class MemoWindow : Window
 {
     public MemoWindow(MemoViewModel memo)
     {
-        (Title, Width, SizeToContent, WindowStartupLocation, DataContext) = ("결제 메모", 420, SizeToContent.Height, WindowStartupLocation.CenterOwner, memo);
+        Title = "결제 메모";
+        Width = 420;
+        SizeToContent = SizeToContent.Height;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        DataContext = memo;
         var panel = new StackPanel { Margin = new Thickness(20), Spacing = 6 };
         panel.Children.Add(Field("이름", "Name", "NameWarning", true));
         panel.Children.Add(Field("전화번호", "Phone", null, false));
         panel.Children.Add(Field("비고", "Comment", "CommentWarning", true));
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        var buttons = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            HorizontalAlignment = HorizontalAlignment.Right,
+        };
         var save = new Button { Content = "저장", Classes = { "primary" }, IsDefault = true };
         save.Click += (_, _) => Close(true);
         var cancel = new Button { Content = "취소", IsCancel = true };
@@ -47,23 +58,36 @@ public sealed class MemoWindow : Window
     }
 }
 
-/// <summary>예·아니오 확인 창.</summary>
+/// <summary>A yes or no confirm window.</summary>
 public static class ConfirmWindow
 {
     public static Task<bool> AskAsync(Window owner, string text, double scale)
     {
-        var window = new Window { Title = "확인", Width = 400, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var window = new Window
+        {
+            Title = "확인",
+            Width = 400,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        };
         var yes = new Button { Content = "진행", Classes = { "danger" } };
         yes.Click += (_, _) => window.Close(true);
         var no = new Button { Content = "아니오", IsCancel = true };
         no.Click += (_, _) => window.Close(false);
         window.Content = new StackPanel
         {
-            Margin = new Thickness(20), Spacing = 14,
+            Margin = new Thickness(20),
+            Spacing = 14,
             Children =
             {
                 new TextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
-                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { yes, no } },
+                new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 8,
+                    HorizontalAlignment = HorizontalAlignment.Right,
+                    Children = { yes, no },
+                },
             },
         };
         return window.ShowAtScaleAsync(owner, scale);
@@ -78,7 +102,11 @@ public static class DialogScale
         var content = (Control)dialog.Content!;
         dialog.Content = null;
         dialog.Width *= scale;
-        dialog.Content = new LayoutTransformControl { LayoutTransform = new ScaleTransform(scale, scale), Child = content };
+        dialog.Content = new LayoutTransformControl
+        {
+            LayoutTransform = new ScaleTransform(scale, scale),
+            Child = content,
+        };
         return dialog.ShowDialog<bool>(owner);
     }
 }

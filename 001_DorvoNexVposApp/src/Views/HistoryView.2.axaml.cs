@@ -13,7 +13,7 @@ using System.Diagnostics;
 namespace DorvoNex.Vpos.App.Views;
 
 /// <summary>
-/// 왼쪽 날짜 목록의 한 줄(.idx)을 누르면 그날의 거래가 보이는 곳으로 옮긴다.
+/// A press on a line of the day list on the left (.idx) brings that day's payments into view.
 /// </summary>
 public partial class HistoryView : UserControl
 {

@@ -488,18 +488,24 @@ public partial class HistoryView : UserControl
 
     private static Panel? CreateSectionPanel() => new StackPanel { Spacing = 4 };
 
-    private static Panel? CreatePickerMonthPanel() => new UniformGrid { Columns = 4, RowSpacing = 6, ColumnSpacing = 6 };
+    private static Panel? CreatePickerMonthPanel() =>
+        new UniformGrid { Columns = 4, RowSpacing = 6, ColumnSpacing = 6 };
 
     /// <summary>One month of the picker; a click shows that month and closes the picker.</summary>
     private Control CreatePickerMonthItem()
     {
-        var button = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
+        var button = new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+        };
         button.Bind(ContentControl.ContentProperty, new Binding("Label"));
         button.Bind(IsEnabledProperty, new Binding("IsEnabled"));
         button.BindClass("primary", new Binding("IsCurrent"), null!);
         button.Click += async (_, _) =>
         {
-            if (button.DataContext is PickerMonth m && DataContext is HistoryViewModel vm) await vm.PickMonthAsync(m);
+            if (button.DataContext is PickerMonth picked && DataContext is HistoryViewModel vm)
+                await vm.PickMonthAsync(picked);
         };
         button.AddHandler(Button.ClickEvent, OnPickerMonthClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         return button;
@@ -522,7 +528,8 @@ public partial class HistoryView : UserControl
     private void ShowSection(HistorySection section)
     {
         var scroller = this.FindControl<ScrollViewer>("Scroller")!;
-        var head = scroller.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("section-head") && b.DataContext == section);
+        var head = scroller.GetVisualDescendants().OfType<Border>()
+            .FirstOrDefault(border => border.Classes.Contains("section-head") && border.DataContext == section);
         if (head?.TranslatePoint(default, (Visual)scroller.Content!) is { } top) scroller.Offset = new Vector(0, top.Y);
     }
 
@@ -531,30 +538,41 @@ public partial class HistoryView : UserControl
     protected override void OnLoaded(RoutedEventArgs e)
     {
         base.OnLoaded(e);
-        if (DataContext is not HistoryViewModel vm || this.FindControl<ScrollViewer>("Scroller") is not { } scroller) return;
+        if (DataContext is not HistoryViewModel vm || this.FindControl<ScrollViewer>("Scroller") is not { } scroller)
+            return;
         var sticky = this.FindControl<Border>("StickyHeader")!;
-        scroller.SizeChanged += (_, a) => this.FindControl<Border>("BottomSpacer")!.Height = a.NewSize.Height * 0.6;
+        scroller.SizeChanged += (_, size) =>
+            this.FindControl<Border>("BottomSpacer")!.Height = size.NewSize.Height * 0.6;
         scroller.ScrollChanged += (_, _) =>
         {
-            var heads = scroller.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("section-head") && !b.Classes.Contains("sticky"));
-            var above = heads.LastOrDefault(h => h.TranslatePoint(default, (Visual)scroller.Content!)?.Y < scroller.Offset.Y);
+            var heads = scroller.GetVisualDescendants().OfType<Border>()
+                .Where(border => border.Classes.Contains("section-head") && !border.Classes.Contains("sticky"));
+            var above = heads.LastOrDefault(head =>
+                head.TranslatePoint(default, (Visual)scroller.Content!)?.Y < scroller.Offset.Y);
             vm.StickyTitle = (above?.DataContext as HistorySection)?.Title ?? "";
             sticky.IsVisible = above is not null;
         };
-        vm.PropertyChanged += (_, a) =>
+        vm.PropertyChanged += (_, change) =>
         {
-            if (a.PropertyName != nameof(HistoryViewModel.SelectedRow) || vm.SelectedRow is not { } row) return;
-            scroller.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("hrow") && b.DataContext == row)?.BringIntoView();
+            if (change.PropertyName != nameof(HistoryViewModel.SelectedRow) || vm.SelectedRow is not { } row) return;
+            scroller.GetVisualDescendants().OfType<Border>()
+                .FirstOrDefault(border => border.Classes.Contains("hrow") && border.DataContext == row)
+                ?.BringIntoView();
         };
-        if (this.FindControl<Button>("MonthButton")?.Flyout is Flyout picker) picker.Opening += (_, _) => vm.FillPicker();
-        KeyDown += (_, k) =>
+        var monthButton = this.FindControl<Button>("MonthButton");
+        if (monthButton?.Flyout is Flyout picker) picker.Opening += (_, _) => vm.FillPicker();
+        KeyDown += (_, keys) =>
         {
-            if (k.Key == Key.Escape && vm.CanAbort) vm.AbortCommand.Execute(null);
-            else if (k.Key == Key.M && !vm.IsBusy) this.FindControl<Button>("MonthButton")?.Flyout?.ShowAt(this.FindControl<Button>("MonthButton")!);
-            else return;
-            k.Handled = true;
+            if (keys.Key == Key.Escape && vm.CanAbort)
+                vm.AbortCommand.Execute(null);
+            else if (keys.Key == Key.M && !vm.IsBusy)
+                monthButton?.Flyout?.ShowAt(monthButton);
+            else
+                return;
+            keys.Handled = true;
         };
-        vm.ShowMemo = memo => new MemoWindow(memo).ShowAtScaleAsync((Window)TopLevel.GetTopLevel(this)!, vm.UiScale);
+        vm.ShowMemo = memo =>
+            new MemoWindow(memo).ShowAtScaleAsync((Window)TopLevel.GetTopLevel(this)!, vm.UiScale);
         vm.Confirm = text => ConfirmWindow.AskAsync((Window)TopLevel.GetTopLevel(this)!, text, vm.UiScale);
         _ = vm.LoadAsync();
     }

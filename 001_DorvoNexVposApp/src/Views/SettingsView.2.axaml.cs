@@ -21,10 +21,15 @@ namespace DorvoNex.Vpos.App.Views {
                 var chip = new Border { Padding = new Thickness(8, 2), CornerRadius = new CornerRadius(6) };
                 chip.Classes.Add("badge");
                 var running = new MultiBinding {
-                    Converter = new global::Avalonia.Data.Converters.FuncMultiValueConverter<object?, bool>(v => v.Distinct().Count() == 1),
+                    Converter = new global::Avalonia.Data.Converters.FuncMultiValueConverter<object?, bool>(
+                        speeds => speeds.Distinct().Count() == 1),
                     Bindings = {
                         new Binding(),
-                        new Binding("DataContext.RunningBaud") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } },
+                        new Binding("DataContext.RunningBaud") {
+                            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) {
+                                AncestorType = typeof(UserControl),
+                            },
+                        },
                     },
                 };
                 chip.BindClass("running", running, null!);

@@ -18,7 +18,8 @@ public partial class SettingsView : UserControl
     /// <summary>The inner padding and small spacing of the page, and the size of its small text.</summary>
     public const double ScrollPad = 12;
 
-    private static readonly string[] Sections = ["SecThis", "SecTerminal", "SecAdvanced", "SecDisplay", "SecDevices", "SecAbout"];
+    private static readonly string[] Sections =
+        ["SecThis", "SecTerminal", "SecAdvanced", "SecDisplay", "SecDevices", "SecAbout"];
 
     public SettingsView()
     {
@@ -29,10 +30,10 @@ public partial class SettingsView : UserControl
     {
         PopulateLayout(null, this);
         string[] navs = ["NavThis", "NavTerminal", "NavAdvanced", "NavDisplay", "NavDevices", "NavAbout"];
-        for (var i = 0; i < navs.Length; i++)
+        for (var index = 0; index < navs.Length; index++)
         {
-            var section = Sections[i];
-            this.FindControl<Button>(navs[i])!.Click += (_, _) => ShowSection(section);
+            var section = Sections[index];
+            this.FindControl<Button>(navs[index])!.Click += (_, _) => ShowSection(section);
         }
         var scroller = this.FindControl<ScrollViewer>("Scroller")!;
         // The spacer lets the last sections scroll up to the top too.
@@ -49,7 +50,7 @@ public partial class SettingsView : UserControl
             scroller.Offset = new Vector(0, Math.Max(0, top.Y - ScrollPad));
     }
 
-    // Ctrl+S 저장, Ctrl+↑/↓ 섹션 이동, Esc 이전 탭.
+    // Ctrl+S saves, Ctrl+Up or Down moves between sections, Esc goes back to the tab before.
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
@@ -58,9 +59,10 @@ public partial class SettingsView : UserControl
         else if (ctrl && e.Key is Key.Up or Key.Down)
         {
             var scroller = this.FindControl<ScrollViewer>("Scroller")!;
-            var visible = Sections.Where(n => this.FindControl<Control>(n)!.IsVisible).ToList();
-            var current = visible.FindLastIndex(n =>
-                this.FindControl<Control>(n)!.TranslatePoint(default, (Visual)scroller.Content!)?.Y <= scroller.Offset.Y + ScrollPad * 2);
+            var visible = Sections.Where(name => this.FindControl<Control>(name)!.IsVisible).ToList();
+            var current = visible.FindLastIndex(name =>
+                this.FindControl<Control>(name)!.TranslatePoint(default, (Visual)scroller.Content!)?.Y
+                    <= scroller.Offset.Y + ScrollPad * 2);
             ShowSection(visible[Math.Clamp(current + (e.Key == Key.Up ? -1 : 1), 0, visible.Count - 1)]);
         }
         else if (e.Key == Key.Escape && TopLevel.GetTopLevel(this) is MainWindow main)

@@ -13,8 +13,9 @@ using DorvoNex.Vpos.App.ViewModels;
 namespace DorvoNex.Vpos.App.Views;
 
 /// <summary>
-/// 터미널 탭: 사업자마다 한 줄, 키패드로 금액을 넣고 카드·현금영수증을 단말기로 승인받는다.
-/// 숫자·Backspace 는 대상 줄의 금액, ↑/↓ 대상 줄, Enter 결제, Esc 중단.
+/// The terminal tab: one line for each business; amounts are typed on the keypad and card payments and cash
+/// receipts approved on the terminal. Digits and Backspace edit the target line's amount, Up and Down choose the
+/// target line, Enter pays and Esc stops.
 /// </summary>
 public partial class TerminalView : UserControl, IServiceProvider, IRootObjectProvider
 {
@@ -98,7 +99,8 @@ public partial class TerminalView : UserControl, IServiceProvider, IRootObjectPr
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         // Ctrl/Alt keys belong to the window (Ctrl+1~4 tabs), not to the amount.
-        if (DataContext is not TerminalViewModel vm || (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Alt)) != 0) return;
+        var windowKeys = KeyModifiers.Control | KeyModifiers.Alt;
+        if (DataContext is not TerminalViewModel vm || (e.KeyModifiers & windowKeys) != 0) return;
         var inText = e.Source is TextBox;
         if (e.Key is >= Key.D0 and <= Key.D9 && !inText) vm.TypeDigit(e.Key - Key.D0);
         else if (e.Key is >= Key.NumPad0 and <= Key.NumPad9 && !inText) vm.TypeDigit(e.Key - Key.NumPad0);
