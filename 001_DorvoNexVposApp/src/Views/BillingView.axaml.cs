@@ -334,8 +334,9 @@ public partial class BillingView : UserControl
                 await vm.ConfirmPayCommand.ExecuteAsync(null);
                 break;
             case BillingPane.Edit when focused is TextBox:
+                // The save command's end already gives the focus back (RestoreFocusAfterCommands).
                 await vm.SaveEditCommand.ExecuteAsync(null);
-                break;
+                return true;
             case BillingPane.History when focused.DataContext is BillPaymentRow row:
                 vm.DetailPaymentCommand.Execute(row);
                 return true;
