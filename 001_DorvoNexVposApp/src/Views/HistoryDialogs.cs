@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using DorvoNex.Vpos.App.Services;
 using DorvoNex.Vpos.App.ViewModels;
 
@@ -38,6 +39,8 @@ public sealed class MemoWindow : Window
         buttons.Children.Add(cancel);
         panel.Children.Add(buttons);
         Content = panel;
+        // The name box takes the keyboard when the window opens.
+        Opened += (_, _) => this.FindDescendantOfType<TextBox>()?.Focus();
     }
 
     private static Control Field(string label, string path, string? warning, bool hangul)

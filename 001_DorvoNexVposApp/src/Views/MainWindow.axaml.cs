@@ -100,6 +100,8 @@ public partial class MainWindow : Window
         if (tabs.SequenceEqual(_open)) return;
         _before = _open;
         _open = tabs;
+        // A tab change shows its screens anew, so a screen that takes the keyboard when shown takes it.
+        TabHost.Children.Clear();
         ApplyLayout();
     }
 
@@ -113,7 +115,9 @@ public partial class MainWindow : Window
         var quad = Vm?.Settings?.QuadSplit == true && _open.Count >= 3;
         var columns = quad ? 2 : _open.Count;
         var rows = quad ? 2 : 1;
-        TabHost.Children.Clear();
+        // Screens that stay open stay in the grid, so the control that has the keyboard keeps it.
+        var openViews = _open.Select(tab => _views[tab]).ToList();
+        TabHost.Children.RemoveAll(TabHost.Children.Where(child => !openViews.Contains(child)).ToList());
         TabHost.ColumnDefinitions.Clear();
         TabHost.RowDefinitions.Clear();
         for (var column = 0; column < columns; column++)
@@ -131,7 +135,7 @@ public partial class MainWindow : Window
             if (_views[_open[cell]] is not { } view) continue; // There are no tab screens before sign-in.
             Grid.SetColumn(view, cell % columns * 2);
             Grid.SetRow(view, cell / columns * 2);
-            TabHost.Children.Add(view);
+            if (!TabHost.Children.Contains(view)) TabHost.Children.Add(view);
         }
         for (var column = 1; column < columns; column++)
             TabHost.Children.Add(Splitter(column * 2 - 1, null, rows * 2 - 1));
