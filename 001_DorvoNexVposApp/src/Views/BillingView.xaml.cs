@@ -159,11 +159,10 @@ public partial class BillingView : UserControl
                 // Buttons are skipped so Enter reaches them unhandled.
                 if (inPane && !onButton)
                 {
-                    // Enter is marked handled only when the pane reports it acted on the key.
-                    if (await EnterInPaneAsync(vm, focused!))
-                    {
-                        e.Handled = true;
-                    }
+                    // Enter is marked handled before the pane's first await. A pane that doesn't act on
+                    // the key answers false at once, before routing goes on, and so leaves it unhandled.
+                    e.Handled = true;
+                    e.Handled = await EnterInPaneAsync(vm, focused!);
                 }
 
                 return;
