@@ -153,9 +153,11 @@ public sealed class CatAutoDetector
             }
             else
             {
-                // On timeout the probes are cancelled but not awaited. Marking everything from
-                // index 0 turns in-flight Probing cells into Skipped.
+                // On timeout the probes are cancelled and awaited, so no probe still writes the cells,
+                // found or first while the result is read. Any cell still unmarked becomes Skipped.
                 budget.Cancel();
+                await all.ConfigureAwait(false);
+                budget.Dispose();
                 timedOut = true;
                 for (int pi = 0; pi < ports.Length; pi++) FillSkipped(pi, 0);
             }
