@@ -16,4 +16,4 @@ dotnet stubs/VposServer/bin/Debug/net10.0/VposServer.dll --urls http://127.0.0.1
 settings="$dir/config/DorvoNexVpos/settings.json"
 [ -f "$settings" ] || printf '{ "serverUrl": "http://127.0.0.1:5080", "portName": "%s" }\n' "$dir/ttyVPOS" >"$settings"
 echo "run folder: $dir (receipts: $dir/printed.bin, iconv -f euc-kr to read)"
-XDG_CONFIG_HOME="$dir/config" dotnet 001_DorvoNexVposApp/bin/Debug/net10.0/DorvoNexVposApp.dll
+XDG_CONFIG_HOME="$dir/config" dotnet DorvoNexVposApp/bin/Debug/net10.0/DorvoNexVposApp.dll
