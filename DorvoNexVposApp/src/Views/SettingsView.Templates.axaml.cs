@@ -10,14 +10,14 @@ namespace DorvoNex.Vpos.App.Views {
     
     public partial class SettingsView : global::Avalonia.Controls.UserControl {
         
-        private partial class XamlClosure_4 {
+        private static class ItemTemplates {
 
             /// <summary>Panel of the running speed row: the speeds side by side.</summary>
-            public static object Build_1(global::System.IServiceProvider param) =>
+            public static Panel BuildBaudRatesPanel(IServiceProvider serviceProvider) =>
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
 
             /// <summary>One speed of the running row; it is marked while the sweep probes at that speed.</summary>
-            public static object Build_2(global::System.IServiceProvider param) {
+            public static Control BuildBaudRateChip(IServiceProvider serviceProvider) {
                 var chip = new Border { Padding = new Thickness(8, 2), CornerRadius = new CornerRadius(6) };
                 chip.Classes.Add("badge");
                 var running = new MultiBinding {
@@ -40,10 +40,10 @@ namespace DorvoNex.Vpos.App.Views {
             }
 
             /// <summary>Panel of the detection rows: one under another.</summary>
-            public static object Build_3(global::System.IServiceProvider param) => new StackPanel { Spacing = 2 };
+            public static Panel BuildDetectRowsPanel(IServiceProvider serviceProvider) => new StackPanel { Spacing = 2 };
 
             /// <summary>One port × speed cell of the sweep, with its state.</summary>
-            public static object Build_4(global::System.IServiceProvider param) {
+            public static Control BuildDetectRow(IServiceProvider serviceProvider) {
                 var text = new TextBlock { FontSize = SettingsView.ScrollPad };
                 text.Classes.Add("desc");
                 text.Bind(TextBlock.TextProperty, new Binding("Display"));
@@ -51,13 +51,13 @@ namespace DorvoNex.Vpos.App.Views {
             }
 
             /// <summary>Panel of the device list: one card under another.</summary>
-            public static object Build_7(global::System.IServiceProvider param) => new StackPanel { Spacing = 8 };
+            public static Panel BuildDevicesPanel(IServiceProvider serviceProvider) => new StackPanel { Spacing = 8 };
             
             /// <summary>
-            /// Builds one settings row: a status dot, the user, station and summary in the middle
+            /// Builds one device row: a status dot, the user, station and summary in the middle
             /// column, and a logout button in the last.
             /// </summary>
-            public static object Build_8(global::System.IServiceProvider param) {
+            public static Control BuildDeviceRow(IServiceProvider serviceProvider) {
                 var card = new Border {
                     Padding = new Thickness(14, SettingsView.ScrollPad, 14, SettingsView.ScrollPad)
                 };

@@ -214,8 +214,8 @@ public partial class SettingsView : UserControl
         // int, so it matches only int items.
         var runningList = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_4.Build_1(serviceProvider!)),
-            ItemTemplate = new FuncDataTemplate<int>((_, _) => (Control)XamlClosure_4.Build_2(serviceProvider!)),
+            ItemsPanel = new FuncTemplate<Panel>(() => ItemTemplates.BuildBaudRatesPanel(serviceProvider!)),
+            ItemTemplate = new FuncDataTemplate<int>((_, _) => ItemTemplates.BuildBaudRateChip(serviceProvider!)),
         };
         Grid.SetColumn(runningList, 1);
         runningList.Bind(ItemsControl.ItemsSourceProperty, new Binding("BaudRates"));
@@ -225,8 +225,8 @@ public partial class SettingsView : UserControl
         // The template is typed for DetectRow, so only DetectRow items in DetectRows use it.
         var detectList = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_4.Build_3(serviceProvider!)),
-            ItemTemplate = new FuncDataTemplate<DetectRow>((_, _) => (Control)XamlClosure_4.Build_4(serviceProvider!)),
+            ItemsPanel = new FuncTemplate<Panel>(() => ItemTemplates.BuildDetectRowsPanel(serviceProvider!)),
+            ItemTemplate = new FuncDataTemplate<DetectRow>((_, _) => ItemTemplates.BuildDetectRow(serviceProvider!)),
         };
         detectList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DetectRows"));
         detectPanel.Children.Add(detectList);
@@ -470,8 +470,8 @@ public partial class SettingsView : UserControl
 
         var devicesList = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_4.Build_7(serviceProvider!)),
-            ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => (Control)XamlClosure_4.Build_8(serviceProvider!)),
+            ItemsPanel = new FuncTemplate<Panel>(() => ItemTemplates.BuildDevicesPanel(serviceProvider!)),
+            ItemTemplate = new FuncDataTemplate<DeviceRow>((_, _) => ItemTemplates.BuildDeviceRow(serviceProvider!)),
         };
         devicesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Devices"));
         secDevices.Children.Add(devicesList);

@@ -13,17 +13,18 @@ namespace DorvoNex.Vpos.App.Views;
 
 public partial class TerminalView : UserControl
 {
-    private partial class XamlClosure_5
+    private static class ItemTemplates
     {
         /// <summary>
         /// Builds one batch line; the bindings resolve against each item's data context, so the
         /// item must expose Key, Title, StatusText, AmountText and the flag properties used here.
         /// </summary>
-        public static object Build_2(global::System.IServiceProvider param)
+        public static Control BuildLine(IServiceProvider serviceProvider)
         {
             // The root can be null when no root provider is supplied; the line still builds, but
             // with no press handler and no themed brushes.
-            var root = (param.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as TerminalView;
+            var root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject
+                as TerminalView;
 
             var line = new Border();
             line.Classes.Add("bline");
@@ -139,7 +140,7 @@ public partial class TerminalView : UserControl
             return line;
         }
 
-        public static object Build_3(global::System.IServiceProvider param)
+        public static Panel BuildLinesPanel(IServiceProvider serviceProvider)
         {
             // One row with no column count set, so each child gets an equal share of the width.
             return new UniformGrid

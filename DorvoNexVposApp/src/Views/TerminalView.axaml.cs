@@ -42,8 +42,8 @@ public partial class TerminalView : UserControl, IServiceProvider, IRootObjectPr
 
         var lines = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_5.Build_3(this)),
-            ItemTemplate = new FuncDataTemplate<BatchLine>((_, _) => (Control)XamlClosure_5.Build_2(this)),
+            ItemsPanel = new FuncTemplate<Panel>(() => ItemTemplates.BuildLinesPanel(this)),
+            ItemTemplate = new FuncDataTemplate<BatchLine>((_, _) => ItemTemplates.BuildLine(this)),
             Margin = new Thickness(0, 8),
         };
         lines.Bind(ItemsControl.ItemsSourceProperty, new Binding("Lines"));
