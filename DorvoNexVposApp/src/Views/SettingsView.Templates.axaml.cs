@@ -44,7 +44,7 @@ namespace DorvoNex.Vpos.App.Views {
 
             /// <summary>One port × speed cell of the sweep, with its state.</summary>
             public static Control BuildDetectRow(IServiceProvider serviceProvider) {
-                var text = new TextBlock { FontSize = SettingsView.ScrollPad };
+                var text = new TextBlock { FontSize = 12 };
                 text.Classes.Add("desc");
                 text.Bind(TextBlock.TextProperty, new Binding("Display"));
                 return text;
@@ -59,7 +59,7 @@ namespace DorvoNex.Vpos.App.Views {
             /// </summary>
             public static Control BuildDeviceRow(IServiceProvider serviceProvider) {
                 var card = new Border {
-                    Padding = new Thickness(14, SettingsView.ScrollPad, 14, SettingsView.ScrollPad)
+                    Padding = new Thickness(14, 12, 14, 12)
                 };
                 card.Classes.Add("card");
 
@@ -67,7 +67,7 @@ namespace DorvoNex.Vpos.App.Views {
                 // dot and the button.
                 var grid = new Grid {
                     ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
-                    ColumnSpacing = SettingsView.ScrollPad
+                    ColumnSpacing = 12
                 };
                 card.Child = grid;
 
@@ -128,7 +128,7 @@ namespace DorvoNex.Vpos.App.Views {
                 station.Bind(TextBlock.ForegroundProperty, station.GetResourceObservable("Ink3Brush"));
 
                 var summary = new TextBlock {
-                    FontSize = SettingsView.ScrollPad
+                    FontSize = 12
                 };
                 summary.Classes.Add("note");
                 info.Children.Add(summary);

@@ -15,8 +15,8 @@ namespace DorvoNex.Vpos.App.Views;
 
 public partial class SettingsView : UserControl
 {
-    /// <summary>The inner padding and small spacing of the page, and the size of its small text.</summary>
-    public const double ScrollPad = 12;
+    /// <summary>The room kept above a section that is scrolled to the top.</summary>
+    private const double ScrollPad = 12;
 
     private static readonly string[] Sections =
         ["SecThis", "SecTerminal", "SecAdvanced", "SecDisplay", "SecDevices", "SecAbout"];
@@ -100,7 +100,7 @@ public partial class SettingsView : UserControl
 
         var saveMessage = new TextBlock
         {
-            FontSize = ScrollPad,
+            FontSize = 12,
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
         };
@@ -344,7 +344,7 @@ public partial class SettingsView : UserControl
         secDisplay.Children.Add(TextOf("h2", "화면"));
         secDisplay.Children.Add(TextOf("label", "UI 배율"));
 
-        var scaleRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), ColumnSpacing = ScrollPad };
+        var scaleRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), ColumnSpacing = 12 };
         // The range is 80–200 in steps of 5, which gives 25 positions. Snapping moves a value like
         // 137 to 135. LargeChange moves 100 to 125.
         var scaleSlider = new Slider
@@ -483,7 +483,7 @@ public partial class SettingsView : UserControl
         var secAbout = Section(names, "SecAbout", 10);
         secAbout.Children.Add(TextOf("h2", "앱 정보 · 업데이트"));
 
-        var aboutCard = new Border { Padding = new Thickness(ScrollPad, ScrollPad, ScrollPad, ScrollPad) };
+        var aboutCard = new Border { Padding = new Thickness(12) };
         aboutCard.Classes.Add("card");
         var aboutPanel = new StackPanel { Spacing = 8 };
         aboutCard.Child = aboutPanel;
