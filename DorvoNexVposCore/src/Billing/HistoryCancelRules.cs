@@ -24,7 +24,7 @@ public static class HistoryCancelRules
     /// has an approval number and is not one of the hand-written codes 1824 or 1825.
     /// </summary>
     public static bool FallbackDirectCanCancel(
-        System.DateTime? cancelledAt,
+        DateTime? cancelledAt,
         string approvalNo,
         string codePayCode) =>
         cancelledAt is null

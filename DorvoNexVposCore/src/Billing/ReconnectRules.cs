@@ -29,7 +29,7 @@ public static class ReconnectRules
             return next > max ? max : next;
         }
         if (reset) return TimeSpan.FromSeconds(1);
-        var max = TimeSpan.FromSeconds(60);
+        var max = TimeSpan.FromSeconds(MaxDelaySeconds);
         // A zero or negative current value restarts at 1 second, because doubling it would never
         // grow.
         if (current <= TimeSpan.Zero) return TimeSpan.FromSeconds(1);

@@ -94,7 +94,7 @@ public static class CatRequest
         // The cancel reason goes out as the enum's integer value in decimal; AskOnTerminal sends an
         // empty field instead of "0".
         var reasonText = reason == CashCancelReason.AskOnTerminal ? "" : ((int)reason).ToString();
-        var w = new FieldWriter(CatService.CashCancel)
+        return new FieldWriter(CatService.CashCancel)
             .Add(TaxpointCode(type))
             .Add("@")
             .Add(customerId ?? "")
@@ -104,21 +104,20 @@ public static class CatRequest
             .Add(reasonText) // 취소사유 번호(AskOnTerminal이면 빈값)
             .Add(approvalDate) // 원거래 승인일자
             .Add(approvalNo) // 원거래 승인번호
-            .Add(cat);
-        return w.Build(appendLrc);
+            .Add(cat)
+            .Build(appendLrc);
     }
 
     // D5 상태조회: 서비스코드만 보낸다(기본은 LRC 없음).
     public static byte[] StatusCheck(bool appendLrc = false)
     {
-        var w = new FieldWriter(CatService.StatusCheck);
-        return w.Build(appendLrc);
+        return new FieldWriter(CatService.StatusCheck).Build(appendLrc);
     }
 
     private static string TaxpointCode(TaxpointType t) => t switch
     {
         TaxpointType.Consumer => "01",
-        TaxpointType.Business => CatRequest.PayVersionIntegrated,
+        TaxpointType.Business => "02",
         TaxpointType.Voluntary => "03",
         _ => "", // AskOnTerminal: 공백(단말에서 입력 받음)
     };

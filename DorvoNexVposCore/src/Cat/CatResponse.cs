@@ -33,9 +33,9 @@ public sealed class CatResponse
     public string ServiceCode => Slot(0);
 
     // 현금영수증 응답(D3 승인, D4 취소).
-    public bool IsCashService => Matches("D3", "D4");
+    public bool IsCashService => Matches(CatService.CashApproval, CatService.CashCancel);
 
-    public bool IsPayProService => Matches("F3", "F4");
+    public bool IsPayProService => Matches(CatService.PayProApproval, CatService.PayProCancel);
 
     // 페이프로 전표의 CATID 칸 — 10자리 숫자인 칸(17, 아니면 16)을 찾는다. 못 찾으면 -1.
     private int PayProCatSlot => IsPayProService
@@ -68,7 +68,7 @@ public sealed class CatResponse
 
     // 무카드 승인(D1) 응답에서 INDEX[2] 는 취소번호이다.
     public string CardlessCancelNo =>
-        IsApproved && Matches("D1") ? Slot(2) : string.Empty;
+        IsApproved && Matches(CatService.CreditApproval) ? Slot(2) : string.Empty;
     public string RejectMessage2 => Slot(3);
     public string ApprovedAt => Slot(4);
     public string TotalAmount => Slot(5);
@@ -159,11 +159,10 @@ public sealed class CatResponse
             slots.RemoveAt(slots.Count - 1); // 마지막 빈 슬롯 제거
         }
 
-        var arr = slots.ToArray();
-        // The length works out to etx + 2, so Raw runs from STX through ETX inclusive; for stx=0
-        // and etx=5 that is 7 bytes.
-        var raw = received.Slice(stx, stx + 1 + etx + 1 - stx).ToArray(); // STX … ETX (LRC 제외)
-        return new CatResponse(arr, raw);
+        // etx counts the bytes between STX and ETX, so Raw runs from STX through ETX inclusive in
+        // etx + 2 bytes; for etx=5 that is 7 bytes.
+        var raw = received.Slice(stx, etx + 2).ToArray(); // STX … ETX (LRC 제외)
+        return new CatResponse(slots.ToArray(), raw);
     }
 
 }

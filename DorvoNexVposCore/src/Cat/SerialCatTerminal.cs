@@ -60,7 +60,7 @@ public sealed class SerialCatTerminal : ICatTerminal
         {
             // This covers cancellation before the work starts; cancellation during the exchange
             // comes back from SendCore as PosAborted.
-            return new CatResult(CatStatus.Cancelled, null, frame, Array.Empty<byte>(), $"호출자 취소");
+            return new CatResult(CatStatus.Cancelled, null, frame, Array.Empty<byte>(), "호출자 취소");
         }
         finally
         {
@@ -113,7 +113,7 @@ public sealed class SerialCatTerminal : ICatTerminal
         }
         catch (Exception ex)
         {
-            return new CatResult(CatStatus.PortOpenError, null, frame, Array.Empty<byte>(), $"{ex.Message}");
+            return new CatResult(CatStatus.PortOpenError, null, frame, Array.Empty<byte>(), ex.Message);
         }
 
         try
@@ -134,23 +134,23 @@ public sealed class SerialCatTerminal : ICatTerminal
                 WriteEot(sp);
                 Drain(sp, Options.AbortGrace);
                 return new CatResult(CatStatus.PosAborted, null, frame, Array.Empty<byte>(),
-                    $"이쪽에서 거래를 중단했습니다(EOT 전송).");
+                    "이쪽에서 거래를 중단했습니다(EOT 전송).");
             }
             if (ackByte is null)
             {
                 return new CatResult(CatStatus.AckTimeout, null, frame, Array.Empty<byte>(),
-                    $"ACK 없음 — 단말이 직전 화면에 붙잡혀 있을 수 있습니다. 단말 화면을 비운 뒤 다시 시도하세요.");
+                    "ACK 없음 — 단말이 직전 화면에 붙잡혀 있을 수 있습니다. 단말 화면을 비운 뒤 다시 시도하세요.");
             }
             if (ackByte == Nak)
             {
-                return new CatResult(CatStatus.Nak, null, frame, new[] { (byte)0x15 },
-                    $"NAK — 단말이 전문을 «듣고 거부»했습니다(형식 불일치).");
+                return new CatResult(CatStatus.Nak, null, frame, new[] { Nak },
+                    "NAK — 단말이 전문을 «듣고 거부»했습니다(형식 불일치).");
             }
             if (ackByte == Eot)
             {
                 // 단말에서 거래가 종료(취소)되었다.
                 return new CatResult(CatStatus.TerminalAborted, null, frame, new[] { Eot },
-                    $"단말에서 거래가 종료(취소)되었습니다.");
+                    "단말에서 거래가 종료(취소)되었습니다.");
             }
 
             // ACK 가 아닌 첫 바이트는 응답의 일부로 둔다.
@@ -182,9 +182,9 @@ public sealed class SerialCatTerminal : ICatTerminal
                 {
                     return abortSent
                         ? new CatResult(CatStatus.PosAborted, null, frame, new[] { Eot },
-                            $"이쪽에서 거래를 중단했습니다(단말이 EOT 로 확인).")
+                            "이쪽에서 거래를 중단했습니다(단말이 EOT 로 확인).")
                         : new CatResult(CatStatus.TerminalAborted, null, frame, new[] { Eot },
-                            $"단말에서 거래가 종료(취소)되었습니다.");
+                            "단말에서 거래가 종료(취소)되었습니다.");
                 }
                 buffer.Add((byte)next);
                 // Stopping at ETX means a trailing LRC byte is never read; Parse does not need it.
@@ -195,8 +195,8 @@ public sealed class SerialCatTerminal : ICatTerminal
             {
                 return abortSent
                     ? new CatResult(CatStatus.PosAborted, null, frame, Array.Empty<byte>(),
-                        $"이쪽에서 거래를 중단했습니다(EOT 전송).")
-                    : new CatResult(CatStatus.ResponseTimeout, null, frame, Array.Empty<byte>(), $"응답 전문 없음(타임아웃)");
+                        "이쪽에서 거래를 중단했습니다(EOT 전송).")
+                    : new CatResult(CatStatus.ResponseTimeout, null, frame, Array.Empty<byte>(), "응답 전문 없음(타임아웃)");
             }
 
             var received = buffer.ToArray();
@@ -205,8 +205,8 @@ public sealed class SerialCatTerminal : ICatTerminal
             {
                 return abortSent
                     ? new CatResult(CatStatus.PosAborted, null, frame, received,
-                        $"이쪽에서 거래를 중단했습니다(EOT 전송, 불완전한 바이트 수신).")
-                    : new CatResult(CatStatus.ResponseTimeout, null, frame, received, $"STX/ETX 를 찾지 못함");
+                        "이쪽에서 거래를 중단했습니다(EOT 전송, 불완전한 바이트 수신).")
+                    : new CatResult(CatStatus.ResponseTimeout, null, frame, received, "STX/ETX 를 찾지 못함");
             }
 
             // 응답을 받았음을 ACK 로 알린다.

@@ -19,10 +19,10 @@ public sealed class EscPosBuilder
     public EscPosBuilder Raw(params byte[] bytes) { _buf.AddRange(bytes); return this; }
 
     /// <summary>이하 출력을 2배 크기로</summary>
-    public EscPosBuilder DoubleSize() => Raw(0x1B, 0x21, (byte)LineWidth);
+    public EscPosBuilder DoubleSize() => Raw(ESC, 0x21, 0x30);
 
     /// <summary>일반 크기로 되돌리기</summary>
-    public EscPosBuilder NormalSize() => Raw(0x1B, 0x21, 0x00);
+    public EscPosBuilder NormalSize() => Raw(ESC, 0x21, 0x00);
 
     /// <summary>텍스트 한 줄 + 줄바꿈 — 한글 인코딩 바이트</summary>
     public EscPosBuilder Line(string? text = null) { _buf.AddRange(KoreanText.GetBytes(text ?? string.Empty)); _buf.Add(LF); return this; }
@@ -55,7 +55,7 @@ public sealed class EscPosBuilder
     }
 
     /// <summary>ESC i — 용지 절단</summary>
-    public EscPosBuilder Cut() => Raw(0x1B, 0x69);
+    public EscPosBuilder Cut() => Raw(ESC, 0x69);
 
     /// <summary>합성 결과 바이트 배열 반환</summary>
     public byte[] Build() => _buf.ToArray();

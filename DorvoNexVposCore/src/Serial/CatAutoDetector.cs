@@ -34,7 +34,7 @@ public sealed class CatAutoDetector
         CatResult result = await terminal.SendAsync(CatRequest.StatusCheck(), ProbeTimeout, ct).ConfigureAwait(false);
         // Only a D5 reply counts as a match. An Ok transport result with any other reply becomes
         // PortOpenError, so that port is not probed at further rates.
-        CatStatus status = result.IsOk && result.Response.Matches(["D5"])
+        CatStatus status = result.IsOk && result.Response.Matches(CatService.StatusCheck)
             ? CatStatus.Ok
             : result.Status == CatStatus.Ok ? CatStatus.PortOpenError : result.Status;
         return new CatDetectionAttempt(portName, baudRate, status, result.Detail);
