@@ -90,7 +90,7 @@ public partial class BillingView : UserControl
         {
             case Key.Escape:
                 // Escape on the default pane is left unhandled so it keeps routing.
-                if (vm.Pane == default(BillingPane))
+                if (vm.Pane == BillingPane.None)
                 {
                     return;
                 }

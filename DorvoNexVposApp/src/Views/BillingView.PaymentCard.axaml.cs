@@ -29,8 +29,8 @@ public partial class BillingView : UserControl
     {
         // The handler only acts when the pressed Border's DataContext is a payment row and the view
         // has a BillingViewModel. For any other sender or context the press is left unhandled.
-        if (sender is not Border { DataContext: DorvoNex.Vpos.App.ViewModels.BillPaymentRow row }
-            || DataContext is not DorvoNex.Vpos.App.ViewModels.BillingViewModel vm) return;
+        if (sender is not Border { DataContext: BillPaymentRow row }
+            || DataContext is not BillingViewModel vm) return;
         vm.DetailPaymentCommand.Execute(row);
         e.Handled = true;
     }

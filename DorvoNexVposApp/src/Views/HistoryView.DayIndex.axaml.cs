@@ -23,8 +23,8 @@ public partial class HistoryView : UserControl
     }
 
     /// <summary>
-    /// Builds one history row; the returned Border carries the "idx" class, and OnIndexPressed
-    /// relies on that class to recognise it.
+    /// Builds one line of the day index; the returned Border carries the "idx" class, and
+    /// OnIndexPressed relies on that class to recognise it.
     /// </summary>
     private Control BuildIndexRow()
     {

@@ -3,12 +3,13 @@ namespace DorvoNex.Vpos.App.Views {
     using Avalonia.Controls;
     using Avalonia.Controls.Shapes;
     using Avalonia.Data;
+    using Avalonia.Data.Converters;
     using Avalonia.Layout;
     using Avalonia.Media;
     using Avalonia.Media.Immutable;
     
     
-    public partial class SettingsView : global::Avalonia.Controls.UserControl {
+    public partial class SettingsView : UserControl {
         
         private static class ItemTemplates {
 
@@ -21,7 +22,7 @@ namespace DorvoNex.Vpos.App.Views {
                 var chip = new Border { Padding = new Thickness(8, 2), CornerRadius = new CornerRadius(6) };
                 chip.Classes.Add("badge");
                 var running = new MultiBinding {
-                    Converter = new global::Avalonia.Data.Converters.FuncMultiValueConverter<object?, bool>(
+                    Converter = new FuncMultiValueConverter<object?, bool>(
                         speeds => speeds.Distinct().Count() == 1),
                     Bindings = {
                         new Binding(),
