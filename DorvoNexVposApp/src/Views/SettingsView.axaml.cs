@@ -175,10 +175,10 @@ public partial class SettingsView : UserControl
         var secThis = Section(names, "SecThis", 6);
         secThis.Children.Add(TextOf("h2", "이 단말기"));
         secThis.Children.Add(TextOf("label", "단말기 위치 설명"));
-        var roleBox = new TextBox { PlaceholderText = "예) 1층 데스크 / 원장실" };
-        roleBox.Bind(TextBox.TextProperty, new Binding("TerminalLabel"));
-        ImeMode.SetHangul(roleBox, true);
-        secThis.Children.Add(roleBox);
+        var terminalLabelBox = new TextBox { PlaceholderText = "예) 1층 데스크 / 원장실" };
+        terminalLabelBox.Bind(TextBox.TextProperty, new Binding("TerminalLabel"));
+        ImeMode.SetHangul(terminalLabelBox, true);
+        secThis.Children.Add(terminalLabelBox);
         secThis.Children.Add(TextOf("desc", "학원에 VPOS 가 여러 대면, 망고에듀 웹에서 결제할 단말기를 고를 때 이 이름이 표시돼요."));
         page.Children.Add(secThis);
 

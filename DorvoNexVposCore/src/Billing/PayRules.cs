@@ -92,7 +92,7 @@ public static class PayRules
             return (false, "");
 
         int normalCount = 0;
-        long d = 0L;
+        long discount = 0L;
         long unpaidSum = 0L;
         foreach (var row in list)
         {
@@ -101,7 +101,7 @@ public static class PayRules
             unpaidSum += (long)row.UnpaidAmount;
             var state = Classify(row);
             if (state == PayItemState.Discount)
-                d += (long)row.UnpaidAmount;
+                discount += (long)row.UnpaidAmount;
             else if (state == PayItemState.Normal)
                 normalCount++;
         }
@@ -114,13 +114,13 @@ public static class PayRules
             return (false, "이 화면에서 결제할 수 있는 항목이 없는데 미납 " + Won(unpaidSum) + "이 남아 있어요. 망고에듀 웹에서 확인해 주세요.");
         }
 
-        var discountBlocked = !discountPayable && d != 0L;
+        var discountBlocked = !discountPayable && discount != 0L;
         // When discounts cannot be sent, remains already has the discount subtracted. Below 1
         // means nothing can be charged.
         if (discountBlocked && remains < 1L)
-            return (false, $"이 서버는 할인 {Won(d)}을 함께 보낼 수 없는데, 할인을 뺀 남은 미납이 {Won(remains)}이에요. 이 화면에서는 결제할 수 없어요.");
+            return (false, $"이 서버는 할인 {Won(discount)}을 함께 보낼 수 없는데, 할인을 뺀 남은 미납이 {Won(remains)}이에요. 이 화면에서는 결제할 수 없어요.");
         var disclose = discountBlocked
-            ? $"이 서버는 할인 {Won(d)}을 함께 보낼 수 없어요. 할인만큼 뺀 금액을 직접 입력해 주세요(최대 {Won(remains)}). "
+            ? $"이 서버는 할인 {Won(discount)}을 함께 보낼 수 없어요. 할인만큼 뺀 금액을 직접 입력해 주세요(최대 {Won(remains)}). "
             : "";
 
         // Zero or a negative total is rejected before the upper-bound check. The message depends
@@ -129,11 +129,11 @@ public static class PayRules
         {
             if (discountBlocked)
                 return (false, disclose.TrimEnd());
-            if (d == 0L)
+            if (discount == 0L)
                 return (false, "결제할 항목과 금액을 선택해 주세요.");
             if (MaxReachableTotal(list) < 1L)
-                return (false, $"할인 {Won(d)}이 반영된 지금 합계로는 결제할 수 없어요.");
-            return (false, $"할인 {Won(d)}이 반영돼 지금 합계가 {Won(payTotal)}이에요. 결제금액이 1원 이상이 되게 올려 주세요.");
+                return (false, $"할인 {Won(discount)}이 반영된 지금 합계로는 결제할 수 없어요.");
+            return (false, $"할인 {Won(discount)}이 반영돼 지금 합계가 {Won(payTotal)}이에요. 결제금액이 1원 이상이 되게 올려 주세요.");
         }
         // For example, a total of 120,000 against remains of 100,000 is refused with a gap of
         // 20,000.

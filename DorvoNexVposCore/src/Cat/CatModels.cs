@@ -38,8 +38,8 @@ public sealed record SerialCatOptions
     public TimeSpan OpenSettleDelay { get; init; } = TimeSpan.FromMilliseconds(150);
 
     /// <summary>
-    /// How long to wait for a graceful stop after an abort operation before giving up and
-    /// throwing <see cref="VposOperationAbortedException"/>.
+    /// How long the terminal has, after an abort has sent EOT, to confirm it before the exchange
+    /// ends as <see cref="CatStatus.PosAborted"/>.
     /// </summary>
     public TimeSpan AbortGrace { get; init; } = TimeSpan.FromMilliseconds(1500);
 }
